@@ -1,0 +1,8 @@
+namespace Terminus.BLL.Interfaces;
+
+public interface INetworkMonitor
+{
+    Task StartMonitoring();
+
+    Task StopMonitoring();
+}

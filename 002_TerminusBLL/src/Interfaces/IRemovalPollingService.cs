@@ -1,0 +1,13 @@
+namespace Terminus.BLL.Interfaces;
+
+public interface IRemovalPollingService
+{
+   Task Start();
+   Task Stop();
+
+   Task ForceSyncAsync();
+
+   bool IsRunning { get; }
+
+   Task SyncRemoval();
+}

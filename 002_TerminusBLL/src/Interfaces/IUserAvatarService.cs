@@ -1,0 +1,6 @@
+namespace Terminus.BLL.Interfaces;
+
+public interface IUserAvatarService
+{
+    Task UpdateUsersAvatar();
+}

@@ -1,0 +1,50 @@
+using System;
+using System.Threading.Tasks;
+using Microsoft.Maui.Networking;
+using Newtonsoft.Json;
+using Terminus.BLL.Interfaces;
+using Terminus.BLL.Services.Api;
+using Terminus.Settings;
+
+namespace Terminus.BLL.Services.NetworkMonitor
+{
+    public class NetworkMonitor: INetworkMonitor
+    {
+        private readonly IConnectivity _connectivity;
+        private readonly ISlackLogger _slackLogger;
+        private readonly IMergeService _mergeService;
+        private readonly INotificationEventService _notificationEventService;
+        public NetworkMonitor(IConnectivity connectivity, ISlackLogger slackLogger, IMergeService mergeService, INotificationEventService notificationEventService)
+        {
+            _connectivity = connectivity;
+            _slackLogger = slackLogger;
+            _mergeService = mergeService;
+            _connectivity.ConnectivityChanged += OnConnectivityChanged;
+            _notificationEventService = notificationEventService;
+        }
+
+        public Task StartMonitoring()
+        {
+            return Task.CompletedTask;
+        }
+
+        public Task StopMonitoring()
+        {
+            return Task.CompletedTask;
+        }
+
+        private async void OnConnectivityChanged(object? sender, ConnectivityChangedEventArgs e)
+        {
+            if (e.NetworkAccess == NetworkAccess.Internet)
+            {
+                _mergeService?.StartTasks();
+                _notificationEventService.Notify("events", "Connectivity changed to online.");
+            }
+            else
+            {
+                await _slackLogger.LogAsync("Connectivity changed to offline.");
+                _notificationEventService.Notify("events", "Connectivity changed to offline.");
+            }
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System;
+using System.Threading.Tasks;
+using Terminus.BLL.Interfaces;
+using Unni.Infrastructure;
+
+namespace Terminus.BLL.Services.SupportServices
+{
+    public class UnniValidationService : IUnniValidationService
+    {
+        public async Task ProcessResult(UnniResult result)
+        {
+            if (result.InnerException != null)
+            {
+                Console.ForegroundColor = ConsoleColor.Red;
+                Console.WriteLine("Произошла ошибка:");
+                Console.WriteLine(result.InnerException.Message);
+                Console.ResetColor();
+            }
+
+            if (result.Errors != null && result.Errors.Count > 0)
+            {
+                Console.ForegroundColor = ConsoleColor.Yellow;
+                Console.WriteLine("Ошибки валидации:");
+                foreach (var error in result.Errors)
+                {
+                    Console.WriteLine($"- {error}");
+                }
+                Console.ResetColor();
+            }
+        }
+    }
+}

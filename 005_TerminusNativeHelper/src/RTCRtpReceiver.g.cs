@@ -1,0 +1,64 @@
+//
+// RTCRtpReceiver.g.cs: Auto-generated bindings. DO NOT EDIT.
+//
+
+using System.ComponentModel;
+using System.Diagnostics.CodeAnalysis;
+
+using Foundation;
+using ObjCRuntime;
+using CoreFoundation;
+using CoreGraphics;
+
+namespace Terminus.NativeHelper {
+	#pragma warning disable CA1420
+	[Register ("RTCRtpReceiver", true)]
+	public class RTCRtpReceiver : NSObject {
+		[BindingImpl (BindingImplOptions.GeneratedCode | BindingImplOptions.Optimizable)]
+		static readonly NativeHandle class_ptr = Class.GetHandle ("RTCRtpReceiver");
+
+		public override NativeHandle ClassHandle { get { return class_ptr; } }
+
+		[BindingImpl (BindingImplOptions.GeneratedCode | BindingImplOptions.Optimizable)]
+		[EditorBrowsable (EditorBrowsableState.Advanced)]
+		[Export ("init")]
+		public RTCRtpReceiver () : base (NSObjectFlag.Empty)
+		{
+			IsDirectBinding = GetType ().Assembly == ApiDefinition.Messaging.this_assembly;
+			if (IsDirectBinding) {
+				InitializeHandle ((NativeHandle) ApiDefinition.Messaging.IntPtr_objc_msgSend (this.Handle, Selector.GetHandle ("init")), "init");
+			} else {
+				InitializeHandle ((NativeHandle) ApiDefinition.Messaging.IntPtr_objc_msgSendSuper (this.SuperHandle, Selector.GetHandle ("init")), "init");
+			}
+		}
+
+		[BindingImpl (BindingImplOptions.GeneratedCode | BindingImplOptions.Optimizable)]
+		[EditorBrowsable (EditorBrowsableState.Advanced)]
+		protected RTCRtpReceiver (NSObjectFlag t) : base (t)
+		{
+			IsDirectBinding = GetType ().Assembly == ApiDefinition.Messaging.this_assembly;
+		}
+
+		[BindingImpl (BindingImplOptions.GeneratedCode | BindingImplOptions.Optimizable)]
+		[EditorBrowsable (EditorBrowsableState.Advanced)]
+		protected internal RTCRtpReceiver (NativeHandle handle) : base (handle)
+		{
+			IsDirectBinding = GetType ().Assembly == ApiDefinition.Messaging.this_assembly;
+		}
+
+		[BindingImpl (BindingImplOptions.GeneratedCode | BindingImplOptions.Optimizable)]
+		public virtual RTCMediaStreamTrack Track {
+			[Export ("track")]
+			get {
+				RTCMediaStreamTrack ret;
+				if (IsDirectBinding) {
+					ret = Runtime.GetNSObject<RTCMediaStreamTrack> (ApiDefinition.Messaging.NativeHandle_objc_msgSend (this.Handle, Selector.GetHandle ("track")), false);
+				} else {
+					ret = Runtime.GetNSObject<RTCMediaStreamTrack> (ApiDefinition.Messaging.NativeHandle_objc_msgSendSuper (this.SuperHandle, Selector.GetHandle ("track")), false);
+				}
+				return ret;
+			}
+		}
+	}
+	#pragma warning restore CA1420
+}
