@@ -61,6 +61,7 @@ public class PrivateChat : INotifyPropertyChanged
 
     public StateStatus? StateStatus { get; set; }
 
+    [System.ComponentModel.DataAnnotations.Schema.Column("RecipientAcceptedDeviceId")]
     public string? RecipientInteractionDeviceId { get; set; }
     public string? InitiatorInteractionDeviceId { get; set; }
 

@@ -17,7 +17,7 @@ using System.ComponentModel;
 using System;
 using Terminus.DAL.Models.DataBaseModels.Chats.GroupChats;
 using GroupMessageAttachment = Terminus.DAL.Models.DataBaseModels.Chats.GroupChats.GroupMessageAttachment;
-using Terminus.Settings.Managers;
+
 using Terminus.DAL.Models.DataBaseModels.Enums;
 
 namespace Terminus.DAL.Models.LocalModels.ViewModels.PrivateChat

@@ -11,10 +11,18 @@ namespace Terminus.DAL.Migrations {
                 table: "PrivateChats",
                 type: "TEXT",
                 nullable: true);
+            migrationBuilder.AddColumn<string>(
+                name: "InitiatorInteractionDeviceId",
+                table: "PrivateChats",
+                type: "TEXT",
+                nullable: true);
         }
         protected override void Down(Microsoft.EntityFrameworkCore.Migrations.MigrationBuilder migrationBuilder) {
             migrationBuilder.DropColumn(
                 name: "RecipientAcceptedDeviceId",
+                table: "PrivateChats");
+            migrationBuilder.DropColumn(
+                name: "InitiatorInteractionDeviceId",
                 table: "PrivateChats");
         }
         protected override void BuildTargetModel(Microsoft.EntityFrameworkCore.ModelBuilder modelBuilder) {

@@ -1,0 +1,7 @@
+namespace Terminus.DAL.Models.DataBaseModels.Enums;
+
+/// <summary>A user's role.</summary>
+public enum UserRole
+{
+    User
+}
