@@ -3,10 +3,7 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Storage;
-using Terminus.BLL.Extensions;
 using Terminus.BLL.Interfaces;
-using Terminus.DAL.Models.LocalModels.Call;
-using Terminus.DAL.Models.LocalModels.Events;
 using Terminus.Settings.Settings;
 using Timer = System.Timers.Timer;
 

@@ -3,7 +3,6 @@
  * callers get a typed response back. Separate methods cover plain sends, sends and gets marked
  * WithJWT, and a file upload.
  */
-using Terminus.DAL.Models.LocalModels.Api;
 
 namespace Terminus.BLL.Interfaces {
     public interface IApiService {

@@ -1,6 +1,3 @@
-using Terminus.BLL.SignalR;
-using Terminus.DAL.Context;
-using Terminus.DAL.Models.LocalModels.SignalR;
 
 namespace Terminus.BLL.Interfaces
 {

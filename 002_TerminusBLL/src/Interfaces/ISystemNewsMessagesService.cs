@@ -1,4 +1,5 @@
 using Terminus.DAL.Models.LocalModels.System;
+using AppInfo = Terminus.DAL.Models.LocalModels.System.AppInfo;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -671,6 +671,22 @@ namespace Terminus.BLL.Services.CallsHubService
             }
             return new TeldevikResult<PrivateCall>();
         }
+
+        // Asks the server for a call waiting for this user (used while the hub is down) and
+        // handles it as if the hub had delivered RecievePrivateVideoCall.
+        public async Task FindActiveCalls()
+        {
+            var result = await _multiService.SendGetRequest<ExtendedCallResponse?>("/PrivateCalls/FindActiveCalls");
+
+            if (!result.Success)
+            {
+                await _validationService.ProcessResult(result);
+                return;
+            }
+
+            if (result.Data is not null && CallSettings.Instance.CURRENT_CALL_ID != result.Data.CallId)
+                await RecievePrivateVideoCall(new TeldevikResult<ExtendedCallResponse>(result.Data));
+        }
         #endregion
     }
 }

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Maui.Storage;
-using Newtonsoft.Json;
 using Terminus.BLL.Interfaces.Encryption;
 using Teldevik.Infrastructure;
 using Terminus.BLL.Interfaces;
@@ -15,7 +14,6 @@ using Terminus.DAL.Models.DataBaseModels;
 using Terminus.DAL.Models.DataBaseModels.Chats.PrivateChat;
 using Terminus.DAL.Models.LocalModels.Chats.PrivateChat;
 using Terminus.DAL.Models.LocalModels.MessageStatus;
-using Terminus.DAL.Models.LocalModels.Settings;
 using Terminus.DAL.Models.LocalModels.Files;
 using Terminus.Settings.Settings;
 

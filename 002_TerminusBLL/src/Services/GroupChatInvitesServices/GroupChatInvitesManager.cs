@@ -198,7 +198,7 @@ namespace Terminus.BLL.Services.GroupChatInvitesServices
             using var _dbContext = await _dbFactory.CreateDbContextAsync();
             return await _dbContext.GroupChatInvites
                 .Where(x => x.RealRecipientId == Settings.Settings.UserSettings.Instance.CURRENT_USER_ID)
-                .Where(x => x.Status == DAL.Models.App.Enums.Status.Pending)
+                .Where(x => x.Status == DAL.Models.DataBaseModels.Enums.InviteStatus.Pending)
                 .AsNoTracking()
                 .ToListAsync();
         }
@@ -236,7 +236,7 @@ namespace Terminus.BLL.Services.GroupChatInvitesServices
 
             return await dbContext.GroupChatInvites
                 .Where(x => x.RealRecipientId == Settings.Settings.UserSettings.Instance.CURRENT_USER_ID)
-                .Where(x => x.Status == DAL.Models.App.Enums.Status.Pending)
+                .Where(x => x.Status == DAL.Models.DataBaseModels.Enums.InviteStatus.Pending)
                 .AsNoTracking()
                 .FirstOrDefaultAsync(x => x.Id == inviteId);
         }

@@ -15,7 +15,7 @@ using Teldevik.Infrastructure;
 
 namespace Terminus.BLL.Services.GroupChatManagerService
 {
-    internal class GroupChatManager : IGroupChatManager
+    public class GroupChatManager : IGroupChatManager
     {
         private readonly IDbContextFactory<AppDbContext> _dbFactory;
         private readonly IKeysManager _keysManager;
@@ -1175,6 +1175,11 @@ namespace Terminus.BLL.Services.GroupChatManagerService
 
             }
         }
+
+        // Chats and users are keyed by Guid; nothing calls these int-keyed members.
+        public Task DeleteChatAsync(int chatId) => throw new NotSupportedException();
+        public Task AddUserToChatAsync(int chatId, int userId) => throw new NotSupportedException();
+        public Task RemoveUserFromChatAsync(int chatId, int userId) => throw new NotSupportedException();
 
     }
 }

@@ -11,23 +11,17 @@ using System.Data;
 using Terminus.Settings;
 using Terminus.Settings.Settings;
 using Microsoft.AspNetCore.SignalR.Client;
-using Terminus.BLL.Services.GroupChatsHubService.GroupChatListeners;
-using Terminus.BLL.Services.PrivateChatsHubService.PrivateChatListeners;
 using Terminus.DAL.Models.DataBaseModels;
 using Terminus.DAL.Models.LocalModels.Chats;
 using Terminus.DAL.Models.LocalModels.Chats.PrivateChat;
 using Terminus.DAL.Models.LocalModels.Chats.GroupChats;
 using Terminus.DAL.Models.DataBaseModels.Chats.GroupChats;
 using Terminus.DAL.Models.DataBaseModels.Enums;
-using Terminus.DAL.Models.LocalModels.Users;
 using Terminus.DAL.Models.DataBaseModels.Chats;
 using Teldevik.Infrastructure;
 using Terminus.BLL.Interfaces;
 using Terminus.BLL.Interfaces.Encryption;
-using Terminus.BLL.Services.PrivateChatsHubService.Interfaces;
 using Microsoft.EntityFrameworkCore;
-using Terminus.BLL.Helpers;
-using Newtonsoft.Json;
 using Terminus.DAL.Models.LocalModels.Files;
 using Terminus.DAL.Models.LocalModels.MessageStatus;
 using Terminus.DAL.Models.App.Enums;
@@ -96,7 +90,7 @@ namespace Terminus.BLL.Services.GroupChatsHubService
         {
             try
             {
-                _chatManager.ChangeUpdatedChat(chatId, updatedChat: false);
+                _chatManager.ChangeUpdatedChat(chatId, UpdatedChat: false);
                 NotifySubscribers("messages", "Success");
             }
             catch (Exception e)
@@ -484,7 +478,7 @@ namespace Terminus.BLL.Services.GroupChatsHubService
                     byte[] iv = _encryptionService.GenerateIV();
 
                     await _chatManager.ChangeMessageStateStatusAsync(firstMessageWithFile.Id, StateStatus.FileUploading);
-                    NotifySubscribers("messages_status", new MessageStatusUpdate { MessageId = firstMessageWithFile.Id, Status = StateStatus.FileUploading });
+                    NotifySubscribers("groupMessages_status", new MessageStatusUpdate { MessageId = firstMessageWithFile.Id, Status = StateStatus.FileUploading });
 
                     var uploadResp = await _apiService.UploadEncryptedFileWithEncryptedMetaAsync<FileUploadResponse>(
                         $"{GlobalSettings.Instance.SERVER_URL}/Files/Upload",
@@ -532,7 +526,7 @@ namespace Terminus.BLL.Services.GroupChatsHubService
                     }
 
                     await _chatManager.ChangeMessageStateStatusAsync(firstMessageWithFile.Id, StateStatus.FileUploaded);
-                    NotifySubscribers("messages_status", new MessageStatusUpdate { MessageId = firstMessageWithFile.Id, Status = StateStatus.FileUploaded });
+                    NotifySubscribers("groupMessages_status", new MessageStatusUpdate { MessageId = firstMessageWithFile.Id, Status = StateStatus.FileUploaded });
                 }
 
                 foreach (var groupMessage in groupChatMessages)
@@ -901,7 +895,7 @@ namespace Terminus.BLL.Services.GroupChatsHubService
 
                 if (chat.ChatStatus == ChatStatus.Deleted)
                 {
-                    await _chatManager.CreateChatAsync(chat);
+                    await _chatManager.CreateChatFromInviteAsync(chat);
                 }
 
                 return new TeldevikResult { Success = true };

@@ -9,7 +9,7 @@ namespace Terminus.BLL.Services.KeysManagerService
     /// </summary>
     public class KeysManager : IKeysManager
     {
-        public async Task<(string publicKey, string privateKey)> GenerateKeysAsync()
+        public async Task<(string PublicKey, string PrivateKey)> GenerateKeysAsync()
         {
             using (var rsa = RSA.Create())
             {

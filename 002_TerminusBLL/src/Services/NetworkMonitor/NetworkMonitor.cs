@@ -1,9 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Microsoft.Maui.Networking;
-using Newtonsoft.Json;
 using Terminus.BLL.Interfaces;
-using Terminus.BLL.Services.Api;
 using Terminus.Settings;
 
 namespace Terminus.BLL.Services.NetworkMonitor

@@ -3,7 +3,7 @@ using Microsoft.Win32;
 using Terminus.BLL.Interfaces;
 using Terminus.DAL.Models.LocalModels.Authentication;
 using Terminus.Settings.Settings;
-using Unni.Infrastructure;
+using Teldevik.Infrastructure;
 
 namespace Terminus.BLL.Services.SessionManagerService
 {
@@ -11,7 +11,7 @@ namespace Terminus.BLL.Services.SessionManagerService
     {
         private readonly IApiService _apiService;
         private readonly ISlackLogger _slackLogger;
-        private readonly IUnniValidationService _validationService;
+        private readonly ITeldevikValidationService _validationService;
 
         private const string AuthKey = "auth";
         private const string UserNameKey = "username";
@@ -19,7 +19,7 @@ namespace Terminus.BLL.Services.SessionManagerService
         private const string CurrentUserIDKey = "current_user_id";
         private const string CurrentUserUserNameKey = "current_user_username";
 
-        public SessionManager(IApiService apiService, ISlackLogger slackLogger, IUnniValidationService validationService )
+        public SessionManager(IApiService apiService, ISlackLogger slackLogger, ITeldevikValidationService validationService )
         {
             _apiService = apiService;
             _validationService = validationService;
@@ -28,6 +28,7 @@ namespace Terminus.BLL.Services.SessionManagerService
 
         public static string? GetMachineGuid()
         {
+            if (!OperatingSystem.IsWindows()) return File.ReadAllText("/etc/machine-id").Trim();
             using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             return key?.GetValue("MachineGuid")?.ToString();
         }
@@ -42,7 +43,7 @@ namespace Terminus.BLL.Services.SessionManagerService
                 };
                 try
                 {
-                    var response = await _apiService.SendRequestAsyncWithJWT<LogoutModel, UnniResult>(GlobalSettings.Instance.API_AUTH + @"Logout", model);
+                    var response = await _apiService.SendRequestAsyncWithJWT<LogoutModel, TeldevikResult>(GlobalSettings.Instance.API_AUTH + @"Logout", model);
                     if (response is not null)
                     {
                         await _validationService.ProcessResult(response);

@@ -1,7 +1,6 @@
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
 using Terminus.BLL.Interfaces;
 using Terminus.DAL.Models.LocalModels.Logs;
 using Terminus.Settings.Settings;

@@ -1,13 +1,13 @@
 using System;
 using System.Threading.Tasks;
 using Terminus.BLL.Interfaces;
-using Unni.Infrastructure;
+using Teldevik.Infrastructure;
 
 namespace Terminus.BLL.Services.SupportServices
 {
-    public class UnniValidationService : IUnniValidationService
+    public class UnniValidationService : ITeldevikValidationService
     {
-        public async Task ProcessResult(UnniResult result)
+        public async Task ProcessResult(TeldevikResult result)
         {
             if (result.InnerException != null)
             {

@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Text.Json;
 using Terminus.BLL.Interfaces;
 using Terminus.DAL.Models.LocalModels.System;
+using AppInfo = Terminus.DAL.Models.LocalModels.System.AppInfo;
 using Terminus.Settings.Settings;
 
 namespace Terminus.BLL.Services.SystemNewsMessagesService

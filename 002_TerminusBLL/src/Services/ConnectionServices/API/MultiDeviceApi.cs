@@ -2,11 +2,8 @@ using Microsoft.AspNetCore.SignalR.Client;
 using System;
 using System.Text.Json;
 using Terminus.BLL.Interfaces;
-using Terminus.DAL.Enums;
 using Terminus.DAL.Models.LocalModels.Devices;
-using Terminus.DAL.Models.LocalModels.Payloads.External;
-using Terminus.DAL.Models.LocalModels.Transactions;
-using Unni.Infrastructure;
+using Teldevik.Infrastructure;
 
 namespace Terminus.BLL.Services.ConnectionServices.API
 {
@@ -15,7 +12,7 @@ namespace Terminus.BLL.Services.ConnectionServices.API
         private HubConnection? _hubConnection;
         private readonly ISlackLogger _slackLogger;
         private readonly IMultiServiceSend _multiService;
-        private readonly IUnniValidationService _validationService;
+        private readonly ITeldevikValidationService _validationService;
         private readonly INotificationEventService _notificationEventService;
         private readonly ISessionManager _sessionManager;
 
@@ -27,7 +24,7 @@ namespace Terminus.BLL.Services.ConnectionServices.API
             ISlackLogger slackLogger,
             HubConnection hubConnection,
             IMultiServiceSend multiService,
-            IUnniValidationService validationService,
+            ITeldevikValidationService validationService,
             INotificationEventService notificationEventService,
             ISessionManager sessionManager)
         {
@@ -39,14 +36,14 @@ namespace Terminus.BLL.Services.ConnectionServices.API
             _hubConnection = hubConnection;
         }
 
-        public async Task<UnniResult> SyncDevicesList()
+        public async Task<TeldevikResult> SyncDevicesList()
         {
             var devicesResponse = await _multiService.SendGetRequest<List<UserDevice>>($"/Device/GetAll");
 
             if (!devicesResponse.Success)
             {
                 await _slackLogger.LogAsync($"MultiDeviceApi: Error on devices fetch");
-                return new UnniResult($"MultiDeviceApi: Error on devices fetch");
+                return new TeldevikResult($"MultiDeviceApi: Error on devices fetch");
             }
                 
             MyDevices = devicesResponse.Data;
@@ -54,10 +51,10 @@ namespace Terminus.BLL.Services.ConnectionServices.API
             DeviceId = deviceId;
             Settings.Settings.UserSettings.Instance.DEVICE_ID = deviceId;
             UniqueId = MyDevices.FirstOrDefault(d => d.DeviceId == deviceId)?.UniqueId ?? string.Empty;
-            return new UnniResult();
+            return new TeldevikResult();
         }
 
-        public async Task<UnniResult> RemoveUserDeviceId(string uniqueId)
+        public async Task<TeldevikResult> RemoveUserDeviceId(string uniqueId)
         {
             var payload = new UserDeletedDeviceDTO { UniqueId = uniqueId };
             var responseResult = await _multiService.SendRequest<UserDeletedDeviceDTO, UserDeletedDeviceDTO>(payload, $"/Device/DeleteDevice");
@@ -65,14 +62,14 @@ namespace Terminus.BLL.Services.ConnectionServices.API
             if (!responseResult.Success)
             {
                 await _slackLogger.LogAsync($"MultiDeviceApi: Error on devices fetch");
-                return new UnniResult($"MultiDeviceApi: Error on devices fetch");
+                return new TeldevikResult($"MultiDeviceApi: Error on devices fetch");
             }
 
             MyDevices.RemoveAll(d => d.UniqueId == uniqueId);
 
-            return new UnniResult();
+            return new TeldevikResult();
         }
-        public async Task<UnniResult> RemoveCurrentUserDeviceId()
+        public async Task<TeldevikResult> RemoveCurrentUserDeviceId()
         {
             var uniqueId = MyDevices.FirstOrDefault(d => d.DeviceId == DeviceId)?.UniqueId;
 
@@ -82,14 +79,15 @@ namespace Terminus.BLL.Services.ConnectionServices.API
             if (!responseResult.Success)
             {
                 await _slackLogger.LogAsync($"MultiDeviceApi: Error on devices fetch");
-                return new UnniResult($"MultiDeviceApi: Error on devices fetch");
+                return new TeldevikResult($"MultiDeviceApi: Error on devices fetch");
             }
 
-            return new UnniResult();
+            return new TeldevikResult();
         }
 
         public static string? GetMachineGuid()
         {
+            if (!OperatingSystem.IsWindows()) return File.ReadAllText("/etc/machine-id").Trim();
             using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
                 return key?.GetValue("MachineGuid")?.ToString();
         }

@@ -14,7 +14,6 @@ using Terminus.DAL.Models.DataBaseModels.Chats.PrivateChat;
 using Terminus.DAL.Models.DataBaseModels.RemovalEvent;
 using Terminus.DAL.Models.LocalModels.Calls;
 using Terminus.DAL.Models.LocalModels.User;
-using Terminus.DAL.Models.Response;
 using Terminus.Settings;
 using Teldevik.Infrastructure;
 
@@ -410,6 +409,7 @@ namespace Terminus.BLL.Services.ConnectionServices.Central
 
         public static string? GetMachineGuid()
         {
+            if (!OperatingSystem.IsWindows()) return File.ReadAllText("/etc/machine-id").Trim();
             using RegistryKey? key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             return key?.GetValue("MachineGuid")?.ToString();
         }
