@@ -6,8 +6,7 @@ using Terminus.BLL.Services;
 using Terminus.Helpers;
 using Terminus.Pages.Modals;
 using Terminus.Settings;
-using Terminus.ViewModels;
-using static Terminus.Settings.Settings;
+using Terminus.Settings.Settings;
 
 namespace Terminus;
 
@@ -48,8 +47,8 @@ public partial class App : Application
 
     public static string? GetMachineGuid()
     {
-        using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
-        return key?.GetValue("MachineGuid")?.ToString();
+        using var key = Microsoft.Win32.Registry.LocalMachine?.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+        return key?.GetValue("MachineGuid")?.ToString() ?? File.ReadAllText("/etc/machine-id").Trim();
     }
 
     public async Task CheckSettings()

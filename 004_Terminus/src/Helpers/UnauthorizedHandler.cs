@@ -1,5 +1,3 @@
-using CommunityToolkit.Maui.Alerts;
-using CommunityToolkit.Maui.Core;
 using Terminus.BLL.Interfaces;
 
 namespace Terminus.Helpers

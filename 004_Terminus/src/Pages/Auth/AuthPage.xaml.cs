@@ -117,12 +117,12 @@ public partial class AuthPage : ContentPage, INotifyPropertyChanged
     }
     
     /// <summary>
-    /// Reads MachineGuid from HKLM; it returns null when either the key or the value is absent.
+    /// Reads MachineGuid from HKLM; where there is no registry value, the id is /etc/machine-id.
     /// </summary>
     public static string GetMachineGuid()
     {
-        using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
-        return key?.GetValue("MachineGuid")?.ToString();
+        using var key = Registry.LocalMachine?.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+        return key?.GetValue("MachineGuid")?.ToString() ?? File.ReadAllText("/etc/machine-id").Trim();
     }
     
     private async void OnLoginClicked(object sender, EventArgs e)

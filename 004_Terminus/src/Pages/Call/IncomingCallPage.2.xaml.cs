@@ -16,7 +16,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Storage;
 using Plugin.Maui.Audio;
-using Terminus.BLL.Classes;
 using Terminus.BLL.Interfaces;
 using Terminus.DAL.Models.DataBaseModels.User;
 using Terminus.Settings.Settings;

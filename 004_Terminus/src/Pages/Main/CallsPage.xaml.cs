@@ -359,8 +359,8 @@ public partial class CallsPage : ContentPage, INotifyPropertyChanged
                                 // just left the strip on the left.
                                 MarqueeLabel.TranslationX = scrollWidth + (-labelWidth - scrollWidth) * progress;
                             }
-                            , length: 16
-                            , duration: duration
+                            , rate: 16
+                            , length: duration
                             , easing: Easing.Linear
                             , finished: (v, c) => tcs.TrySetResult(true));
 

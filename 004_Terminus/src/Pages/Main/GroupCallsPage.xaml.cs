@@ -160,8 +160,8 @@ public partial class GroupCallsPage : ContentPage
                                     }
                                     MarqueeLabel.TranslationX = scrollWidth + (-labelWidth - scrollWidth) * progress;
                                 },
-                                length: 16,
-                                duration: duration,
+                                rate: 16,
+                                length: duration,
                                 easing: Easing.Linear,
                                 finished: (v, c) => tcs.TrySetResult(true)
                             );

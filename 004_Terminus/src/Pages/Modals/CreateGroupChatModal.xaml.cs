@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using Terminus.Helpers;
-using WinRT;
 
 namespace Terminus.Pages.Modals;
 

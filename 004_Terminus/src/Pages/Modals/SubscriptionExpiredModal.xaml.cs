@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Views;
 using System;
 using System.Threading.Tasks;
 

@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Views;
 using Terminus.BLL.Interfaces;
 using Terminus.DAL.Models.DataBaseModels.Chats.PrivateChat;
 using Terminus.DAL.Models.DataBaseModels.Enums;
@@ -297,11 +296,11 @@ public partial class PrivateChatDevicesPage : ContentPage, IQueryAttributable
     {
         return platform switch
         {
-            DevicePlatforms.WINDOWS => "Windows desktop",
-            DevicePlatforms.ANDROID => "Android device",
-            DevicePlatforms.IOS => "iPhone / iPad",
-            DevicePlatforms.MACOS => "macOS device",
-            DevicePlatforms.UNIVERSAL => "Universal device",
+            DevicePlatforms.Windows => "Windows desktop",
+            DevicePlatforms.Android => "Android device",
+            DevicePlatforms.iOS => "iPhone / iPad",
+            DevicePlatforms.MacCatalyst => "macOS device",
+            DevicePlatforms.Universal => "Universal device",
             _ => "Unknown device"
         };
     }
@@ -310,11 +309,11 @@ public partial class PrivateChatDevicesPage : ContentPage, IQueryAttributable
     {
         return platform switch
         {
-            DevicePlatforms.WINDOWS => "device_pc.png",
-            DevicePlatforms.ANDROID => "device_mobile.png",
-            DevicePlatforms.IOS => "device_mobile.png",
-            DevicePlatforms.MACOS => "device_pc.png",
-            DevicePlatforms.UNIVERSAL => "device_pc.png",
+            DevicePlatforms.Windows => "device_pc.png",
+            DevicePlatforms.Android => "device_mobile.png",
+            DevicePlatforms.iOS => "device_mobile.png",
+            DevicePlatforms.MacCatalyst => "device_pc.png",
+            DevicePlatforms.Universal => "device_pc.png",
             _ => "device_pc.png"
         };
     }
