@@ -41,11 +41,13 @@ public class AppShell : Shell
             }
         });
         Items.Add(Content<Profile>("Profile", "Profile"));
-        Items.Add(Content<DeviceSettingsPage>("DeviceSettingsPage", "Devices"));
+        Items.Add(Content<DeviceSettingsPage>("DeviceSettingsPage", "Device settings"));
+        Items.Add(new MenuItem { Text = "My devices", Command = new Command(async () => await GoToAsync(nameof(MyDevicesPage))) });
         Items.Add(new MenuItem { Text = "Logout", Command = new Command(async () => await OnLogout()) });
 
         Routing.RegisterRoute(nameof(AuthPage), typeof(AuthPage));
         Routing.RegisterRoute(nameof(PrivateChatDevicesPage), typeof(PrivateChatDevicesPage));
+        Routing.RegisterRoute(nameof(MyDevicesPage), typeof(MyDevicesPage));
 
         Dispatcher.Dispatch(async () => await InitializeAsync());
     }

@@ -9,6 +9,12 @@ namespace Terminus.Pages.Main
 {
     public partial class MyDevicesPage : ContentPage
     {
+        private ScrollView MarqueeScroll;
+        private Label MarqueeLabel;
+        private StackLayout StatusBar;
+        private Label StatusBarText;
+        private CollectionView DevicesCollection;
+
         [MemberNotNull(nameof(MarqueeScroll))]
         [MemberNotNull(nameof(MarqueeLabel))]
         [MemberNotNull(nameof(StatusBar))]
@@ -190,8 +196,7 @@ namespace Terminus.Pages.Main
             };
             Grid.SetRow(DevicesCollection, 3);
 
-            var deviceItemTemplate = new DeviceItemTemplate { root = this };
-            DevicesCollection.ItemTemplate = new DataTemplate(deviceItemTemplate.LoadDataTemplate);
+            DevicesCollection.ItemTemplate = CreateDeviceTemplate();
 
             var emptyView = new VerticalStackLayout
             {

@@ -1,8 +1,5 @@
-using Terminus.BLL.Extensions;
-using Terminus.BLL.ViewModels.Main;
 using Terminus.DAL.Models.DataBaseModels.Enums;
 using Terminus.DAL.Models.LocalModels.Devices;
-using Teldevik.Infrastructure.Core.Abstractions;
 
 namespace Terminus.Pages.Main;
 

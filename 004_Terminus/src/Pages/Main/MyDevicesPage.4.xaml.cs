@@ -6,7 +6,6 @@
  * and the logout button hands that whole item to OnDeviceLogoutClicked.
  */
 using Microsoft.Maui.Controls.Shapes;
-using Terminus.PageModels.Main;
 
 namespace Terminus.Pages.Main;
 
@@ -15,6 +14,7 @@ namespace Terminus.Pages.Main;
 /// </summary>
 public partial class MyDevicesPage : ContentPage
 {
+#if MYDEVICESPAGEMODEL // noise: MyDevicesPageModel exists nowhere and this constructor builds no UI (see README)
     /// <summary>
     /// Initializes a new instance of the MyDevicesPage class.
     /// </summary>
@@ -25,6 +25,7 @@ public partial class MyDevicesPage : ContentPage
         // (PlatformIcon, DisplayName, IsCurrent and the rest) name properties of each device item.
         this.BindingContext = viewModel;
     }
+#endif
 
     /// <summary>
     /// Builds the item template for a single device entry.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CommunityToolkit.Maui.Media;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
@@ -11,10 +10,8 @@ using Terminus.BLL;
 using Terminus.BLL.Interfaces;
 using Terminus.BLL.Managers;
 using Terminus.DAL.Models.DataBaseModels;
-using Terminus.DAL.Models.DataBaseModels.Entities;
 using Terminus.DAL.Models.DataBaseModels.Enums;
 using Terminus.DAL.Models.LocalModels.Devices;
-using Terminus.DAL.Models.Requests;
 using Terminus.Pages.Modals;
 
 namespace Terminus.Pages.Main;
@@ -70,9 +67,9 @@ public partial class MyDevicesPage : ContentPage
     
     public static string GetMachineGuid()
     {
-        using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
+        using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine?.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
         {
-            return key?.GetValue("MachineGuid")?.ToString();
+            return key?.GetValue("MachineGuid")?.ToString() ?? File.ReadAllText("/etc/machine-id").Trim();
         }
     }
 
