@@ -201,7 +201,7 @@ public sealed class Store(Relay relay)
             if (!string.IsNullOrWhiteSpace(profile.FullName))
                 account.User.FullName = account.Public.FullName = profile.FullName;
             if (!string.IsNullOrEmpty(profile.AvatarBase64))
-                account.User.Avatar = new UserAvatar { Id = account.User.Avatar?.Id ?? Guid.NewGuid(), UserId = caller.UserId, Base64Image = profile.AvatarBase64 };
+                account.User.Avatar = new UserAvatar { Id = account.User.Avatar?.Id ?? Guid.NewGuid(), UserId = caller.UserId, Base64Image = profile.AvatarBase64, UploadedAt = DateTime.UtcNow };
             return Profile(account);
         }
     }

@@ -42,7 +42,7 @@ public sealed class AppDevice
         // the program: a device keeps its database in its own folder and meets the test's server.
         Patcher.Patch(device.Type("Terminus.Settings.Manager.SettingsManager").GetMethod("InitializeSettings", Any),
             postfix: new HarmonyMethod(typeof(AppDevice), nameof(PointSettingsAtTestServer)));
-        foreach (var method in device._context.Assemblies.Where(a => a.GetName().Name!.StartsWith("Terminus"))
+        foreach (var method in device.LoadAll().Where(a => a.GetName().Name!.StartsWith("Terminus"))
                      .SelectMany(a => a.GetTypes()).Select(t => t.GetMethod("GetMachineGuid", Any | BindingFlags.DeclaredOnly)).OfType<MethodInfo>())
             Patcher.Patch(method, new HarmonyMethod(typeof(AppDevice), nameof(OwnMachineId)));
 

@@ -185,7 +185,7 @@ namespace Terminus.BLL.Managers
 
             if (!string.IsNullOrEmpty(avatarBase64))
             {
-                user.Avatar ??= new UserAvatar { Id = Guid.NewGuid(), UserId = userId };
+                user.Avatar ??= new UserAvatar { UserId = userId };
                 user.Avatar.Base64Image = avatarBase64;
                 user.Avatar.UploadedAt = uploadedAt;
             }

@@ -1,0 +1,205 @@
+using System.Collections;
+using SkiaSharp;
+
+namespace Terminus.Tests;
+
+// My devices, the profile's avatar and the news ticker, through the pages as the started app joins them.
+public class DeviceAndProfileTests
+{
+    const string Password = "Secret-123";
+
+    [Fact]
+    public async Task UserOnTwoDevicesSeesBothAndRemovesTheOther()
+    {
+        var url = await TestServer.UrlAsync();
+        var name = "dev-" + Guid.NewGuid().ToString("N")[..8];
+        var first = await AppDevice.StartAsync(url);
+        await SignUpAsync(first, name);
+        await LogInAsync(first, name);
+        var second = await AppDevice.StartAsync(url);
+        await LogInAsync(second, name);
+
+        var page = await OpenMyDevicesAsync(second);
+        await second.Until(() => Items(page).Count == 2, "both devices listed");
+        var items = await second.Ui(() => Items(page));
+        Assert.Equal([second.DeviceId, first.DeviceId], items.Select(i => (string)AppDevice.Get(i, "DeviceId")!));
+        Assert.True((bool)AppDevice.Get(items[0], "IsCurrent")!);
+
+        // The card's logout button, built by the page's template for the other device.
+        var button = await second.Ui(() => LogoutButton(page, items[1]));
+        await second.Ui(() => AppDevice.Call(button, "SendClicked"));
+        await second.Until(() => second.CurrentPage.GetType().Name == "RemoveDeviceModal", "the remove-device question");
+        await second.Tap(second.CurrentPage, "OnRemoveButtonClicked");
+
+        await second.Until(() => Items(page).Count == 1, "the other device removed");
+        Assert.Equal(second.DeviceId, (string)AppDevice.Get((await second.Ui(() => Items(page)))[0], "DeviceId")!);
+    }
+
+    static List<object> Items(object page) =>
+        ((IEnumerable?)AppDevice.Get(AppDevice.Get(page, "DevicesCollection")!, "ItemsSource"))?.Cast<object>().ToList() ?? [];
+
+    static object LogoutButton(object page, object item)
+    {
+        var template = AppDevice.Get(AppDevice.Get(page, "DevicesCollection")!, "ItemTemplate")!;
+        var card = AppDevice.Call(template, "CreateContent")!;
+        AppDevice.Set(card, "BindingContext", item);
+        var grid = AppDevice.Get(AppDevice.Get(card, "Content")!, "Content")!;
+        return AppDevice.Get(((IEnumerable)grid).Cast<object>().ElementAt(2), "Content")!;
+    }
+
+    // The flyout's "My devices" entry pushes the page once the hub is up.
+    static async Task<object> OpenMyDevicesAsync(AppDevice device)
+    {
+        var hub = device.Service("Terminus.BLL.Interfaces.ICentralHubClient");
+        await device.Until(() => AppDevice.Get(hub, "MultiDevice") != null, "the hub");
+        await device.Ui(() =>
+        {
+            var shell = device.Static("Microsoft.Maui.Controls.Shell", "Current")!;
+            var entry = ((IEnumerable)AppDevice.Get(shell, "Items")!).Cast<object>().Single(i => (string?)AppDevice.Get(i, "Title") == "My devices");
+            var command = (System.Windows.Input.ICommand)AppDevice.Get(AppDevice.Get(entry, "MenuItem")!, "Command")!;
+            command.Execute(null);
+            return true;
+        });
+        await device.Until(() => device.CurrentPage.GetType().Name == "MyDevicesPage", "my devices");
+        return device.CurrentPage;
+    }
+
+    [Fact]
+    public async Task SavedAvatarReachesAnotherUser()
+    {
+        var url = await TestServer.UrlAsync();
+        var (alice, bob) = ("ava-" + Guid.NewGuid().ToString("N")[..8], "bob-" + Guid.NewGuid().ToString("N")[..8]);
+        var a = await AppDevice.StartAsync(url);
+        await SignUpAsync(a, alice);
+        await LogInAsync(a, alice);
+        var b = await AppDevice.StartAsync(url);
+        await SignUpAsync(b, bob);
+        await LogInAsync(b, bob);
+        // Bob's device knows Alice, as a call to her makes it.
+        var bobUsers = b.Service("Terminus.BLL.Interfaces.IUserManager");
+        var aliceOnBob = await Await(AppDevice.Call(bobUsers, "GetUserByUsernameAsync", alice)!);
+        Assert.NotNull(aliceOnBob);
+
+        var profile = await OpenProfileAsync(a);
+        a.Platform.GetProperty("PickedFilePath")!.SetValue(null, Picture(a, 800, 600));
+        await a.Tap(profile, "OnChangeAvatarClicked");
+        await a.Until(() => AppDevice.Get(profile, "_base64Avatar") != null, "the picked avatar");
+        await a.Enter(profile, "FullNameEntry", "Alice Doe");
+        await a.Tap(profile, "OnSaveClicked");
+
+        // The avatar poll runs every five minutes; its next run is forced here.
+        var polling = b.Service("Terminus.BLL.Interfaces.IPollingUserAvatarService");
+        string? seen = null;
+        for (var end = DateTime.UtcNow.AddSeconds(30); seen == null; await Task.Delay(200))
+        {
+            Assert.True(DateTime.UtcNow < end, "Alice's avatar on Bob's device");
+            await Await(AppDevice.Call(polling, "ForceSyncAsync")!);
+            var user = await Await(AppDevice.Call(bobUsers, "GetUserByIdAsync", AppDevice.Get(aliceOnBob!, "Id"))!);
+            seen = AppDevice.Get(user!, "Avatar") is { } avatar ? (string?)AppDevice.Get(avatar, "Base64Image") : null;
+        }
+        using var bitmap = SKBitmap.Decode(Convert.FromBase64String(seen!));
+        Assert.Equal((512, 512), (bitmap.Width, bitmap.Height));
+    }
+
+    [Fact]
+    public async Task PickedFileThatIsNoImageLeavesTheAvatar()
+    {
+        var url = await TestServer.UrlAsync();
+        var name = "pic-" + Guid.NewGuid().ToString("N")[..8];
+        var a = await AppDevice.StartAsync(url);
+        await SignUpAsync(a, name);
+        await LogInAsync(a, name);
+        var profile = await OpenProfileAsync(a);
+        var source = await a.Ui(() => AppDevice.Get(AppDevice.Get(profile, "AvatarImage")!, "Source"));
+
+        var text = Path.Combine(a.DataDir, "notes.png");
+        await File.WriteAllTextAsync(text, "not a picture");
+        a.Platform.GetProperty("PickedFilePath")!.SetValue(null, text);
+        await a.Tap(profile, "OnChangeAvatarClicked");
+        await Task.Delay(1500);
+
+        Assert.Null(AppDevice.Get(profile, "_base64Avatar"));
+        Assert.Same(source, await a.Ui(() => AppDevice.Get(AppDevice.Get(profile, "AvatarImage")!, "Source")));
+    }
+
+    [Fact]
+    public async Task TickerShowsTheNewsFile()
+    {
+        var url = await TestServer.UrlAsync();
+        var name = "news-" + Guid.NewGuid().ToString("N")[..8];
+        var a = await AppDevice.StartAsync(url);
+        await SignUpAsync(a, name);
+        await LogInAsync(a, name);
+        await GoToAsync(a, "//MailsPage");
+        await a.Until(() => a.CurrentPage.GetType().Name == "MailsPage", "the mails tab");
+        var page = a.CurrentPage;
+        await a.Until(() => Ticker(page).Contains("Served by the local replacement server."), "the news line in the ticker");
+        // The news file's update line names this app's own version, so it stays out.
+        Assert.DoesNotContain("A newer version", Ticker(page));
+    }
+
+    static string Ticker(object page) =>
+        AppDevice.Get(AppDevice.Get(page, "MarqueeLabel")!, "FormattedText") is { } text
+            ? string.Concat(((IEnumerable)AppDevice.Get(text, "Spans")!).Cast<object>().Select(s => (string?)AppDevice.Get(s, "Text")))
+            : "";
+
+    static async Task<object> OpenProfileAsync(AppDevice device)
+    {
+        await GoToAsync(device, "//Profile");
+        await device.Until(() => device.CurrentPage.GetType().Name == "Profile", "the profile");
+        return device.CurrentPage;
+    }
+
+    static Task GoToAsync(AppDevice device, string route) => device.UiAsync(() =>
+        (Task)AppDevice.Call(device.Static("Microsoft.Maui.Controls.Shell", "Current")!, "GoToAsync",
+            Activator.CreateInstance(device.Type("Microsoft.Maui.Controls.ShellNavigationState"), route))!);
+
+    static string Picture(AppDevice device, int width, int height)
+    {
+        using var bitmap = new SKBitmap(width, height);
+        using (var canvas = new SKCanvas(bitmap)) canvas.Clear(SKColors.Teal);
+        var path = Path.Combine(device.DataDir, "face.png");
+        using (var file = File.Create(path)) bitmap.Encode(file, SKEncodedImageFormat.Png, 100);
+        return path;
+    }
+
+    static async Task<object?> Await(object task)
+    {
+        await (Task)task;
+        return task.GetType().GetProperty("Result")?.GetValue(task);
+    }
+
+    // Registration through the device's own services: its key pair, the private key sealed with the app's key.
+    static async Task SignUpAsync(AppDevice device, string name)
+    {
+        var keys = (ValueTuple<string, string>)(await Await(AppDevice.Call(device.Service("Terminus.BLL.Interfaces.IKeysManager"), "GenerateKeysAsync")!))!;
+        var encryption = device.Service("Terminus.BLL.Interfaces.Encryption.IEncryptionService");
+        var sealedKey = encryption.GetType().GetMethod("Encrypt")!.MakeGenericMethod(typeof(string)).Invoke(encryption, [keys.Item2]);
+        var model = Activator.CreateInstance(device.Type("Terminus.DAL.Models.LocalModels.Authentication.RegisterModel"))!;
+        foreach (var (member, value) in new (string, object?)[] { ("UserName", name), ("Password", Password), ("FullName", name),
+                     ("PublicKey", keys.Item1), ("PrivateKey", sealedKey), ("DeviceId", device.DeviceId), ("DevicePlatform", "windows") })
+            AppDevice.Set(model, member, value);
+        var api = device.Service("Terminus.BLL.Interfaces.IApiService");
+        var global = device.Static("Terminus.Settings.Settings.GlobalSettings", "Instance")!;
+        var send = api.GetType().GetMethod("SendRequestAsync")!.MakeGenericMethod(model.GetType(), device.Type("Terminus.DAL.Models.LocalModels.Authentication.AuthData"));
+        await Await(send.Invoke(api, [AppDevice.Get(global, "API_AUTH") + "Register", model])!);
+    }
+
+    static async Task LogInAsync(AppDevice device, string name)
+    {
+        var shell = device.Static("Microsoft.Maui.Controls.Shell", "Current")!;
+        await device.Until(() => device.CurrentPage.GetType().Name == "IntroPage", "the intro");
+        await device.UiAsync(() => (Task)AppDevice.Call(shell, "InitializeAfterIntro")!);
+        await device.Until(() => device.CurrentPage.GetType().Name == "AuthPage", "the login page");
+        var auth = device.CurrentPage;
+        await device.Enter(auth, "UsernameEntry", name);
+        await device.Enter(auth, "PasswordEntry", Password);
+        await device.Tap(auth, "OnLoginClicked");
+        // TEMP until ChatsPage joins
+        await Task.Delay(2000);
+        try { await device.UiAsync(() => (Task)AppDevice.Call(device.Service("Terminus.BLL.Interfaces.IAuthManager"), "GetUserData")!); } catch { }
+        await device.UiAsync(() => (Task)AppDevice.Call(device.Service("Terminus.BLL.Interfaces.IMergeService"), "StartTasks")!);
+        await GoToAsync(device, "//MailsPage");
+
+    }
+}
