@@ -686,7 +686,7 @@ public sealed class Store(Relay relay)
             }
             reply = Copy<GroupChat>(chat);
             if (!accept)
-                reply.Messages = [];
+                (reply.Messages, reply.ChatStatus) = ([], ChatStatus.Rejected);
         }
         if (accept)
             await relay.JoinChat(caller.UserId, reply.Id);

@@ -3,7 +3,7 @@ using Terminus;
 using Terminus.Stubs;
 
 // The app's start through its own MauiProgram and AppShell, on the platform stand-in.
-[Collection("MauiPlatform")]
+[Collection("Settings")]
 public class AppStartTests
 {
     [Fact]
