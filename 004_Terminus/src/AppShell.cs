@@ -30,11 +30,12 @@ public class AppShell : Shell
 
         Items.Add(Content<MainPage>("MainPage", null));
         Items.Add(Content<IntroPage>("IntroPage", null));
-        // ChatsPage and GroupChatsPage join these tabs with their issues.
+        // GroupChatsPage joins these tabs with its issue.
         Items.Add(new TabBar
         {
             Items =
             {
+                Content<ChatsPage>("ChatsPage", "Chats"),
                 Content<MailsPage>("MailsPage", "Mail"),
                 Content<CallsPage>("CallsPage", "Calls"),
                 Content<GroupCallsPage>("GroupCallsPage", "Group calls"),
@@ -64,6 +65,7 @@ public class AppShell : Shell
         {
             await GoToAsync("//ChatsPage", false);
             await LoadUserData();
+            _mergeService.StartTasks();
         }
         else
         {

@@ -146,7 +146,9 @@ namespace Terminus.BLL.Managers
             }
             else
             {
-                user.Subscription ??= new Subscription { Id = userDto.Subscription.Id, UserId = user.Id, Created = DateTime.UtcNow };
+                // A new row with its key already set must be added explicitly, or EF takes it for an existing one.
+                if (user.Subscription == null)
+                    db.Subscriptions.Add(user.Subscription = new Subscription { Id = userDto.Subscription.Id, UserId = user.Id, Created = DateTime.UtcNow });
                 user.Subscription.SubStatus = userDto.Subscription.SubStatus;
                 user.Subscription.DeviceId = userDto.Subscription.DeviceId;
                 user.Subscription.SubscribedOn = userDto.Subscription.SubscribedOn;

@@ -135,7 +135,7 @@ namespace Terminus.Pages.Main
 
                 var avatarImage = new Image { Aspect = Aspect.AspectFill };
                 avatarImage.SetBinding(Image.SourceProperty,
-                    new Binding("Recipient.Avatar", converter: (IValueConverter?)FindResource("AvatarImageConverter")));
+                    new Binding(other + ".Avatar", converter: (IValueConverter?)FindResource("AvatarImageConverter")));
                 avatarFrame.Content = avatarImage;
                 avatarHost.Children.Add(avatarFrame);
                 grid.Children.Add(avatarHost);
@@ -149,7 +149,7 @@ namespace Terminus.Pages.Main
                 };
                 Grid.SetRow(nameLabel, 0);
                 Grid.SetColumn(nameLabel, 1);
-                nameLabel.SetBinding(Label.TextProperty, new Binding("Recipient.FullName"));
+                nameLabel.SetBinding(Label.TextProperty, new Binding(other + ".FullName"));
                 grid.Children.Add(nameLabel);
 
                 var statusLabel = new Label

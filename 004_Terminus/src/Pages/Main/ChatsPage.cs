@@ -6,15 +6,9 @@ using System.Runtime.CompilerServices;
 using Terminus;
 using Terminus.DAL.Models.DataBaseModels;
 using Terminus.DAL.Models.DataBaseModels.Chats.PrivateChat;
-using Terminus.DAL.Models.LocalModels.Connect;
 using Terminus.DAL.Models.LocalModels.System;
-using Terminus.DAL.Models.SpecificModels;
 using Terminus.Helpers;
-using Terminus.Pages.AppSettings;
-using Terminus.Pages.Mapping;
 using Terminus.Pages.Modals;
-using Terminus.Pages.Popups;
-using Terminus.Pages.Start;
 using Teldevik.Infrastructure;
 
 namespace Terminus.Pages.Main;
