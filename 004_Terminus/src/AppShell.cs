@@ -46,6 +46,7 @@ public class AppShell : Shell
         Items.Add(new MenuItem { Text = "Logout", Command = new Command(async () => await OnLogout()) });
 
         Routing.RegisterRoute(nameof(AuthPage), typeof(AuthPage));
+        Routing.RegisterRoute(nameof(RegPage), typeof(RegPage));
         Routing.RegisterRoute(nameof(PrivateChatDevicesPage), typeof(PrivateChatDevicesPage));
 
         Dispatcher.Dispatch(async () => await InitializeAsync());

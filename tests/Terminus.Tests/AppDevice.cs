@@ -21,19 +21,20 @@ public sealed class AppDevice
     public string DeviceId { get; }
     public Type Platform { get; }
 
-    AppDevice(string serverUrl, string deviceId)
+    AppDevice(string serverUrl, string deviceId, string? dataDir)
     {
         _serverUrl = serverUrl.TrimEnd('/');
         DeviceId = deviceId;
-        DataDir = Directory.CreateTempSubdirectory("terminus-device-").FullName;
+        DataDir = dataDir ?? Directory.CreateTempSubdirectory("terminus-device-").FullName;
         _context = new DeviceContext(deviceId);
         Platform = Type("Terminus.Stubs.MauiPlatform");
     }
 
-    /// <summary>Installs a device's platform and starts the app on it against the server at serverUrl.</summary>
-    public static async Task<AppDevice> StartAsync(string serverUrl, string? deviceId = null)
+    /// <summary>Installs a device's platform and starts the app on it against the server at serverUrl;
+    /// with the deviceId and dataDir of an earlier device, the app restarts on that device.</summary>
+    public static async Task<AppDevice> StartAsync(string serverUrl, string? deviceId = null, string? dataDir = null)
     {
-        var device = new AppDevice(serverUrl, deviceId ?? Guid.NewGuid().ToString());
+        var device = new AppDevice(serverUrl, deviceId ?? Guid.NewGuid().ToString(), dataDir);
         lock (Devices) Devices[device._context] = device;
         device.Platform.GetMethod("Install")!.Invoke(null, [device.DataDir]);
         device._dispatcher = device.Platform.GetProperty("Dispatcher")!.GetValue(null)!;
@@ -143,6 +144,49 @@ public sealed class AppDevice
             if (DateTime.UtcNow > end) throw new TimeoutException("Waited for: " + what);
             await Task.Delay(100);
         }
+    }
+
+    /// <summary>Signs a new user up through the intro, the login page and RegPage, as a user does;
+    /// returns once the app shows the chats tab with the hub connected.</summary>
+    public async Task SignUpAsync(string userName, string password)
+    {
+        var login = await LoginPageAsync();
+        await Tap(login, "TapToReg");
+        await Until(() => CurrentPage.GetType().Name == "RegPage", "the registration page");
+        var reg = CurrentPage;
+        await Enter(reg, "UsernameEntry", userName);
+        await Enter(reg, "FullNameEntry", userName);
+        await Enter(reg, "PasswordEntry", password);
+        await Tap(reg, "OnRegisterClicked");
+        await LoggedInAsync();
+    }
+
+    /// <summary>Logs an existing user in through the login page; returns once the app shows the
+    /// chats tab with the hub connected.</summary>
+    public async Task LogInAsync(string userName, string password)
+    {
+        var login = await LoginPageAsync();
+        await Enter(login, "UsernameEntry", userName);
+        await Enter(login, "PasswordEntry", password);
+        await Tap(login, "OnLoginClicked");
+        await LoggedInAsync();
+    }
+
+    /// <summary>The login page, reached from the intro's last slide where the app still shows it.</summary>
+    public async Task<object> LoginPageAsync()
+    {
+        await Until(() => CurrentPage.GetType().Name is "IntroPage" or "AuthPage", "the intro or the login page");
+        if (CurrentPage.GetType().Name == "IntroPage")
+            await Ui(() => { ((System.Windows.Input.ICommand)Get(CurrentPage, "StartCommand")!).Execute(null); return true; });
+        await Until(() => CurrentPage.GetType().Name == "AuthPage", "the login page");
+        return CurrentPage;
+    }
+
+    async Task LoggedInAsync()
+    {
+        await Until(() => CurrentPage.GetType().Name == "ChatsPage", "the chats tab");
+        var hub = Service("Terminus.BLL.Interfaces.ICentralHubClient");
+        await Until(() => (bool)Get(hub, "IsConnected")!, "the hub connection");
     }
 
     public static object? Get(object target, string member)
