@@ -14,10 +14,9 @@ public class DeviceAndProfileTests
         var url = await TestServer.UrlAsync();
         var name = "dev-" + Guid.NewGuid().ToString("N")[..8];
         var first = await AppDevice.StartAsync(url);
-        await SignUpAsync(first, name);
-        await LogInAsync(first, name);
+        await first.SignUpAsync(name, Password);
         var second = await AppDevice.StartAsync(url);
-        await LogInAsync(second, name);
+        await second.LogInAsync(name, Password);
 
         var page = await OpenMyDevicesAsync(second);
         await second.Until(() => Items(page).Count == 2, "both devices listed");
@@ -70,11 +69,9 @@ public class DeviceAndProfileTests
         var url = await TestServer.UrlAsync();
         var (alice, bob) = ("ava-" + Guid.NewGuid().ToString("N")[..8], "bob-" + Guid.NewGuid().ToString("N")[..8]);
         var a = await AppDevice.StartAsync(url);
-        await SignUpAsync(a, alice);
-        await LogInAsync(a, alice);
+        await a.SignUpAsync(alice, Password);
         var b = await AppDevice.StartAsync(url);
-        await SignUpAsync(b, bob);
-        await LogInAsync(b, bob);
+        await b.SignUpAsync(bob, Password);
         // Bob's device knows Alice, as a call to her makes it.
         var bobUsers = b.Service("Terminus.BLL.Interfaces.IUserManager");
         var aliceOnBob = await Await(AppDevice.Call(bobUsers, "GetUserByUsernameAsync", alice)!);
@@ -107,8 +104,7 @@ public class DeviceAndProfileTests
         var url = await TestServer.UrlAsync();
         var name = "pic-" + Guid.NewGuid().ToString("N")[..8];
         var a = await AppDevice.StartAsync(url);
-        await SignUpAsync(a, name);
-        await LogInAsync(a, name);
+        await a.SignUpAsync(name, Password);
         var profile = await OpenProfileAsync(a);
         var source = await a.Ui(() => AppDevice.Get(AppDevice.Get(profile, "AvatarImage")!, "Source"));
 
@@ -128,8 +124,7 @@ public class DeviceAndProfileTests
         var url = await TestServer.UrlAsync();
         var name = "news-" + Guid.NewGuid().ToString("N")[..8];
         var a = await AppDevice.StartAsync(url);
-        await SignUpAsync(a, name);
-        await LogInAsync(a, name);
+        await a.SignUpAsync(name, Password);
         await GoToAsync(a, "//MailsPage");
         await a.Until(() => a.CurrentPage.GetType().Name == "MailsPage", "the mails tab");
         var page = a.CurrentPage;
@@ -167,39 +162,5 @@ public class DeviceAndProfileTests
     {
         await (Task)task;
         return task.GetType().GetProperty("Result")?.GetValue(task);
-    }
-
-    // Registration through the device's own services: its key pair, the private key sealed with the app's key.
-    static async Task SignUpAsync(AppDevice device, string name)
-    {
-        var keys = (ValueTuple<string, string>)(await Await(AppDevice.Call(device.Service("Terminus.BLL.Interfaces.IKeysManager"), "GenerateKeysAsync")!))!;
-        var encryption = device.Service("Terminus.BLL.Interfaces.Encryption.IEncryptionService");
-        var sealedKey = encryption.GetType().GetMethod("Encrypt")!.MakeGenericMethod(typeof(string)).Invoke(encryption, [keys.Item2]);
-        var model = Activator.CreateInstance(device.Type("Terminus.DAL.Models.LocalModels.Authentication.RegisterModel"))!;
-        foreach (var (member, value) in new (string, object?)[] { ("UserName", name), ("Password", Password), ("FullName", name),
-                     ("PublicKey", keys.Item1), ("PrivateKey", sealedKey), ("DeviceId", device.DeviceId), ("DevicePlatform", "windows") })
-            AppDevice.Set(model, member, value);
-        var api = device.Service("Terminus.BLL.Interfaces.IApiService");
-        var global = device.Static("Terminus.Settings.Settings.GlobalSettings", "Instance")!;
-        var send = api.GetType().GetMethod("SendRequestAsync")!.MakeGenericMethod(model.GetType(), device.Type("Terminus.DAL.Models.LocalModels.Authentication.AuthData"));
-        await Await(send.Invoke(api, [AppDevice.Get(global, "API_AUTH") + "Register", model])!);
-    }
-
-    static async Task LogInAsync(AppDevice device, string name)
-    {
-        var shell = device.Static("Microsoft.Maui.Controls.Shell", "Current")!;
-        await device.Until(() => device.CurrentPage.GetType().Name == "IntroPage", "the intro");
-        await device.UiAsync(() => (Task)AppDevice.Call(shell, "InitializeAfterIntro")!);
-        await device.Until(() => device.CurrentPage.GetType().Name == "AuthPage", "the login page");
-        var auth = device.CurrentPage;
-        await device.Enter(auth, "UsernameEntry", name);
-        await device.Enter(auth, "PasswordEntry", Password);
-        await device.Tap(auth, "OnLoginClicked");
-        // TEMP until ChatsPage joins
-        await Task.Delay(2000);
-        try { await device.UiAsync(() => (Task)AppDevice.Call(device.Service("Terminus.BLL.Interfaces.IAuthManager"), "GetUserData")!); } catch { }
-        await device.UiAsync(() => (Task)AppDevice.Call(device.Service("Terminus.BLL.Interfaces.IMergeService"), "StartTasks")!);
-        await GoToAsync(device, "//MailsPage");
-
     }
 }
