@@ -133,6 +133,30 @@ public class DeviceAndProfileTests
         Assert.DoesNotContain("A newer version", Ticker(page));
     }
 
+    [Fact]
+    public async Task UnpaidUserMeetsTheSubscriptionModals()
+    {
+        var url = await TestServer.UrlAsync();
+        var a = await AppDevice.StartAsync(url);
+        await a.SignUpAsync("sub-" + Guid.NewGuid().ToString("N")[..8], Password);
+        var chats = a.CurrentPage;
+        await a.Tap(chats, "OnAddChatClicked");
+        await a.Until(() => a.CurrentPage.GetType().Name == "SubscriptionExpiredModal", "the expired-subscription modal");
+        await a.Tap(a.CurrentPage, "CloseModal");
+        await a.Until(() => a.CurrentPage == chats, "the chats again");
+
+        // Paid, as only a test may make it, but on another device: the page offers the transfer.
+        var settings = a.Static("Terminus.Settings.Settings.UserSettings", "Instance")!;
+        AppDevice.Set(settings, "IS_ACTIVE_SUB", true);
+        AppDevice.Set(settings, "SUB_DEVICE_ID", "another-device");
+        await a.Tap(chats, "OnAddChatClicked");
+        await a.Until(() => a.CurrentPage.GetType().Name == "TransferSubscriptionModal", "the transfer modal");
+        await a.Tap(a.CurrentPage, "OnTransferClicked");
+        await a.Until(() => a.CurrentPage == chats, "the chats after the transfer");
+        Assert.Equal(a.DeviceId, AppDevice.Get(settings, "SUB_DEVICE_ID"));
+        Assert.False((bool)AppDevice.Get(settings, "IS_ACTIVE_SUB")!);
+    }
+
     static string Ticker(object page) =>
         AppDevice.Get(AppDevice.Get(page, "MarqueeLabel")!, "FormattedText") is { } text
             ? string.Concat(((IEnumerable)AppDevice.Get(text, "Spans")!).Cast<object>().Select(s => (string?)AppDevice.Get(s, "Text")))

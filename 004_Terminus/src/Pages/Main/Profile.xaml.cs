@@ -333,7 +333,7 @@ public partial class Profile : ContentPage
 
     private async void OnCallTapped(object? sender, EventArgs e)
     {
-        await Shell.Current.GoToAsync("/CallsPage", false);
+        await Shell.Current.GoToAsync("//CallsPage", false);
     }
 
     private async void OnGroupCallTapped(object? sender, EventArgs e)

@@ -81,7 +81,7 @@ public partial class DeviceSettingsPage : ContentPage
 
     private async void OnCallTapped(object sender, EventArgs e)
     {
-        await Shell.Current.GoToAsync($"/CallsPage", false);
+        await Shell.Current.GoToAsync($"//CallsPage", false);
     }
 
     private async void OnGroupCallTapped(object sender, EventArgs e)
