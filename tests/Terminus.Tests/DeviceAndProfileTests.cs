@@ -157,6 +157,31 @@ public class DeviceAndProfileTests
         Assert.False((bool)AppDevice.Get(settings, "IS_ACTIVE_SUB")!);
     }
 
+    [Fact]
+    public async Task ComingSoonTabsRegisterInterestAndEveryBottomBarSwitchesTabs()
+    {
+        var a = await AppDevice.StartAsync(await TestServer.UrlAsync());
+        await a.SignUpAsync("tab-" + Guid.NewGuid().ToString("N")[..8], Password);
+        foreach (var tab in new[] { "MailsPage", "GroupCallsPage" })
+        {
+            await GoToAsync(a, "//" + tab);
+            await a.Until(() => a.CurrentPage.GetType().Name == tab, tab);
+            var page = a.CurrentPage;
+            await a.Tap(page, "OnRegisterInterestClicked");
+            await a.Until(() => a.CurrentPage.GetType().Name == "RegisterInterestModal", "the register-interest modal");
+            await a.Tap(a.CurrentPage, "OnCloseButtonClicked");
+            await a.Until(() => a.CurrentPage == page, tab + " again");
+        }
+        foreach (var from in new[] { "//Profile", "//DeviceSettingsPage", "//MailsPage" })
+            foreach (var (handler, tab) in new[] { ("OnCallTapped", "CallsPage"), ("OnGroupCallTapped", "GroupCallsPage"), ("OnFlashTapped", "ChatsPage") })
+            {
+                await GoToAsync(a, from);
+                await a.Until(() => "//" + a.CurrentPage.GetType().Name == from, from);
+                await a.Tap(a.CurrentPage, handler);
+                await a.Until(() => a.CurrentPage.GetType().Name == tab, tab + " from " + from);
+            }
+    }
+
     static string Ticker(object page) =>
         AppDevice.Get(AppDevice.Get(page, "MarqueeLabel")!, "FormattedText") is { } text
             ? string.Concat(((IEnumerable)AppDevice.Get(text, "Spans")!).Cast<object>().Select(s => (string?)AppDevice.Get(s, "Text")))
