@@ -34,6 +34,33 @@ public class DeviceAndProfileTests
         Assert.Equal(second.DeviceId, (string)AppDevice.Get((await second.Ui(() => Items(page)))[0], "DeviceId")!);
     }
 
+    [Fact]
+    public async Task ChatDevicesPageShowsTheDevicesOfAChat()
+    {
+        var url = await TestServer.UrlAsync();
+        var (alice, bob) = ("cda-" + Guid.NewGuid().ToString("N")[..8], "cdb-" + Guid.NewGuid().ToString("N")[..8]);
+        await (await AppDevice.StartAsync(url)).SignUpAsync(bob, Password);
+        var a = await AppDevice.StartAsync(url);
+        await a.SignUpAsync(alice, Password);
+        var settings = a.Static("Terminus.Settings.Settings.UserSettings", "Instance")!;
+        AppDevice.Set(settings, "IS_ACTIVE_SUB", true);
+        AppDevice.Set(settings, "SUB_DEVICE_ID", a.DeviceId);
+        var chats = a.CurrentPage;
+        await a.Tap(chats, "OnAddChatClicked");
+        await a.Until(() => a.CurrentPage.GetType().Name == "AddChatModal", "the add-chat modal");
+        await a.Enter(a.CurrentPage, "UserNameEntry", bob);
+        await a.Tap(a.CurrentPage, "OnAddButtonClicked");
+        await a.Until(() => ((IList)AppDevice.Get(chats, "Chats")!).Count == 1, "the new chat");
+
+        await GoToAsync(a, "/PrivateChatDevicesPage?chatId=" + AppDevice.Get(((IList)AppDevice.Get(chats, "Chats")!)[0]!, "Id"));
+        await a.Until(() => a.CurrentPage.GetType().Name == "PrivateChatDevicesPage", "the chat's devices");
+        var page = a.CurrentPage;
+        object? card = null;
+        await a.Until(() => (card = ((IEnumerable?)AppDevice.Get(AppDevice.Get(page, "PrivateChatDevicesCollection")!, "ItemsSource"))?.Cast<object>().Single()) != null, "the chat's card");
+        Assert.Equal((alice, bob, "Windows desktop", true), ((string)AppDevice.Get(card!, "User1Name")!, (string)AppDevice.Get(card!, "User2Name")!,
+            (string)AppDevice.Get(card!, "DeviceSubtitle")!, (bool)AppDevice.Get(card!, "IsCurrent")!));
+    }
+
     static List<object> Items(object page) =>
         ((IEnumerable?)AppDevice.Get(AppDevice.Get(page, "DevicesCollection")!, "ItemsSource"))?.Cast<object>().ToList() ?? [];
 
