@@ -156,8 +156,9 @@ public class DeviceAndProfileTests
         await a.Until(() => a.CurrentPage.GetType().Name == "MailsPage", "the mails tab");
         var page = a.CurrentPage;
         await a.Until(() => Ticker(page).Contains("Served by the local replacement server."), "the news line in the ticker");
-        // The news file's update line names this app's own version, so it stays out.
+        // The news file's update line names this app's own version, so it stays out; the unpaid line stays in.
         Assert.DoesNotContain("A newer version", Ticker(page));
+        Assert.Contains("Your license has expired", Ticker(page));
     }
 
     [Fact]

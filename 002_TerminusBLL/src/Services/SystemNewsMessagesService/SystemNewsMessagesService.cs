@@ -87,7 +87,9 @@ namespace Terminus.BLL.Services.SystemNewsMessagesService
                         var current = NewsMessages[i];
                         var updated = newMessages[i];
 
-                        if (current.Status != updated.Status || current.MessageText != updated.MessageText)
+                        if (current.Status == SubscriptionStatusKey)
+                            NewsMessages.Insert(i, updated);
+                        else if (current.Status != updated.Status || current.MessageText != updated.MessageText)
                         {
                             NewsMessages[i] = updated;
                         }
