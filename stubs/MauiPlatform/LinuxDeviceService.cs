@@ -22,4 +22,8 @@ public class LinuxDeviceService : IDeviceService
     public string GetCurrentAudioInput() => _audioInputId;
     public string GetCurrentAudioOutput() => _audioOutputId;
     public string GetCurrentVideoDevice() => _videoDeviceId;
+
+    public async Task<AudioDeviceInfo?> GetLastSelectedAudioInputAsync() => (await GetAudioInputDevicesAsync()).FirstOrDefault(d => d.Id == _audioInputId);
+    public async Task<AudioDeviceInfo?> GetLastSelectedAudioOutputAsync() => (await GetAudioOutputDevicesAsync()).FirstOrDefault(d => d.Id == _audioOutputId);
+    public async Task<VideoDeviceInfo?> GetLastSelectedDeviceAsync() => (await GetVideoDevicesAsync()).FirstOrDefault(d => d.Id == _videoDeviceId);
 }

@@ -2,7 +2,8 @@
 // thread and no screen. Install gives the app a UI thread (the dispatcher) and installs the
 // stand-ins of Essentials.cs through the package's own internal setters; where the package has no
 // setter (picker file types, permissions, file content types and reads, alerts, the animation
-// clock), Harmony replaces the platform method. StartAsync does the platform's part of a start.
+// clock, a web view's scripts), Harmony replaces the platform method. StartAsync does the
+// platform's part of a start.
 using System.Reflection;
 using HarmonyLib;
 using Microsoft.Extensions.DependencyInjection;
@@ -61,6 +62,7 @@ public static class MauiPlatform
         harmony.Patch(AccessTools.Method(typeof(FileBase), "PlatformOpenReadAsync"), new HarmonyMethod(typeof(MauiPlatform), nameof(OpenRead)));
         harmony.Patch(AccessTools.Method(typeof(Page), nameof(Page.DisplayAlertAsync), [typeof(string), typeof(string), typeof(string), typeof(string), typeof(FlowDirection)]),
             new HarmonyMethod(typeof(MauiPlatform), nameof(Alert)));
+        harmony.Patch(AccessTools.Method(typeof(WebView), nameof(WebView.EvaluateJavaScriptAsync)), new HarmonyMethod(typeof(MauiPlatform), nameof(NoScriptEngine)));
         _animations = new AnimationManager(new UiTicker(Dispatcher));
         harmony.Patch(AccessTools.Method(typeof(Microsoft.Maui.Controls.ViewExtensions), "GetAnimationManager"), new HarmonyMethod(typeof(MauiPlatform), nameof(Animations)));
     }
@@ -143,6 +145,14 @@ public static class MauiPlatform
     {
         lock (Alerts) Alerts.Add(title + ": " + message);
         __result = Task.FromResult(false);
+        return false;
+    }
+
+    // There is no browser engine: a web view loads no page, so every script evaluates to nothing
+    // at once (without a handler the package's call would never end) and the page's waits time out.
+    static bool NoScriptEngine(ref Task<string?> __result)
+    {
+        __result = Task.FromResult<string?>(null);
         return false;
     }
 

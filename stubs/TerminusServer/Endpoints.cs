@@ -36,8 +36,11 @@ public static class Endpoints
 
     public static void Map(WebApplication app)
     {
-        // Open to all: the ping, the news file, the client's logs, sign-in and the encrypted files.
+        // Open to all: the ping, the call page (a plain page: its script, which a browser engine
+        // runs, is outside code and not rebuilt), the news file, the client's logs, sign-in and
+        // the encrypted files.
         app.MapGet("/", () => Results.Ok("Terminus replacement server"));
+        app.MapGet("/components/callWindows.html", () => Results.Content("<!DOCTYPE html><html><head><title>Terminus call</title></head><body></body></html>", "text/html"));
         app.MapGet("/terminus.json", () => Results.File(Path.Combine(AppContext.BaseDirectory, "terminus.json"), "application/json"));
         app.MapPost("/Logs/Create", (AppLogDTO log, ClaimsPrincipal user, ILoggerFactory logs) =>
         {

@@ -20,5 +20,10 @@ namespace Terminus.BLL.Interfaces {
         string GetCurrentAudioInput();
         string GetCurrentAudioOutput();
         string GetCurrentVideoDevice();
+
+        /// <summary>The device last chosen through the setters, as listed now; null when none is chosen or it is gone.</summary>
+        Task<AudioDeviceInfo?> GetLastSelectedAudioInputAsync();
+        Task<AudioDeviceInfo?> GetLastSelectedAudioOutputAsync();
+        Task<VideoDeviceInfo?> GetLastSelectedDeviceAsync();
     }
 }

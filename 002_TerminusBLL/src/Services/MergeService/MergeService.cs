@@ -14,6 +14,7 @@ namespace Terminus.BLL.Services.MergeService
         private readonly IRemovalPollingService _removalPollingService;
         private readonly IPollingServiceSystem _pollingServiceSystem;
         private readonly PingService _pingService;
+        private readonly IIncomingCallPollingService _incomingCallPollingService;
 
         /// <summary>
         /// Constructor for MergeService.
@@ -30,8 +31,10 @@ namespace Terminus.BLL.Services.MergeService
             IRemovalPollingService removalPollingService,
             IPollingService pollingService,
             ICentralHubClient hubClient,
-            IPollingUserAvatarService pollingUserAvatarService)
+            IPollingUserAvatarService pollingUserAvatarService,
+            IIncomingCallPollingService incomingCallPollingService)
         {
+            _incomingCallPollingService = incomingCallPollingService;
             _hubClient = hubClient;
             _pollingService = pollingService;
             _pollingUserAvatarService = pollingUserAvatarService;
@@ -56,6 +59,7 @@ namespace Terminus.BLL.Services.MergeService
             _pollingServiceSystem.Start(); 
 
             _pingService.Start();
+            _incomingCallPollingService.StartPollingAsync();
         }
 
         public async Task StartTasks()
@@ -71,6 +75,7 @@ namespace Terminus.BLL.Services.MergeService
             _pollingServiceSystem.Start(); 
 
             _pingService.Start();
+            _incomingCallPollingService.StartPollingAsync();
         }
 
         public async Task StopTasks()
@@ -84,6 +89,7 @@ namespace Terminus.BLL.Services.MergeService
             _pollingServiceSystem.Stop(); 
 
             _pingService.Stop();
+            _incomingCallPollingService.StopPollingAsync();
         }
 
     }

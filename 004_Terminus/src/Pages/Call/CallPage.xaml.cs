@@ -8,7 +8,6 @@
  * service and back into the script. OnDisappearing undoes what OnAppearing set up, so the two must
  * stay paired.
  */
-using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Win32;
@@ -18,12 +17,9 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows.Input;
 using Terminus.BLL.Interfaces;
-using Terminus.BLL.MediatR.Calls;
-using Terminus.DAL.Models.ApiResponse.Call;
 using Terminus.DAL.Models.DataBaseModels;
 using Terminus.DAL.Models.DataBaseModels.User;
 using Terminus.Helpers;
-using Terminus.Services;
 using Terminus.Settings;
 
 
@@ -345,6 +341,20 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
     }
 
     /// <summary>
+    /// Polls the page script every 100 ms, for at most 3 seconds, until the bridge has given it
+    /// window.ipcPost.
+    /// </summary>
+    private async Task<bool> WaitForIpcReadyAsync()
+    {
+        for (var attempt = 0; attempt < 30; attempt++)
+        {
+            if (await WebRTCView.EvaluateJavaScriptAsync("typeof window.ipcPost === 'function'") == "true") return true;
+            await Task.Delay(100);
+        }
+        return false;
+    }
+
+    /// <summary>
     /// Requests the device list from the page script and waits up to 5 seconds for the reply. It
     /// fills the three pickers, then selects the saved devices, falling back to the first entry.
     /// Every failure is logged and returns early, leaving _deviceSheetLoadedOnce false so the next
@@ -406,27 +416,27 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
             CameraPickerSheet.ItemsSource = _cameras;
 
             // Pre-select currently persisted or system/default devices for a clean default view
-            Terminus.DAL.Models.DTO.Device.AudioDeviceInfo? currentMic = await _deviceService.GetLastSelectedAudioInputAsync();
-            Terminus.DAL.Models.DTO.Device.AudioDeviceInfo? currentSpeaker = await _deviceService.GetLastSelectedAudioOutputAsync();
-            Terminus.DAL.Models.DTO.Device.VideoDeviceInfo? currentCamera = await _deviceService.GetLastSelectedDeviceAsync();
+            AudioDeviceInfo? currentMic = await _deviceService.GetLastSelectedAudioInputAsync();
+            AudioDeviceInfo? currentSpeaker = await _deviceService.GetLastSelectedAudioOutputAsync();
+            VideoDeviceInfo? currentCamera = await _deviceService.GetLastSelectedDeviceAsync();
 
             // A saved device matches by ID or, failing that, by label, so a device is still found
             // if its ID changed while its label stayed the same.
             if (currentMic != null)
             {
-                var match = _mics.FirstOrDefault(m => m.Id == currentMic.id || m.Name == currentMic.label);
+                var match = _mics.FirstOrDefault(m => m.Id == currentMic.Id || m.Name == currentMic.Name);
                 if (match != null) MicPickerSheet.SelectedItem = match;
             }
 
             if (currentSpeaker != null)
             {
-                var match = _speakers.FirstOrDefault(s => s.Id == currentSpeaker.id || s.Name == currentSpeaker.label);
+                var match = _speakers.FirstOrDefault(s => s.Id == currentSpeaker.Id || s.Name == currentSpeaker.Name);
                 if (match != null) SpeakerPickerSheet.SelectedItem = match;
             }
 
             if (currentCamera != null)
             {
-                var match = _cameras.FirstOrDefault(c => c.Id == currentCamera.id || c.Name == currentCamera.label);
+                var match = _cameras.FirstOrDefault(c => c.Id == currentCamera.Id || c.Name == currentCamera.Name);
                 if (match != null) CameraPickerSheet.SelectedItem = match;
             }
 
@@ -755,7 +765,7 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
     {
         // Appending the current tick count gives each load a distinct URL, so the page is fetched
         // again rather than served from cache.
-        WebRTCView.Source = $"https://calls.example/components/callWindows.html?v={DateTime.Now.Ticks}";
+        WebRTCView.Source = $"{Terminus.Settings.Settings.GlobalSettings.Instance.SERVER_URL}/components/callWindows.html?v={DateTime.Now.Ticks}";
     }
 
 

@@ -115,4 +115,8 @@ public class WindowsDeviceService : IDeviceService
     {
         return _currentVideoDeviceId;
     }
+
+    public async Task<AudioDeviceInfo?> GetLastSelectedAudioInputAsync() => (await GetAudioInputDevicesAsync()).FirstOrDefault(d => d.Id == _currentAudioInputId);
+    public async Task<AudioDeviceInfo?> GetLastSelectedAudioOutputAsync() => (await GetAudioOutputDevicesAsync()).FirstOrDefault(d => d.Id == _currentAudioOutputId);
+    public async Task<VideoDeviceInfo?> GetLastSelectedDeviceAsync() => (await GetVideoDevicesAsync()).FirstOrDefault(d => d.Id == _currentVideoDeviceId);
 }
