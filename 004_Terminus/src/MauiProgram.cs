@@ -46,6 +46,10 @@ public static class MauiProgram
             .UseMauiApp<App>()
             .ConfigureFonts(fonts => fonts.AddFont("Arcon-Regular.otf", "ArconRegular"));
 
+        // The call page's hidden placeholder is a compatibility layout: UseMauiCompatibility's package
+        // is not served, so the switch that it turns on is turned on here.
+        typeof(Application).Assembly.GetType("Microsoft.Maui.Controls.Hosting.CompatibilityCheck")!
+            .GetMethod("UseCompatibility", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)!.Invoke(null, null);
         using (var stream = typeof(MauiProgram).Assembly.GetManifestResourceStream("appsettings.json")!)
             builder.Services.AddSingleton(new SettingsManager(JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!));
         builder.Services.AddDbContextFactory<AppDbContext>(options => options.UseSqlite($"Data Source={DbPathHelper.GetDbPath()}"));

@@ -1,0 +1,106 @@
+using System.Net.Http.Json;
+
+namespace Terminus.Tests;
+
+// Calls between two users, each on a started app, through the Calls tab, the call page and the hub.
+public class CallTests
+{
+    [Fact]
+    public async Task AcceptedCallGoesActiveAndHangingUpClosesTheOtherSide()
+    {
+        var (a, b, bName) = await TwoUsersAsync();
+        var callerPage = await CallAsync(a, b, bName, "OnVideoCallUserTapped");
+        var calleePage = b.CurrentPage;
+        Assert.Equal("video", AppDevice.Get(callerPage, "CallMediaType"));
+
+        await b.Tap(calleePage, "AcceptIncomingCall");
+        await a.Until(() => AppDevice.Get(callerPage, "_pageState")!.ToString() == "Active"
+            && !(bool)AppDevice.Get(AppDevice.Get(callerPage, "WaitingOverlay")!, "IsVisible")!, "the caller's page goes active");
+
+        await a.Tap(callerPage, "EndCallClick");
+        await a.Until(() => a.CurrentPage.GetType().Name == "CallsPage", "the caller's page closes");
+        await b.Until(() => b.CurrentPage.GetType().Name == "CallsPage", "the callee's page closes");
+    }
+
+    [Fact]
+    public async Task RejectedCallClosesTheCallersPage()
+    {
+        var (a, b, bName) = await TwoUsersAsync();
+        await CallAsync(a, b, bName, "OnCallUserTapped");
+
+        await b.Tap(b.CurrentPage, "RejectIncomingCall");
+        await b.Until(() => b.CurrentPage.GetType().Name == "CallsPage", "the callee's page closes");
+        await a.Until(() => a.CurrentPage.GetType().Name == "CallsPage", "the caller's page closes");
+    }
+
+    [Fact]
+    public async Task CancelledCallClosesTheCalleesPage()
+    {
+        var (a, b, bName) = await TwoUsersAsync();
+        var callerPage = await CallAsync(a, b, bName, "OnCallUserTapped");
+
+        await a.Tap(callerPage, "CancelOutgoingCall");
+        await a.Until(() => a.CurrentPage.GetType().Name == "CallsPage", "the caller's page closes");
+        await b.Until(() => b.CurrentPage.GetType().Name == "CallsPage", "the callee's page closes");
+    }
+
+    // A finds B among the contacts of the Calls tab and taps a call button; B's app shows the
+    // incoming call. Returns A's call page.
+    static async Task<object> CallAsync(AppDevice a, AppDevice b, string bName, string handler)
+    {
+        var users = a.Service("Terminus.BLL.Interfaces.IUserManager");
+        await (Task)AppDevice.Call(users, "GetUserByUsernameAsync", bName)!;
+        var calls = a.CurrentPage;
+        await a.UiAsync(() => (Task)AppDevice.Call(calls, "UpdateUsersList")!);
+        var user = ((System.Collections.IEnumerable)AppDevice.Get(calls, "Users")!).Cast<object>().Single(u => (string)AppDevice.Get(u, "UserName")! == bName);
+        var button = await a.Ui(() => Activator.CreateInstance(a.Type("Microsoft.Maui.Controls.ImageButton"))!);
+        AppDevice.Set(button, "CommandParameter", user);
+
+        await a.Tap(calls, handler, button);
+        await a.Until(() => a.CurrentPage.GetType().Name == "CallPage" && AppDevice.Get(a.CurrentPage, "_callRequestSent") is true, "the outgoing call");
+        await b.Until(() => b.CurrentPage.GetType().Name == "CallPage" && AppDevice.Get(b.CurrentPage, "IncomingCall") as string == "true", "the incoming call");
+        return a.CurrentPage;
+    }
+
+    // Two users, each signed in on a started app that shows the Calls tab with its hub connected.
+    static async Task<(AppDevice, AppDevice, string)> TwoUsersAsync()
+    {
+        var url = await TestServer.UrlAsync();
+        var a = await AppDevice.StartAsync(url);
+        var b = await AppDevice.StartAsync(url);
+        var bName = "bob-" + Guid.NewGuid().ToString("N")[..8];
+        await Task.WhenAll(SignInAsync(a, url, "alice-" + Guid.NewGuid().ToString("N")[..8]), SignInAsync(b, url, bName));
+        return (a, b, bName);
+    }
+
+    static async Task SignInAsync(AppDevice device, string url, string name)
+    {
+        var keys = (Task)AppDevice.Call(device.Service("Terminus.BLL.Interfaces.IKeysManager"), "GenerateKeysAsync")!;
+        await keys;
+        var (publicKey, privateKey) = ((string, string))AppDevice.Get(keys, "Result")!;
+        var encryption = device.Service("Terminus.BLL.Interfaces.Encryption.IEncryptionService");
+        var sealedKey = encryption.GetType().GetMethod("Encrypt")!.MakeGenericMethod(typeof(string)).Invoke(encryption, [privateKey]);
+        using var http = new HttpClient();
+        (await http.PostAsJsonAsync(url + "/Auth/Register", new { userName = name, password = "secret", fullName = name + " Test", publicKey, privateKey = sealedKey, deviceId = device.DeviceId })).EnsureSuccessStatusCode();
+
+        var shell = device.Static("Microsoft.Maui.Controls.Shell", "Current")!;
+        await device.Until(() => device.CurrentPage.GetType().Name == "IntroPage", "the intro");
+        await device.UiAsync(() => (Task)AppDevice.Call(shell, "InitializeAfterIntro")!);
+        await device.Until(() => device.CurrentPage.GetType().Name == "AuthPage", "the login page");
+        var auth = device.CurrentPage;
+        await device.Enter(auth, "UsernameEntry", name);
+        await device.Enter(auth, "PasswordEntry", "secret");
+        await device.Tap(auth, "OnLoginClicked");
+        await device.Until(() => AppDevice.Get(auth, "IsLoading") is false, "the login");
+        await device.UiAsync(() => (Task)AppDevice.Call(device.Service("Terminus.BLL.Interfaces.IMergeService"), "StartTasksAsync")!); // TEMP until ChatsPage joins
+        await GoToAsync(device, "//CallsPage");
+        var hub = device.Service("Terminus.BLL.Interfaces.ICentralHubClient");
+        await device.Until(() => device.CurrentPage.GetType().Name == "CallsPage" && AppDevice.Get(hub, "IsConnected") is true, "the Calls tab, connected");
+    }
+
+    static Task GoToAsync(AppDevice device, string route) => device.UiAsync(() =>
+    {
+        var state = Activator.CreateInstance(device.Type("Microsoft.Maui.Controls.ShellNavigationState"), route)!;
+        return (Task)AppDevice.Call(device.Static("Microsoft.Maui.Controls.Shell", "Current")!, "GoToAsync", state)!;
+    });
+}
