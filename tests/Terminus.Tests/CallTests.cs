@@ -17,6 +17,15 @@ public class CallTests
         await a.Until(() => AppDevice.Get(callerPage, "_pageState")!.ToString() == "Active"
             && !(bool)AppDevice.Get(AppDevice.Get(callerPage, "WaitingOverlay")!, "IsVisible")!, "the caller's page goes active");
 
+        await a.Tap(callerPage, "ToggleMicClick");
+        Assert.False((bool)AppDevice.Get(callerPage, "IsAudioActive")!);
+        // No browser engine lists devices here: the sheet opens empty after its wait and closes.
+        var sheet = AppDevice.Get(callerPage, "DeviceSheetOverlay")!;
+        await a.Tap(callerPage, "OpenDeviceSheetClicked");
+        await a.Until(() => (bool)AppDevice.Get(sheet, "IsVisible")! && (double)AppDevice.Get(sheet, "Opacity")! == 1, "the device sheet");
+        await a.Tap(callerPage, "CancelDeviceSheetClicked");
+        await a.Until(() => !(bool)AppDevice.Get(sheet, "IsVisible")!, "the device sheet closes");
+
         await a.Tap(callerPage, "EndCallClick");
         await a.Until(() => a.CurrentPage.GetType().Name == "CallsPage", "the caller's page closes");
         await b.Until(() => b.CurrentPage.GetType().Name == "CallsPage", "the callee's page closes");
@@ -42,6 +51,35 @@ public class CallTests
         await a.Tap(callerPage, "CancelOutgoingCall");
         await a.Until(() => a.CurrentPage.GetType().Name == "CallsPage", "the caller's page closes");
         await b.Until(() => b.CurrentPage.GetType().Name == "CallsPage", "the callee's page closes");
+    }
+
+    [Fact]
+    public async Task AcceptingOnOneDeviceClosesTheRingOnTheOther()
+    {
+        var (a, b, bName) = await TwoUsersAsync();
+        var b2 = await AppDevice.StartAsync(await TestServer.UrlAsync());
+        await LogInAsync(b2, bName);
+        await CallAsync(a, b, bName, "OnCallUserTapped");
+        await b2.Until(() => b2.CurrentPage.GetType().Name == "CallPage", "the ring on the other device");
+
+        await b.Tap(b.CurrentPage, "AcceptIncomingCall");
+        await b2.Until(() => b2.CurrentPage.GetType().Name == "CallsPage", "the other device's ring closes");
+        Assert.Equal("CallPage", (await b.Ui(() => b.CurrentPage)).GetType().Name);
+    }
+
+    [Fact]
+    public async Task WhileTheHubIsDownPollingFindsTheIncomingCall()
+    {
+        var (a, b, bName) = await TwoUsersAsync();
+        var hub = b.Service("Terminus.BLL.Interfaces.ICentralHubClient");
+        await b.UiAsync(async () =>
+        {
+            await (Task)AppDevice.Call(hub, "ClosedManuallyAsync", true)!;
+            await (Task)AppDevice.Call(AppDevice.Get(hub, "Connection")!, "StopAsync", CancellationToken.None)!;
+        });
+        Assert.False((bool)AppDevice.Get(hub, "IsConnected")!);
+
+        await CallAsync(a, b, bName, "OnCallUserTapped");
     }
 
     // A finds B among the contacts of the Calls tab and taps a call button; B's app shows the
@@ -83,6 +121,11 @@ public class CallTests
         using var http = new HttpClient();
         (await http.PostAsJsonAsync(url + "/Auth/Register", new { userName = name, password = "secret", fullName = name + " Test", publicKey, privateKey = sealedKey, deviceId = device.DeviceId })).EnsureSuccessStatusCode();
 
+        await LogInAsync(device, name);
+    }
+
+    static async Task LogInAsync(AppDevice device, string name)
+    {
         var shell = device.Static("Microsoft.Maui.Controls.Shell", "Current")!;
         await device.Until(() => device.CurrentPage.GetType().Name == "IntroPage", "the intro");
         await device.UiAsync(() => (Task)AppDevice.Call(shell, "InitializeAfterIntro")!);
