@@ -1,5 +1,3 @@
-using System.Net.Http.Json;
-
 namespace Terminus.Tests;
 
 // Calls between two users, each on a started app, through the Calls tab, the call page and the hub.
@@ -58,7 +56,8 @@ public class CallTests
     {
         var (a, b, bName) = await TwoUsersAsync();
         var b2 = await AppDevice.StartAsync(await TestServer.UrlAsync());
-        await LogInAsync(b2, bName);
+        await b2.LogInAsync(bName, "secret");
+        await ShowCallsAsync(b2);
         await CallAsync(a, b, bName, "OnCallUserTapped");
         await b2.Until(() => b2.CurrentPage.GetType().Name == "CallPage", "the ring on the other device");
 
@@ -100,50 +99,21 @@ public class CallTests
         return a.CurrentPage;
     }
 
-    // Two users, each signed in on a started app that shows the Calls tab with its hub connected.
+    // Two users, each signed up on a started app that shows the Calls tab.
     static async Task<(AppDevice, AppDevice, string)> TwoUsersAsync()
     {
         var url = await TestServer.UrlAsync();
         var a = await AppDevice.StartAsync(url);
         var b = await AppDevice.StartAsync(url);
         var bName = "bob-" + Guid.NewGuid().ToString("N")[..8];
-        await Task.WhenAll(SignInAsync(a, url, "alice-" + Guid.NewGuid().ToString("N")[..8]), SignInAsync(b, url, bName));
+        await Task.WhenAll(a.SignUpAsync("alice-" + Guid.NewGuid().ToString("N")[..8], "secret"), b.SignUpAsync(bName, "secret"));
+        await Task.WhenAll(ShowCallsAsync(a), ShowCallsAsync(b));
         return (a, b, bName);
     }
 
-    static async Task SignInAsync(AppDevice device, string url, string name)
+    static async Task ShowCallsAsync(AppDevice device)
     {
-        var keys = (Task)AppDevice.Call(device.Service("Terminus.BLL.Interfaces.IKeysManager"), "GenerateKeysAsync")!;
-        await keys;
-        var (publicKey, privateKey) = ((string, string))AppDevice.Get(keys, "Result")!;
-        var encryption = device.Service("Terminus.BLL.Interfaces.Encryption.IEncryptionService");
-        var sealedKey = encryption.GetType().GetMethod("Encrypt")!.MakeGenericMethod(typeof(string)).Invoke(encryption, [privateKey]);
-        using var http = new HttpClient();
-        (await http.PostAsJsonAsync(url + "/Auth/Register", new { userName = name, password = "secret", fullName = name + " Test", publicKey, privateKey = sealedKey, deviceId = device.DeviceId })).EnsureSuccessStatusCode();
-
-        await LogInAsync(device, name);
+        await device.Tap(device.CurrentPage, "OnCallTapped");
+        await device.Until(() => device.CurrentPage.GetType().Name == "CallsPage", "the Calls tab");
     }
-
-    static async Task LogInAsync(AppDevice device, string name)
-    {
-        var shell = device.Static("Microsoft.Maui.Controls.Shell", "Current")!;
-        await device.Until(() => device.CurrentPage.GetType().Name == "IntroPage", "the intro");
-        await device.UiAsync(() => (Task)AppDevice.Call(shell, "InitializeAfterIntro")!);
-        await device.Until(() => device.CurrentPage.GetType().Name == "AuthPage", "the login page");
-        var auth = device.CurrentPage;
-        await device.Enter(auth, "UsernameEntry", name);
-        await device.Enter(auth, "PasswordEntry", "secret");
-        await device.Tap(auth, "OnLoginClicked");
-        await device.Until(() => AppDevice.Get(auth, "IsLoading") is false, "the login");
-        await device.UiAsync(() => (Task)AppDevice.Call(device.Service("Terminus.BLL.Interfaces.IMergeService"), "StartTasksAsync")!); // TEMP until ChatsPage joins
-        await GoToAsync(device, "//CallsPage");
-        var hub = device.Service("Terminus.BLL.Interfaces.ICentralHubClient");
-        await device.Until(() => device.CurrentPage.GetType().Name == "CallsPage" && AppDevice.Get(hub, "IsConnected") is true, "the Calls tab, connected");
-    }
-
-    static Task GoToAsync(AppDevice device, string route) => device.UiAsync(() =>
-    {
-        var state = Activator.CreateInstance(device.Type("Microsoft.Maui.Controls.ShellNavigationState"), route)!;
-        return (Task)AppDevice.Call(device.Static("Microsoft.Maui.Controls.Shell", "Current")!, "GoToAsync", state)!;
-    });
 }
