@@ -81,6 +81,23 @@ public class CallTests
         await CallAsync(a, b, bName, "OnCallUserTapped");
     }
 
+    [Fact]
+    public async Task AnIncomingCallFromAPushRingsForItsRemainingSecondsThenCloses()
+    {
+        var b = await AppDevice.StartAsync(await TestServer.UrlAsync());
+        await b.SignUpAsync("bob-" + Guid.NewGuid().ToString("N")[..8], "secret");
+        await ShowCallsAsync(b);
+        var route = "/CallPage?type=incoming&username=caller&name=Caller&uniqueCallId=" + Guid.NewGuid() + "_audio&secondsRemaining=1&privateCallId=" + Guid.NewGuid();
+        var message = Activator.CreateInstance(b.Type("Terminus.Helpers.PushIntentMessage"), route)!;
+        var messenger = b.Static("CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger", "Default")!;
+        var send = b.Type("CommunityToolkit.Mvvm.Messaging.IMessengerExtensions").GetMethods()
+            .Single(m => m.Name == "Send" && m.GetGenericArguments().Length == 1 && m.GetParameters().Length == 2).MakeGenericMethod(message.GetType());
+        await b.Ui(() => send.Invoke(null, [messenger, message]));
+
+        await b.Until(() => b.CurrentPage.GetType().Name == "CallPage" && AppDevice.Get(b.CurrentPage, "IncomingCall") as string == "true", "the incoming call");
+        await b.Until(() => b.CurrentPage.GetType().Name == "CallsPage", "the ring's end");
+    }
+
     // A finds B among the contacts of the Calls tab and taps a call button; B's app shows the
     // incoming call. Returns A's call page.
     static async Task<object> CallAsync(AppDevice a, AppDevice b, string bName, string handler)
