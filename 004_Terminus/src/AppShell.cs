@@ -74,6 +74,15 @@ public class AppShell : Shell
         }
     }
 
+    // A 401, the hub's "User not found" and the start's failed user data can all send the user to
+    // the login page at once: it opens once.
+    protected override void OnNavigating(ShellNavigatingEventArgs args)
+    {
+        base.OnNavigating(args);
+        if (CurrentPage is AuthPage && args.Target.Location.OriginalString.EndsWith("/AuthPage"))
+            args.Cancel();
+    }
+
     public async Task InitializeAfterIntro()
     {
         await GoToAsync("/AuthPage", false);

@@ -109,23 +109,26 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task ASessionTheServerNoLongerKnowsEndsAtTheLoginPage()
+    public async Task AStoredSessionTheServerNoLongerKnowsEndsAtTheLoginPageOnce()
     {
         var url = await TestServer.UrlAsync();
         var device = await AppDevice.StartAsync(url);
         await device.SignUpAsync(NewName("frank"), "pw");
-        var token = await SecureAsync(device, "auth");
         using (var http = new HttpClient())
         {
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await SecureAsync(device, "auth"));
             (await http.PostAsJsonAsync(url + "/Auth/Logout", new { })).EnsureSuccessStatusCode();
         }
 
-        // The next request with the stored token meets a 401.
-        var auth = device.Service("Terminus.BLL.Interfaces.IAuthManager");
-        await Assert.ThrowsAnyAsync<Exception>(() => (Task)AppDevice.Call(auth, "GetUserData")!);
-        await device.Until(() => device.CurrentPage.GetType().Name == "AuthPage", "the login page");
-        await device.Until(() => SecureAsync(device, "auth").Result == null, "the session cleared");
+        // On restart the user data meets a 401 and the hub "User not found": one logout, one login page.
+        var restarted = await AppDevice.StartAsync(url, device.DeviceId, device.DataDir);
+        await restarted.Until(() => restarted.CurrentPage.GetType().Name == "AuthPage", "the login page");
+        await restarted.Until(() => SecureAsync(restarted, "auth").Result == null, "the session cleared");
+        await Task.Delay(3000);
+        var location = (await restarted.Ui(() => AppDevice.Get(AppDevice.Get(Shell(restarted), "CurrentState")!, "Location")!)).ToString()!;
+        Assert.EndsWith("/AuthPage", location);
+        Assert.DoesNotContain("AuthPage/AuthPage", location);
+        Assert.False((bool)AppDevice.Get(restarted.Service("Terminus.BLL.Interfaces.ICentralHubClient"), "IsConnected")!);
     }
 
     [Fact]

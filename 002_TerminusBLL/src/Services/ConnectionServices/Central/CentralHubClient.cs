@@ -478,9 +478,8 @@ namespace Terminus.BLL.Services.ConnectionServices.Central
         {
             try
             {
-                await _sessionManager.ClearUserSessionData();
-                await StopAsync();
-                await Shell.Current.GoToAsync("/AuthPage");
+                // The same logout as a 401: the session cleared, every task stopped, the login page.
+                await _provider.GetRequiredService<IUnauthorizedHandler>().HandleUnauthorizedAsync("User not found");
             }
             catch (Exception ex)
             {
