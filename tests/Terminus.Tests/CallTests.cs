@@ -15,6 +15,11 @@ public class CallTests
         await a.Until(() => AppDevice.Get(callerPage, "_pageState")!.ToString() == "Active"
             && !(bool)AppDevice.Get(AppDevice.Get(callerPage, "WaitingOverlay")!, "IsVisible")!, "the caller's page goes active");
 
+        // The caller's media key reaches the callee's page through the server, and back on accept.
+        Assert.NotNull(AppDevice.Get(calleePage, "SessionKey"));
+        Assert.Equal(AppDevice.Get(calleePage, "SessionKey"), AppDevice.Get(callerPage, "SessionKey"));
+        Assert.Equal(AppDevice.Get(calleePage, "SessionNonce"), AppDevice.Get(callerPage, "SessionNonce"));
+
         await a.Tap(callerPage, "ToggleMicClick");
         Assert.False((bool)AppDevice.Get(callerPage, "IsAudioActive")!);
         // No browser engine lists devices here: the sheet opens empty after its wait and closes.
