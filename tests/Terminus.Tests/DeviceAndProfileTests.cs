@@ -210,6 +210,20 @@ public class DeviceAndProfileTests
             }
     }
 
+    [Fact]
+    public async Task DeviceSettingsApplyWhatTheDeviceServiceLists()
+    {
+        var a = await AppDevice.StartAsync(await TestServer.UrlAsync());
+        await a.SignUpAsync("set-" + Guid.NewGuid().ToString("N")[..8], Password);
+        await GoToAsync(a, "//DeviceSettingsPage");
+        await a.Until(() => a.CurrentPage.GetType().Name == "DeviceSettingsPage", "the device settings");
+        var page = a.CurrentPage;
+        // This machine's device service lists no microphone, speaker or camera.
+        await a.Until(() => AppDevice.Get(AppDevice.Get(page, "MicPicker")!, "ItemsSource") is IList { Count: 0 }, "the microphones");
+        await a.Tap(page, "OnApplyClicked");
+        await a.Until(() => ((IEnumerable)AppDevice.Get(a.Platform, "Alerts")!).Cast<string>().Contains("OK: Devices applied"), "the applied alert");
+    }
+
     static string Ticker(object page) =>
         AppDevice.Get(AppDevice.Get(page, "MarqueeLabel")!, "FormattedText") is { } text
             ? string.Concat(((IEnumerable)AppDevice.Get(text, "Spans")!).Cast<object>().Select(s => (string?)AppDevice.Get(s, "Text")))
