@@ -4,6 +4,7 @@
 // intro, whose last slide leads to the login page.
 using Terminus.BLL.Interfaces;
 using Terminus.Pages.Auth;
+using Terminus.Pages.Chat;
 using Terminus.Pages.Main;
 using Terminus.Pages.Support;
 using Terminus.Settings.Settings;
@@ -46,6 +47,7 @@ public class AppShell : Shell
 
         Routing.RegisterRoute(nameof(AuthPage), typeof(AuthPage));
         Routing.RegisterRoute(nameof(PrivateChatDevicesPage), typeof(PrivateChatDevicesPage));
+        Routing.RegisterRoute(nameof(ChatPage), typeof(ChatPage));
 
         Dispatcher.Dispatch(async () => await InitializeAsync());
     }

@@ -12,25 +12,18 @@ using System.ComponentModel;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
-using Terminus.BLL.ErrorManager;
 using Terminus.BLL.Interfaces;
 using Terminus.DAL.Models.DataBaseModels.Chats.PrivateChat;
-using Terminus.DAL.Models.WebSocket.ServerSide.PrivateChat.New;
-using Terminus.DAL.Models.WebSocket.ServerSide.PrivateChat.Types;
 using System.IO.Compression;
 using SkiaSharp;
 using Terminus.DAL.Models.LocalModels.ViewModels.PrivateChat;
 using Terminus.Pages.Modals;
 using Terminus.Settings;
-using Terminus.DAL.Models.WebSocket.ServerSide.Containers;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Devices;
 using Microsoft.Win32;
-using Term = Terminus.DAL.Models.WebSocket.ServerSide.PrivateChat.New.ClientStatus.Expires;
 using Stream = System.IO.Stream;
-using Terminus.DAL.Models.WebSocket.ServerSide.PrivateChat.Previews;
-using Terminus.DAL.Models.WebSocket.ServerSide.PrivateChat.New.PrivateCalls.PrivateCallModels;
 
 namespace Terminus.Pages.Chat;
 
@@ -613,7 +606,7 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
 
             // 2) визуально закрыть "свайпаемую" строку
             if (siv.Parent is SwipeItems items && items.Parent is SwipeView swipeView)
-                swipeView.Close(animate: true);
+                swipeView.Close(animated: true);
 
         }
     }

@@ -1,19 +1,13 @@
-using CommunityToolkit.Maui.Views;
-using Maui.BindableProperty.Generator.Core;
+#if WINDOWS
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
+#endif
 using System.ComponentModel;
 using Terminus.BLL.Interfaces;
-using Terminus.BLL.Jobs;
-using Terminus.BLL.Jobs.Base;
 using Terminus.DAL.Models.DataBaseModels.Chats.PrivateChat;
 using Terminus.DAL.Models.LocalModels.ViewModels.PrivateChat;
-using Terminus.GeneralHelpers;
-using Terminus.Images;
 using Terminus.Pages.Modals;
-using WVHId;
-using static Terminus.GeneralHelpers.SlackSpaceLogic;
 
 namespace Terminus.Pages.Chat;
 
@@ -70,6 +64,7 @@ public partial class ChatPage : IQueryAttributable, INotifyPropertyChanged
             return;
         }
 
+#if WINDOWS
         // If already attached, hook directly.
         if (ve.Handler?.PlatformView is FrameworkElement fe)
         {
@@ -85,8 +80,10 @@ public partial class ChatPage : IQueryAttributable, INotifyPropertyChanged
                 AttachContextFlyout(fe2, ve);
             }
         };
+#endif
     }
 
+#if WINDOWS
     private void AttachContextFlyout(FrameworkElement fe, VisualElement ve)
     {
         if (fe.ContextFlyout != null)
@@ -125,4 +122,5 @@ public partial class ChatPage : IQueryAttributable, INotifyPropertyChanged
         flyout.Items.Add(deleteItem);
         fe.ContextFlyout = flyout;
     }
+#endif
 }

@@ -2,19 +2,9 @@ using System;
 using System.IO.Compression;
 using System.Threading;
 using System.Threading.Tasks;
-using Terminus.BLL.Database.Chats.Private;
 using Terminus.BLL.Interfaces;
-using Terminus.BLL.Services.Locale.Messages;
-using Terminus.BLL.Services.Logger;
-using Terminus.BLL.Services.Media;
-using Terminus.BLL.Tools;
-using Terminus.DAL.Database;
 using Terminus.DAL.Models.DataBaseModels;
-using Terminus.DAL.Models.DataBaseModels.Chats.Main;
 using Terminus.DAL.Models.DataBaseModels.Chats.PrivateChat;
-using Terminus.DAL.Models.DataBaseModels.Relationships;
-using Terminus.DAL.Models.DataBaseModels.Users;
-using Terminus.DAL.Models.LocalModels.Infrastructure;
 using Terminus.DAL.Models.LocalModels.ViewModels;
 using Terminus.DAL.Models.LocalModels.ViewModels.PrivateChat;
 using Terminus.Settings;
@@ -22,8 +12,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
-using CommunityToolkit.Maui.Core.Primitives;
-using CommunityToolkit.Maui.Views;
 namespace Terminus.Pages.Chat;
 
 public partial class ChatPage

@@ -4,7 +4,7 @@
  * Every data-dependent part is a path binding with no explicit source, so it resolves against
  * whatever binding context the returned grid gets. Image, video, document and text-only messages
  * all share one tree and differ only through bound IsVisible flags. All three attachment previews
- * send taps to root.OnAttachmentTapped, with the bound item itself as the parameter.
+ * send taps to root.OnOpenAttachmentClicked, with the bound item itself as the parameter.
  */
 #nullable enable
 using System.ComponentModel;
@@ -19,6 +19,8 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
 {
     private sealed partial class sm
     {
+        internal ChatPage root;
+
         /// <summary>
         /// Each call creates an entirely new set of controls and returns the outer grid, so no
         /// control instance is shared between two returned trees.
@@ -101,7 +103,7 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
             // background of its own.
             var imageGrid = new Grid { BackgroundColor = Color.FromArgb("#01000000") };
             var imageTap = new TapGestureRecognizer();
-            imageTap.Tapped += root.OnAttachmentTapped;
+            imageTap.Tapped += root.OnOpenAttachmentClicked;
             // Binding CommandParameter to "." passes the whole bound item, so the Tapped handler
             // gets the message object through the event's Parameter rather than just a file name
             // or path.
@@ -149,7 +151,7 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
 
             var videoGrid = new Grid { BackgroundColor = Color.FromArgb("#01000000") };
             var videoTap = new TapGestureRecognizer();
-            videoTap.Tapped += root.OnAttachmentTapped;
+            videoTap.Tapped += root.OnOpenAttachmentClicked;
             videoTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
             videoGrid.GestureRecognizers.Add(videoTap);
 
@@ -222,7 +224,7 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
                     new ColumnDefinition(GridLength.Star))
             };
             var documentTap = new TapGestureRecognizer();
-            documentTap.Tapped += root.OnAttachmentTapped;
+            documentTap.Tapped += root.OnOpenAttachmentClicked;
             documentTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
             documentGrid.GestureRecognizers.Add(documentTap);
 

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 using Terminus.BLL.Interfaces;
 using Terminus.BLL.Interfaces.Encryption;
-using Terminus.BLL.Interfaces.Graphic.Upload;
 using Terminus.BLL.Managers;
 using Terminus.DAL.Models.App.Enums;
 using Terminus.DAL.Models.DataBaseModels;
@@ -11,7 +10,6 @@ using Terminus.DAL.Models.DataBaseModels.User;
 using Terminus.DAL.Models.DataBaseModels.Chats.PrivateChat;
 using Terminus.DAL.Models.DataBaseModels.RemovalEvent;
 using Terminus.DAL.Models.LocalModels.MessageStatus;
-using Terminus.DAL.Models.LocalModels.ViewModels.MessageRenderer;
 using Terminus.DAL.Models.LocalModels.ViewModels.PrivateChat;
 using Terminus.Settings;
 
@@ -135,6 +133,9 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
     {
         InitializeComponent();
         BindingContext = this;
+        var templates = (Terminus.ResourcesLogic.MessageTemplateEditor)MessagesCollectionView.ItemTemplate;
+        templates.CurrentUserTemplate = new DataTemplate(new sl { root = this }.LoadDataTemplate);
+        templates.RecipientTemplate = new DataTemplate(new sm { root = this }.LoadDataTemplate);
 
         MessagesCollectionView.ItemsUpdatingScrollMode = Microsoft.Maui.Controls.ItemsUpdatingScrollMode.KeepLastItemInView;
         MessagesCollectionView.Loaded += MessagesCollectionView_OnLoaded;
@@ -507,7 +508,7 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
             if (Messages == null || Messages.Count == 0)
             {
                 // Історії ще не було - просто грузимо першу сторінку
-                var firstPage = await _chatManager.GetMessagesAsync(ChatId, offset: 0, limit: PageSize);
+                var firstPage = await _chatManager.GetMessagesAsync(ChatId, skip: 0, take: PageSize);
                 if (firstPage.Count > 0)
                 {
                     await MainThread.InvokeOnMainThreadAsync(() =>
@@ -543,7 +544,7 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
                 this.ChatId,
                 afterUtc,
                 lastId,
-                limit: 100);
+                take: 100);
 
             if (!newMessages.Any())
                 return;
@@ -701,7 +702,7 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
             
             if (value.Count > 1)
             {
-                _centralHub.PrivateChats.SendMessages(value, this.ChatId, encryptPublicKey: pbk, fileLocalPath: preservedPath, mime: preservedMime, fileName: preservedFileName, base64thumbnail: preservedThumb);
+                _centralHub.PrivateChats.SendMessages(value, this.ChatId, participantPublicKey: pbk, attachedFilePath: preservedPath, attachedFileMime: preservedMime, attachedFileName: preservedFileName, attachedThumbnail: preservedThumb);
                 return;
             }
 
@@ -710,11 +711,11 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
             _centralHub.PrivateChats.SendMessage(
             message: safe,
             chatId: this.ChatId,
-            encryptPublicKey: pbk,
-            fileLocalPath: preservedPath,
-            mime: preservedMime,
-            fileName: preservedFileName,
-            base64thumbnail: preservedThumb
+            participantPublicKey: pbk,
+            attachedFilePath: preservedPath,
+            attachedFileMime: preservedMime,
+            attachedFileName: preservedFileName,
+            attachedThumbnail: preservedThumb
         );
 
         }

@@ -17,6 +17,8 @@ public partial class ChatPage : global::Microsoft.Maui.Controls.ContentPage, glo
 {
 	private sealed partial class sl
 	{
+		internal ChatPage root;
+
 		/// <summary>
 		/// Each call builds a fresh tree with its own name scope, so rows never share controls and
 		/// the name RowRoot can be registered once per row without clashing.
@@ -288,7 +290,7 @@ public partial class ChatPage : global::Microsoft.Maui.Controls.ContentPage, glo
 			// across its whole area while looking invisible.
 			var grid = new Grid { BackgroundColor = Color.FromArgb("#01000000") };
 			var tap = new TapGestureRecognizer();
-			tap.Tapped += root.OnAttachmentTapped;
+			tap.Tapped += root.OnOpenAttachmentClicked;
 			// As with the swipe item, the message item goes to OnAttachmentTapped as the
 			// parameter, and the handler opens the attachment from it.
 			tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
