@@ -4,30 +4,36 @@ namespace Terminus.Tests;
 public class PrivateChatTests
 {
     [Fact]
-    public async Task TextAndFileReachTheOtherSideAndADeletedMessageGoesOnBoth()
+    public async Task TextAndImageReachTheOtherSideAndADeletedMessageGoesOnBoth()
     {
-        var url = await TestServer.UrlAsync();
-        var bob = "bob-" + Guid.NewGuid().ToString("N")[..8];
-        var a = await SignedInAsync(url, "alice-" + Guid.NewGuid().ToString("N")[..8]);
-        var b = await SignedInAsync(url, bob);
-        var chatId = await StartChatAsync(a, b, bob);
-
+        var (a, b, chatId, bob) = await ChatAsync();
         var pageA = await OpenChatAsync(a, chatId, bob);
         await a.Enter(pageA, "MessageEntry", "hello bob");
         await a.Tap(pageA, "OnSendMessage");
         var pageB = await OpenChatAsync(b, chatId, "alice");
         await b.Until(() => Texts(pageB).Contains("hello bob"), "bob reads the text");
 
-        var file = Path.Combine(a.DataDir, "report.pdf");
-        var bytes = System.Security.Cryptography.RandomNumberGenerator.GetBytes(50_000);
-        await File.WriteAllBytesAsync(file, bytes);
+        // An image over the 10 MB limit is refused; one within it goes with its thumbnail.
+        var big = Path.Combine(a.DataDir, "big.png");
+        using (var f = File.Create(big)) f.SetLength(10 * 1024 * 1024 + 1);
+        a.Platform.GetProperty("PickedFilePath")!.SetValue(null, big);
+        await a.Tap(pageA, "OnAttachFileClicked");
+        var alerts = (List<string>)AppDevice.Get(a.Platform, "Alerts")!;
+        await a.Until(() => alerts.Any(t => t.StartsWith("File too large")), "the size limit");
+        Assert.False((bool)AppDevice.Get(AppDevice.Get(pageA, "AttachmentPreview")!, "IsVisible")!);
+
+        var file = Path.Combine(a.DataDir, "photo.png");
+        using (var bitmap = new SkiaSharp.SKBitmap(300, 200))
+        using (var png = File.Create(file)) bitmap.Encode(png, SkiaSharp.SKEncodedImageFormat.Png, 100);
+        var bytes = await File.ReadAllBytesAsync(file);
         a.Platform.GetProperty("PickedFilePath")!.SetValue(null, file);
         await a.Tap(pageA, "OnAttachFileClicked");
         await a.Until(() => (bool)AppDevice.Get(AppDevice.Get(pageA, "AttachmentPreview")!, "IsVisible")!, "the attachment is shown");
         await a.Tap(pageA, "OnSendMessage");
 
-        var withFile = await FirstAsync(b, pageB, vm => (bool)AppDevice.Get(vm, "HasDocumentAttachment")!, "bob gets the file");
-        await b.Until(() => AppDevice.Get(AppDevice.Get(AppDevice.Get(withFile, "Model")!, "Attachment")!, "EncryptedFileUrl") != null, "the file's address");
+        var withFile = await FirstAsync(b, pageB, vm => (bool)AppDevice.Get(vm, "HasImageAttachment")!, "bob gets the image");
+        var attachment = AppDevice.Get(AppDevice.Get(withFile, "Model")!, "Attachment")!;
+        Assert.False(string.IsNullOrEmpty((string?)AppDevice.Get(attachment, "ThumbnailBase64")));
         var tap = Tappable(Row(pageB, withFile), "TapGestureRecognizer").First();
         await b.Ui(() => AppDevice.Call(tap, "SendTapped", AppDevice.Get(tap, "Parent"), null));
         var opened = (List<string>)AppDevice.Get(b.Platform, "Opened")!;
@@ -37,10 +43,99 @@ public class PrivateChatTests
         // Alice deletes her text by swipe and confirms; it goes from both pages.
         var text = await FirstAsync(a, pageA, vm => (string?)AppDevice.Get(vm, "Message") == "hello bob", "alice's text");
         await a.Ui(() => AppDevice.Call(Tappable(Row(pageA, text), "SwipeItemView").First(), "OnInvoked"));
-        await a.Until(() => a.CurrentPage.GetType().Name == "AlertModal", "the confirmation");
-        await a.Tap(a.CurrentPage, "OnConfirmClicked");
+        await ConfirmAsync(a);
         await a.Until(() => !Texts(pageA).Contains("hello bob"), "the text goes from alice's page");
         await b.Until(() => !Texts(pageB).Contains("hello bob"), "the text goes from bob's page");
+    }
+
+    [Fact]
+    public async Task OlderMessagesLoadOnScrollingUp()
+    {
+        var (a, b, chatId, bob) = await ChatAsync();
+        var chats = a.Service("Terminus.BLL.Interfaces.IChatManager");
+        for (var i = 0; i < 25; i++)
+        {
+            await Await(AppDevice.Call(chats, "CreateMessageSenderAsync", "old " + i, chatId, "-")!);
+            await Task.Delay(5);
+        }
+        var page = await OpenChatAsync(a, chatId, bob);
+        await a.Until(() => Items(page).Count == 20, "the newest page");
+        Assert.Equal("old 24", Texts(page)[^1]);
+
+        var scrolled = Activator.CreateInstance(a.Type("Microsoft.Maui.Controls.ItemsViewScrolledEventArgs"))!;
+        AppDevice.Set(scrolled, "FirstVisibleItemIndex", 0);
+        AppDevice.Set(scrolled, "LastVisibleItemIndex", 3);
+        AppDevice.Set(scrolled, "VerticalDelta", -40.0);
+        await a.Ui(() => AppDevice.Call(page, "OnMessagesScrolled", AppDevice.Get(page, "MessagesCollectionView"), scrolled));
+        await a.Until(() => Items(page).Count == 25, "the older messages");
+        Assert.Equal("old 0", Texts(page)[0]);
+    }
+
+    [Fact]
+    public async Task TheSyncBringsWhatTheHubMissed()
+    {
+        var (a, b, chatId, bob) = await ChatAsync();
+        var pageB = await OpenChatAsync(b, chatId, "alice");
+        var hubB = b.Service("Terminus.BLL.Interfaces.ICentralHubClient");
+        await (Task)AppDevice.Call(hubB, "ClosedManuallyAsync", true)!;
+        await (Task)AppDevice.Call(hubB, "StopAsync")!;
+
+        var pageA = await OpenChatAsync(a, chatId, bob);
+        await a.Enter(pageA, "MessageEntry", "while you were away");
+        await a.Tap(pageA, "OnSendMessage");
+        await b.Until(() => Texts(pageB).Contains("while you were away"), "the polling sync brings the text", 60);
+
+        var text = await FirstAsync(a, pageA, vm => (string?)AppDevice.Get(vm, "Message") == "while you were away", "alice's text");
+        await a.Ui(() => AppDevice.Call(Tappable(Row(pageA, text), "SwipeItemView").First(), "OnInvoked"));
+        await ConfirmAsync(a);
+        await b.Until(() => !Texts(pageB).Contains("while you were away"), "the removal sync takes it away", 60);
+        Assert.False((bool)AppDevice.Get(hubB, "IsConnected")!);
+    }
+
+    [Fact]
+    public async Task TheHeaderMenuOpensTheDevicesClearsAndDeletesTheChat()
+    {
+        var (a, b, chatId, bob) = await ChatAsync();
+        var pageA = await OpenChatAsync(a, chatId, bob);
+        await a.Tap(pageA, "OnHeaderMenuClicked");
+        await a.Tap(pageA, "OnHeaderChatVariationsClicked");
+        await a.Until(() => a.CurrentPage.GetType().Name == "PrivateChatDevicesPage", "the chat's devices page");
+        Assert.Equal(chatId, AppDevice.Get(a.CurrentPage, "ChatId"));
+        pageA = await OpenChatAsync(a, chatId, bob);
+
+        await a.Enter(pageA, "MessageEntry", "soon gone");
+        await a.Tap(pageA, "OnSendMessage");
+        var pageB = await OpenChatAsync(b, chatId, "alice");
+        await b.Until(() => Texts(pageB).Contains("soon gone"), "bob reads the text");
+
+        await a.Tap(pageA, "OnHeaderClearChatClicked");
+        await ConfirmAsync(a);
+        await a.Until(() => Items(pageA).Count == 0, "alice's page is empty");
+        var chatsB = b.Service("Terminus.BLL.Interfaces.IChatManager");
+        await Poll(async () => ((System.Collections.IList)(await Await(AppDevice.Call(chatsB, "GetMessagesAsync", chatId)!))!).Count == 0, "bob's messages are cleared");
+
+        await a.Tap(pageA, "OnHeaderDeleteChatClicked");
+        await ConfirmAsync(a);
+        await a.Until(() => a.CurrentPage.GetType().Name != "ChatPage", "alice leaves the deleted chat");
+        await Poll(async () => await Await(AppDevice.Call(chatsB, "GetChatAsync", chatId)!) == null, "bob's chat is deleted");
+        var chatsA = a.Service("Terminus.BLL.Interfaces.IChatManager");
+        Assert.Null(await Await(AppDevice.Call(chatsA, "GetChatAsync", chatId)!));
+    }
+
+    static async Task ConfirmAsync(AppDevice d)
+    {
+        await d.Until(() => d.CurrentPage.GetType().Name == "AlertModal", "the confirmation");
+        await d.Tap(d.CurrentPage, "OnConfirmClicked");
+    }
+
+    // Alice and Bob, each signed in on a device, in an accepted chat that Alice started.
+    static async Task<(AppDevice, AppDevice, Guid, string)> ChatAsync()
+    {
+        var url = await TestServer.UrlAsync();
+        var bob = "bob-" + Guid.NewGuid().ToString("N")[..8];
+        var a = await SignedInAsync(url, "alice-" + Guid.NewGuid().ToString("N")[..8]);
+        var b = await SignedInAsync(url, bob);
+        return (a, b, await StartChatAsync(a, b, bob), bob);
     }
 
     // ---- helpers ----
