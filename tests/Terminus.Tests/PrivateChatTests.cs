@@ -7,11 +7,14 @@ public class PrivateChatTests
     public async Task TextAndImageReachTheOtherSideAndADeletedMessageGoesOnBoth()
     {
         var (a, b, chatId, bob) = await ChatAsync();
+        // Over 190 bytes: the text goes split in two RSA-sized messages.
+        var text = string.Join(" ", Enumerable.Range(0, 30).Select(i => "hello-" + i));
         var pageA = await OpenChatAsync(a, chatId, bob);
-        await a.Enter(pageA, "MessageEntry", "hello bob");
+        await a.Enter(pageA, "MessageEntry", text);
         await a.Tap(pageA, "OnSendMessage");
         var pageB = await OpenChatAsync(b, chatId, "alice");
-        await b.Until(() => Texts(pageB).Contains("hello bob"), "bob reads the text");
+        await b.Until(() => Texts(pageB).Count == 2 && string.Join(" ", Texts(pageB)) == text, "bob reads the text in two parts");
+        var first = Texts(pageB)[0];
 
         // An image over the 10 MB limit is refused; one within it goes with its thumbnail.
         var big = Path.Combine(a.DataDir, "big.png");
@@ -41,11 +44,11 @@ public class PrivateChatTests
         Assert.Equal(bytes, await File.ReadAllBytesAsync(opened[0]));
 
         // Alice deletes her text by swipe and confirms; it goes from both pages.
-        var text = await FirstAsync(a, pageA, vm => (string?)AppDevice.Get(vm, "Message") == "hello bob", "alice's text");
-        await a.Ui(() => AppDevice.Call(Tappable(Row(pageA, text), "SwipeItemView").First(), "OnInvoked"));
+        var part = await FirstAsync(a, pageA, vm => (string?)AppDevice.Get(vm, "Message") == first, "alice's text");
+        await a.Ui(() => AppDevice.Call(Tappable(Row(pageA, part), "SwipeItemView").First(), "OnInvoked"));
         await ConfirmAsync(a);
-        await a.Until(() => !Texts(pageA).Contains("hello bob"), "the text goes from alice's page");
-        await b.Until(() => !Texts(pageB).Contains("hello bob"), "the text goes from bob's page");
+        await a.Until(() => !Texts(pageA).Contains(first), "the text goes from alice's page");
+        await b.Until(() => !Texts(pageB).Contains(first), "the text goes from bob's page");
     }
 
     [Fact]
