@@ -27,9 +27,10 @@ public class ChatTemplateSelector : DataTemplateSelector
         var chatType = item as PrivateChat;
         
         if (chatType != null)
-            if (chatType.ChatStatus == DAL.Models.App.Enums.ChatStatus.Pending && chatType.RealInitiatorId == currentUser)
+            // A chat not yet answered is stored as Created on both sides (ChatManager, the sync).
+            if (chatType.ChatStatus is DAL.Models.App.Enums.ChatStatus.Pending or DAL.Models.App.Enums.ChatStatus.Created && chatType.RealInitiatorId == currentUser)
                 return PendingTemplateInitiator;
-            else if (chatType.ChatStatus == DAL.Models.App.Enums.ChatStatus.Pending)
+            else if (chatType.ChatStatus is DAL.Models.App.Enums.ChatStatus.Pending or DAL.Models.App.Enums.ChatStatus.Created)
                 return PendingTemplate;
             else if (chatType.ChatStatus == DAL.Models.App.Enums.ChatStatus.Accepted && chatType.RealInitiatorId == currentUser)
                 return AcceptedTemplateInitiator;

@@ -104,8 +104,8 @@ public partial class ChatsPage : ContentPage, INotifyPropertyChanged
 
         // Every status shows the row of ChatsPage.6, naming the other side; a chat the other side
         // started and this user has not answered yet offers accept and decline.
-        var toRecipient = new DataTemplate(() => new ChatRowTemplate(this, "Recipient").LoadDataTemplate());
-        var toInitiator = new DataTemplate(() => new ChatRowTemplate(this, "Initiator").LoadDataTemplate());
+        var toRecipient = new DataTemplate(() => Swipeable(new ChatRowTemplate(this, "Recipient").LoadDataTemplate()));
+        var toInitiator = new DataTemplate(() => Swipeable(new ChatRowTemplate(this, "Initiator").LoadDataTemplate()));
         ChatsCollection.ItemTemplate = new ChatTemplateSelector
         {
             PendingTemplate = (DataTemplate)Resources["PendingChatTemplate"],
@@ -118,6 +118,18 @@ public partial class ChatsPage : ContentPage, INotifyPropertyChanged
         };
 
         StatusBarTextValue = "System status: Silent. Safe. Terminus.";
+    }
+
+    // A row's swipe items, as the Windows flyout offers them: clear the chat's messages, delete the chat.
+    private SwipeView Swipeable(object row)
+    {
+        var clear = new SwipeItemView { Content = new Label { Text = "Clear", TextColor = Colors.White, Padding = 12 } };
+        clear.SetBinding(SwipeItemView.CommandParameterProperty, ".");
+        clear.Invoked += OnSwipeClearChatMessages;
+        var delete = new SwipeItemView { Content = new Label { Text = "Delete", TextColor = Colors.White, Padding = 12 } };
+        delete.SetBinding(SwipeItemView.CommandParameterProperty, ".");
+        delete.Invoked += DeleteChat;
+        return new SwipeView { RightItems = new SwipeItems { clear, delete }, Content = (View)row };
     }
 
     // The row of ChatsPage.6 for this page, showing the participant named by other.
