@@ -5,6 +5,7 @@
 using Terminus.BLL.Interfaces;
 using Terminus.Pages.Auth;
 using Terminus.Pages.Chat;
+using Terminus.Pages.Call;
 using Terminus.Pages.Main;
 using Terminus.Pages.Support;
 using Terminus.Settings.Settings;
@@ -50,6 +51,7 @@ public class AppShell : Shell
         Routing.RegisterRoute(nameof(RegPage), typeof(RegPage));
         Routing.RegisterRoute(nameof(PrivateChatDevicesPage), typeof(PrivateChatDevicesPage));
         Routing.RegisterRoute(nameof(ChatPage), typeof(ChatPage));
+        Routing.RegisterRoute(nameof(CallPage), typeof(CallPage));
 
         Dispatcher.Dispatch(async () => await InitializeAsync());
     }
