@@ -4,6 +4,7 @@
 // intro, whose last slide leads to the login page.
 using Terminus.BLL.Interfaces;
 using Terminus.Pages.Auth;
+using Terminus.Pages.GroupChats;
 using Terminus.Pages.Main;
 using Terminus.Pages.Support;
 using Terminus.Settings.Settings;
@@ -35,6 +36,7 @@ public class AppShell : Shell
         {
             Items =
             {
+                Content<GroupChatsPage>("GroupChatsPage", "Group chats"),
                 Content<MailsPage>("MailsPage", "Mail"),
                 Content<CallsPage>("CallsPage", "Calls"),
                 Content<GroupCallsPage>("GroupCallsPage", "Group calls"),
@@ -46,6 +48,7 @@ public class AppShell : Shell
 
         Routing.RegisterRoute(nameof(AuthPage), typeof(AuthPage));
         Routing.RegisterRoute(nameof(PrivateChatDevicesPage), typeof(PrivateChatDevicesPage));
+        Routing.RegisterRoute(nameof(GroupChatPage), typeof(GroupChatPage));
 
         Dispatcher.Dispatch(async () => await InitializeAsync());
     }

@@ -7,7 +7,6 @@ using Terminus.DAL.Models.App.Enums;
 using Terminus.DAL.Models.DataBaseModels.Chats.GroupChats;
 using Terminus.DAL.Models.LocalModels.MessageStatus;
 using Terminus.DAL.Models.LocalModels.ViewModels.GroupChat;
-using Terminus.DAL.Models.SignalrModels.Hub.GroupChat;
 using Terminus.Pages.Modals;
 
 namespace Terminus.Pages.GroupChats;
@@ -77,7 +76,7 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
             if (_isBusyOverlayVisible != value)
             {
                 _isBusyOverlayVisible = value;
-                OnPropertyChanged();
+                OnPropertyChanged(nameof(IsBusyOverlayVisible));
             }
         }
     }
@@ -90,7 +89,7 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
             if (_busyMessage != value)
             {
                 _busyMessage = value;
-                OnPropertyChanged();
+                OnPropertyChanged(nameof(BusyMessage));
             }
         }
     }
@@ -108,7 +107,7 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
             if (_statusBarTextValue != value)
             {
                 _statusBarTextValue = value;
-                OnPropertyChanged();
+                OnPropertyChanged(nameof(StatusBarTextValue));
             }
         }
     }

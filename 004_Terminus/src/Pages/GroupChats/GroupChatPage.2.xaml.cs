@@ -27,6 +27,46 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
         return brush;
     }
 
+    // Own messages: the swipe-to-delete row of GroupChatPage.4.
+    private object LoadCurrentUserTemplate() => new MessageRowTemplate { root = this }.LoadDataTemplate();
+
+    // Other members' messages: a left-aligned bubble with the sender's name, the attachment card,
+    // the text and the time.
+    private object LoadRecipientTemplate()
+    {
+        var sender = new Label { FontSize = 13, FontAttributes = FontAttributes.Bold, TextColor = Colors.White };
+        sender.SetBinding(Label.TextProperty, "SenderFullName");
+
+        var preview = new Image { HeightRequest = 200, WidthRequest = 200, Aspect = Aspect.AspectFill };
+        preview.SetBinding(Image.SourceProperty, "AttachmentPreviewImage");
+        var fileName = new Label { FontSize = 12, TextColor = Color.FromArgb("#D6D6D8"), LineBreakMode = LineBreakMode.TailTruncation };
+        fileName.SetBinding(Label.TextProperty, "AttachmentFileNameSafe");
+        var attachment = new VerticalStackLayout { BackgroundColor = Color.FromRgba(0, 0, 0, 1), Children = { preview, fileName } };
+        attachment.SetBinding(VisualElement.IsVisibleProperty, "HasAttachment");
+        var tap = new TapGestureRecognizer();
+        tap.Tapped += OnAttachmentTapped;
+        tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
+        attachment.GestureRecognizers.Add(tap);
+
+        var message = new Label { FontSize = 15, TextColor = Color.FromArgb("#F2F2F3"), LineBreakMode = LineBreakMode.WordWrap };
+        message.SetBinding(Label.TextProperty, "Message");
+        message.SetBinding(VisualElement.IsVisibleProperty, "HasMessage");
+        var time = new Label { FontSize = 8, TextColor = Color.FromArgb("#7B7D82") };
+        time.SetBinding(Label.TextProperty, "DisplayDateTime");
+
+        var bubble = new Border
+        {
+            StrokeThickness = 0,
+            HorizontalOptions = LayoutOptions.Start,
+            MinimumWidthRequest = 120,
+            StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(18) },
+            Background = CreateGradient(new Point(0, 0), new Point(1, 1), ("#1A1B1E", 0f), ("#18191C", 0.5f), ("#151618", 1f)),
+            Content = new VerticalStackLayout { Padding = new Thickness(18, 16, 18, 14), Spacing = 10, Children = { sender, attachment, message, time } }
+        };
+        bubble.SetBinding(VisualElement.MaximumWidthRequestProperty, "MaxBubbleWidth");
+        return new Grid { Padding = new Thickness(10, 8), Children = { bubble } };
+    }
+
     private void InitializeComponent()
     {
         Title = "Group Chat";

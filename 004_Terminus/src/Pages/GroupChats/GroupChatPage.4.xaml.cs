@@ -19,6 +19,9 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
 {
     private sealed partial class MessageRowTemplate
     {
+        // The page whose handlers the row's taps, swipe and Loaded event go to.
+        internal GroupChatPage root;
+
         /// <summary>
         /// Every control is created fresh on each call, so no view instance is shared between rows;
         /// a view can have only one parent, and sharing one would move it between rows.

@@ -1,17 +1,10 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Timers;
-using Terminus.Data;
 using Terminus.Settings;
-using Terminus.Bll.Services.Chat.GroupChat;
-using Terminus.BLL.Services.Chat.GroupChat;
 using Terminus.DAL.Models.DataBaseModels.Chats.GroupChats;
 using Terminus.DAL.Models.DataBaseModels.RemovalEvent;
 using Terminus.DAL.Models.LocalModels.ViewModels.GroupChat;
-using Terminus.Data.Contexts;
-using Microsoft.UI.Windowing;
-using Microsoft.UI;
-using WinRT.Interop;
 using Microsoft.Maui.Platform;
 using Timer = System.Timers.Timer;
 
@@ -19,7 +12,7 @@ namespace Terminus.Pages.GroupChats;
 
 public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPropertyChanged
 {
-    public async Task AddListMessagesToListt(object obj)
+    public async Task AddListMessagesToList(object obj)
     {
         try
         {
@@ -77,14 +70,11 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
         }
     }
 
-    private volatile bool _openingAttachment;
-    private CancellationTokenSource? _openAttachmentCts;
-
     /// <summary>
     /// 1) Downloads (if needed) 
     /// 2) Launches OS default viewer for the chosen file
     /// </summary>
-    private async void OnOpenAttachmentClicked(object sender, EventArgs e)
+    private async void OnAttachmentTapped(object sender, EventArgs e)
     {
         if (_openingAttachment) return;
 

@@ -11,36 +11,17 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
-using Terminus.BLL.Logging;
 using Terminus.BLL.Managers;
 using Terminus.DAL.Models;
-using Terminus.DAL.Models.DataBaseModels.Chats.Chats;
 using Terminus.DAL.Models.DataBaseModels.Chats.GroupChats;
-using Terminus.DAL.Models.LocalModels.ViewModels.Message;
 using Terminus.DAL.Models.LocalModels.ViewModels.GroupChat;
 using Terminus.Pages.Modals;
-using Terminus.Pages.Panels;
-using Terminus.Pages.Toasty;
-using Terminus.Pages.Menu.Materials.Popup;
-using Terminus.Pages.HubCommunication;
-using CommunityToolkit.Maui.Storage;
-using Terminus.Pages.Menu;
-using CommunityToolkit.Maui.Core;
-using CommunityToolkit.Maui.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Terminus.BLL.Cryptography;
-using Terminus.BLL.DigitalData.Managers;
-using Terminus.BLL.Security;
 using Terminus.DAL.Models.LocalModels;
-using Terminus.BLL.Infrastructure;
-using Terminus.BLL.Interfaces.Hubs;
 using Terminus.DAL.Models.DataBaseModels.Enums;
-using Terminus.DAL.Models.Enums;
-using Terminus.Pages.HubCommunication.NonStatic.Hubs;
 using Terminus.Settings;
 using System.Net.Http.Headers;
-using Terminus.BLL.DigitalData.Encryption;
 using Teldevik.Infrastructure;
 using Plugin.Maui.Audio;
 
@@ -113,7 +94,7 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
                 ChatId,
                 lastDate,
                 lastGuid,
-                pageSize: 100);
+                take: 100);
 
             if (!newMessages.Any())
                 return;
@@ -792,6 +773,7 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
     private void OnRowLoaded(object sender, EventArgs e)
     {
         if (sender is not VisualElement ve) return;
+#if WINDOWS
         if (ve.Handler?.PlatformView is Microsoft.UI.Xaml.FrameworkElement fe)
         {
             AttachContextFlyout(fe, ve);
@@ -803,7 +785,9 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
             if (ve.Handler?.PlatformView is Microsoft.UI.Xaml.FrameworkElement fe2)
                 AttachContextFlyout(fe2, ve);
         };
+#endif
     }
+#if WINDOWS
     
     /// <summary>
     /// The existing-flyout check keeps repeated Loaded or HandlerChanged events on a recycled row
@@ -837,4 +821,5 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
         flyout.Items.Add(deleteItem);
         fe.ContextFlyout = flyout;
     }
+#endif
 }

@@ -2,15 +2,14 @@ using System.ComponentModel;
 using Plugin.Maui.Audio;
 using Terminus.BLL.Interfaces;
 using Terminus.BLL.Services;
-using Terminus.DAL.Models.AccauntModels;
 using Terminus.DAL.Models.DataBaseModels.Chats.GroupChats;
-using Terminus.DAL.Models.DataBaseModels.Chats.PersonalChats;
-using Terminus.Pages.Chats;
 using Terminus.Pages.Modals;
 using Terminus.Settings.Settings;
 using Terminus.Helpers;
+#if WINDOWS
 using MenuFlyoutItem = Microsoft.UI.Xaml.Controls.MenuFlyoutItem;
 using MenuFlyoutSeparator = Microsoft.UI.Xaml.Controls.MenuFlyoutSeparator;
+#endif
 
 
 namespace Terminus.Pages.Main;
@@ -218,6 +217,7 @@ public partial class GroupChatsPage : ContentPage, INotifyPropertyChanged
     private void OnRowLoaded(object sender, EventArgs e)
     {
         if (sender is not VisualElement ve) return;
+#if WINDOWS
 
         if (ve.Handler?.PlatformView is Microsoft.UI.Xaml.FrameworkElement fe)
         {
@@ -232,8 +232,10 @@ public partial class GroupChatsPage : ContentPage, INotifyPropertyChanged
                 AttachContextFlyout(fe2, ve);
             }
         };
+#endif
     }
 
+#if WINDOWS
     private void AttachContextFlyout(Microsoft.UI.Xaml.FrameworkElement fe, VisualElement ve)
     {
         if (fe.ContextFlyout != null) return;
@@ -278,4 +280,5 @@ public partial class GroupChatsPage : ContentPage, INotifyPropertyChanged
         flyout.Items.Add(deleteItem);
         fe.ContextFlyout = flyout;
     }
+#endif
 }

@@ -13,9 +13,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using Terminus.Helpers;
-using Terminus.Helpers.PopUps;
 using Terminus.ResourcesLogic;
-using Windows.UI.Composition;
 
 namespace Terminus.Pages.Main
 {

@@ -21,9 +21,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Terminus.DAL.Models.DataBaseModels.Chats.GroupChats;
 using Terminus.BLL.Interfaces;
-using Terminus.BLL.Services.Central.Events;
 using Terminus.Helpers;
-using Terminus.Pages.Main.Chat;
 using Terminus.Pages.Modals;
 using Terminus.Settings;
 using Terminus.DAL.Models.LocalModels.ChatStatus;
@@ -75,7 +73,7 @@ public partial class GroupChatsPage : ContentPage, INotifyPropertyChanged
     /// Width of a full progress bar; SyncProgress is a fraction from 0 to 1 and is scaled by this
     /// value.
     /// </summary>
-    private const double MaxProgressWidth = 100;
+    public const double MaxProgressWidth = 100;
 
     private string _statusBarTextValue;
     private string _statusBarTextSyncValue;
@@ -248,6 +246,7 @@ public partial class GroupChatsPage : ContentPage, INotifyPropertyChanged
     public GroupChatsPage(IMergeService mergeService, ISlackLogger slackLogger, ICentralHubClient centralHub, IGroupChatManager chatManager, IAuthManager authManager, IGroupChatInvitesManager chatInvitesManager, INotificationEventService notificationEventService, INotificationEventServiceSync notificationEventServiceSync, ISystemNewsMessagesService systemNewsMessagesService)
     {
         InitializeComponent();
+        InvitesView.ItemTemplate = CreatePendingInviteTemplate();
         
         _systemNewsMessagesService = systemNewsMessagesService;
         _slackLogger = slackLogger;
