@@ -100,7 +100,7 @@ public static class MauiProgram
         foreach (var page in typeof(MauiProgram).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(Page)) && !t.IsAbstract && t != typeof(AppShell)
                      && t.GetConstructors().Any(c => c.GetParameters().All(p => p.ParameterType.IsInterface))))
         {
-            if (page.GetCustomAttribute<StaticPageAttribute>() != null)
+            if (page.IsDefined(typeof(StaticPageAttribute)))
                 services.AddSingleton(page);
             else
                 services.AddTransient(page);

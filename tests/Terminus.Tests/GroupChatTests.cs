@@ -1,0 +1,239 @@
+using System.Collections;
+using static Terminus.Tests.AppDevice;
+
+namespace Terminus.Tests;
+
+// Group chats through the pages, between two started apps (two users) on the replacement server.
+public class GroupChatTests
+{
+    [Fact]
+    public async Task MembersShareTextsAndFilesAndADeletedMessageGoesForBoth()
+    {
+        var url = await TestServer.UrlAsync();
+        var (a, alice) = await SignedInAsync(url, "alice");
+        var (b, bob) = await SignedInAsync(url, "bob");
+        Paid(a);
+
+        var aList = await GroupListAsync(a);
+        await a.Tap(aList, "OnAddChatClicked");
+        await a.Until(() => a.CurrentPage.GetType().Name == "CreateGroupChatModal", "the create-group modal");
+        var modal = a.CurrentPage;
+        await a.Enter(modal, "NameEntry", "Crew");
+        await a.Tap(modal, "OnAddButtonClicked");
+        await a.Until(() => Count(aList, "Chats") == 1, "the new group in the list");
+        var aChat = await OpenAsync(a, aList);
+
+        // Invite bob: the modal names him, the page confirms.
+        await a.Tap(aChat, "OnInviteClicked");
+        await a.Until(() => a.CurrentPage.GetType().Name == "AddUserToGroupChatModal", "the invite modal");
+        modal = a.CurrentPage;
+        await a.Enter(modal, "UserNameEntry", bob);
+        await a.Tap(modal, "OnAddButtonClicked");
+        await CloseAlertAsync(a, "Successfully Sent");
+
+        // Bob accepts on his list through the invite card's own button.
+        var bList = await GroupListAsync(b);
+        await b.Until(() => Count(bList, "Invites") == 1, "the invite on bob's list");
+        await b.Ui(() => Click(InviteCard(bList), "Accept"));
+        await b.Until(() => Count(bList, "Chats") == 1 && Count(bList, "Invites") == 0, "the group on bob's list");
+        var bChat = await OpenAsync(b, bList);
+
+        await SendAsync(a, aChat, "hello bob", null);
+        await b.Until(() => Texts(bChat).Contains("hello bob"), "alice's text at bob");
+        await SendAsync(b, bChat, "hi alice", null);
+        await a.Until(() => Texts(aChat).Contains("hi alice"), "bob's text at alice");
+
+        // Files: each side sends one and the other opens it, decrypted byte for byte.
+        await ExchangeFileAsync(a, aChat, b, bChat, "from alice");
+        await ExchangeFileAsync(b, bChat, a, aChat, "from bob");
+
+        // Alice deletes her text by its swipe item: it goes on both sides.
+        var mine = await a.Ui(() => Messages(aChat).First(m => (string)Get(m, "Message")! == "hello bob"));
+        var swipe = await a.Ui(() => { var s = Activator.CreateInstance(a.Type("Microsoft.Maui.Controls.SwipeItemView"))!; Set(s, "CommandParameter", mine); return s; });
+        await a.Tap(aChat, "OnSwipeDelete", swipe);
+        await CloseAlertAsync(a, "Delete message");
+        await a.Until(() => !Texts(aChat).Contains("hello bob"), "the text gone at alice");
+        await b.Until(() => !Texts(bChat).Contains("hello bob"), "the text gone at bob");
+        Assert.Contains("hi alice", await b.Ui(() => Texts(bChat)));
+    }
+
+    [Fact]
+    public async Task UnpaidAddingAGroupOpensTheSubscriptionModalAndCreatesNothing()
+    {
+        var (a, _) = await SignedInAsync(await TestServer.UrlAsync(), "carol");
+        var list = await GroupListAsync(a);
+        await a.Tap(list, "OnAddChatClicked");
+        await a.Until(() => a.CurrentPage.GetType().Name == "SubscriptionExpiredModal", "the subscription modal");
+        Assert.Empty((IList)await UiResult(a, () => Call(a.Service("Terminus.BLL.Interfaces.IGroupChatManager"), "GetChatsAsync")!));
+        Assert.Equal(0, await a.Ui(() => Count(list, "Chats")));
+    }
+
+    [Fact]
+    public async Task ARejectedInviteLeavesTheInviteeOutside()
+    {
+        var url = await TestServer.UrlAsync();
+        var (a, _) = await SignedInAsync(url, "dave");
+        var (b, erin) = await SignedInAsync(url, "erin");
+        Paid(a);
+        var aList = await GroupListAsync(a);
+        await a.UiAsync(() => (Task)Call(Hub(a, "GroupChats"), "CreateChat", "Club")!);
+        await a.Until(() => Count(aList, "Chats") == 1, "the new group");
+        var chatId = (Guid)(await a.Ui(() => Get(((IList)Get(aList, "Chats")!)[0]!, "Id")))!;
+        await a.UiAsync(() => (Task)Call(Hub(a, "GroupChats"), "CreateChatInvite", chatId, erin)!);
+
+        var bList = await GroupListAsync(b);
+        await b.Until(() => Count(bList, "Invites") == 1, "the invite on erin's list");
+        await b.Ui(() => Click(InviteCard(bList), "Reject"));
+        await b.Until(() => Count(bList, "Invites") == 0, "the invite gone from erin's list");
+        Assert.Equal(0, await b.Ui(() => Count(bList, "Chats")));
+
+        // The server keeps her out: she cannot write to the group.
+        var sent = await UiResult(b, () => Call(Hub(b, "GroupChats"), "SendMessage", "let me in", chatId, "", null, null, null, null)!);
+        Assert.False((bool)Get(sent, "Success")!);
+    }
+
+    // ---- helpers: the devices, driven through the pages ----
+
+    static async Task<(AppDevice, string)> SignedInAsync(string url, string name)
+    {
+        var user = name + "-" + Guid.NewGuid().ToString("N")[..8];
+        var d = await AppDevice.StartAsync(url);
+        await d.Until(() => d.CurrentPage.GetType().Name == "IntroPage", "the intro");
+
+        // Registers through the app's own services, as a sign-up does.
+        var keys = (Task)Call(d.Service("Terminus.BLL.Interfaces.IKeysManager"), "GenerateKeysAsync")!;
+        await keys;
+        var (publicKey, privateKey) = ((string, string))Get(keys, "Result")!;
+        var encryption = d.Service("Terminus.BLL.Interfaces.Encryption.IEncryptionService");
+        var model = Activator.CreateInstance(d.Type("Terminus.DAL.Models.LocalModels.Authentication.RegisterModel"))!;
+        Set(model, "UserName", user);
+        Set(model, "Password", "secret-1");
+        Set(model, "FullName", name);
+        Set(model, "PublicKey", publicKey);
+        Set(model, "PrivateKey", encryption.GetType().GetMethod("Encrypt")!.MakeGenericMethod(typeof(string)).Invoke(encryption, [privateKey]));
+        Set(model, "DeviceId", d.DeviceId);
+        var api = d.Service("Terminus.BLL.Interfaces.IApiService");
+        var send = api.GetType().GetMethod("SendRequestAsync")!.MakeGenericMethod(model.GetType(), d.Type("Terminus.DAL.Models.LocalModels.Authentication.AuthData"));
+        var global = d.Static("Terminus.Settings.Settings.GlobalSettings", "Instance")!;
+        await (Task)send.Invoke(api, [(string)Get(global, "API_AUTH")! + "Register", model])!;
+
+        // Logs in through the login page.
+        var shell = d.Static("Microsoft.Maui.Controls.Shell", "Current")!;
+        await d.UiAsync(() => (Task)Call(shell, "InitializeAfterIntro")!);
+        await d.Until(() => d.CurrentPage.GetType().Name == "AuthPage", "the login page");
+        var auth = d.CurrentPage;
+        await d.Enter(auth, "UsernameEntry", user);
+        await d.Enter(auth, "PasswordEntry", "secret-1");
+        await d.Tap(auth, "OnLoginClicked");
+        // TEMP until the ChatsPage tab lands: the login's navigation to //ChatsPage fails, so its last steps run here.
+        await d.Until(() => (bool)Get(Get(auth, "AuthErrorLabel")!, "IsVisible")!, "TEMP login attempt");
+        try { await UiResult(d, () => Call(d.Service("Terminus.BLL.Interfaces.IAuthManager"), "GetUserData")!); } catch { }
+        await d.UiAsync(() => (Task)Call(d.Service("Terminus.BLL.Interfaces.IMergeService"), "StartTasks")!);
+        return (d, user);
+    }
+
+    // Test code alone makes a client paid: the server answers unpaid.
+    static void Paid(AppDevice d)
+    {
+        var user = d.Static("Terminus.Settings.Settings.UserSettings", "Instance")!;
+        Set(user, "IS_ACTIVE_SUB", true);
+        Set(user, "SUB_DEVICE_ID", Get(user, "DEVICE_ID"));
+    }
+
+    static object Hub(AppDevice d, string part) => Get(d.Service("Terminus.BLL.Interfaces.ICentralHubClient"), part)!;
+
+    static async Task<object> GroupListAsync(AppDevice d)
+    {
+        var shell = d.Static("Microsoft.Maui.Controls.Shell", "Current")!;
+        await d.UiAsync(() => (Task)Call(shell, "GoToAsync", Activator.CreateInstance(d.Type("Microsoft.Maui.Controls.ShellNavigationState"), "//GroupChatsPage"))!);
+        await d.Until(() => d.CurrentPage.GetType().Name == "GroupChatsPage", "the group chats tab");
+        return d.CurrentPage;
+    }
+
+    static async Task<object> OpenAsync(AppDevice d, object list)
+    {
+        await d.Ui(() =>
+        {
+            var chat = ((IList)Get(list, "Chats")!)[0]!;
+            return Call(list, "OnChatTapped", null, Activator.CreateInstance(d.Type("Microsoft.Maui.Controls.TappedEventArgs"), chat));
+        });
+        await d.Until(() => d.CurrentPage.GetType().Name == "GroupChatPage", "the group chat page");
+        var page = d.CurrentPage;
+        await d.Until(() => Get(page, "Chat") != null, "the chat loaded");
+        return page;
+    }
+
+    static async Task SendAsync(AppDevice d, object page, string text, string? file)
+    {
+        if (file != null)
+        {
+            Set(d.Platform, "PickedFilePath", file);
+            await d.Tap(page, "OnAttachFileClicked");
+            await d.Until(() => (bool)Get(Get(page, "AttachmentPreview")!, "IsVisible")!, "the attachment preview");
+        }
+        await d.Enter(page, "MessageEntry", text);
+        await d.Tap(page, "OnSendMessage");
+    }
+
+    static async Task ExchangeFileAsync(AppDevice from, object fromPage, AppDevice to, object toPage, string text)
+    {
+        var file = Path.Combine(from.DataDir, "notes-" + Guid.NewGuid().ToString("N")[..6] + ".txt");
+        var bytes = Guid.NewGuid().ToByteArray().Concat(new byte[3000]).ToArray();
+        await File.WriteAllBytesAsync(file, bytes);
+        await SendAsync(from, fromPage, text, file);
+        await to.Until(() => Messages(toPage).Any(m => (string)Get(m, "Message")! == text && (bool)Get(m, "HasAttachment")!), "the file message at the other side");
+        var opened = (IList)Get(to.Platform, "Opened")!;
+        var before = opened.Count;
+        await to.Ui(() =>
+        {
+            var row = Activator.CreateInstance(to.Type("Microsoft.Maui.Controls.Grid"))!;
+            Set(row, "BindingContext", Messages(toPage).First(m => (string)Get(m, "Message")! == text));
+            return Call(toPage, "OnAttachmentTapped", row, EventArgs.Empty);
+        });
+        await to.Until(() => { lock (opened) return opened.Count > before; }, "the opened attachment", 60);
+        string path;
+        lock (opened) path = (string)opened[^1]!;
+        Assert.Equal(bytes, await File.ReadAllBytesAsync(path));
+    }
+
+    static async Task CloseAlertAsync(AppDevice d, string title)
+    {
+        await d.Until(() => d.CurrentPage.GetType().Name == "AlertModal" && (string)Get(Get(d.CurrentPage, "TitleLabel")!, "Text")! == title, "the alert " + title);
+        await d.Tap(d.CurrentPage, "OnConfirmClicked");
+    }
+
+    // The invite card as the list's template builds it, bound to the first invite.
+    static object InviteCard(object list)
+    {
+        var template = Get(Get(list, "InvitesView")!, "ItemTemplate")!;
+        var card = Call(template, "CreateContent")!;
+        Set(card, "BindingContext", ((IList)Get(list, "Invites")!)[0]);
+        return card;
+    }
+
+    static object Click(object view, string text)
+    {
+        var button = Descendants(view).First(v => v.GetType().Name == "Button" && (string?)Get(v, "Text") == text);
+        return Call(button, "SendClicked")!;
+    }
+
+    static IEnumerable<object> Descendants(object view)
+    {
+        yield return view;
+        if (view.GetType().GetProperty("Content")?.GetValue(view) is { } content)
+            foreach (var v in Descendants(content)) yield return v;
+        if (view.GetType().GetProperty("Children")?.GetValue(view) is IEnumerable children)
+            foreach (var child in children) foreach (var v in Descendants(child)) yield return v;
+    }
+
+    static async Task<object> UiResult(AppDevice d, Func<object> f)
+    {
+        var task = (Task)await d.Ui(f);
+        await task;
+        return Get(task, "Result")!;
+    }
+
+    static int Count(object page, string list) => ((IList)Get(page, list)!).Count;
+    static List<object> Messages(object page) => ((IEnumerable)Get(page, "Messages")!).Cast<object>().ToList();
+    static List<string> Texts(object page) => Messages(page).Select(m => (string)Get(m, "Message")!).ToList();
+}
