@@ -167,7 +167,7 @@ public class GroupChatTests
     {
         if (file != null)
         {
-            Set(d.Platform, "PickedFilePath", file);
+            d.Platform.GetProperty("PickedFilePath")!.SetValue(null, file);
             await d.Tap(page, "OnAttachFileClicked");
             await d.Until(() => (bool)Get(Get(page, "AttachmentPreview")!, "IsVisible")!, "the attachment preview");
         }

@@ -48,16 +48,14 @@ namespace Terminus.BLL.Services.GroupChatInvitesServices
                     var user = await _dbContext.Users
                         .FindAsync(model.RealInviterId.Value);
 
-                    if (user != null)
-                        newInvite.Inviter = user;
+                    newInvite.Inviter = user ?? model.Inviter;
                 }
                 if (model.RealRecipientId.HasValue)
                 {
                     var user = await _dbContext.Users
                         .FindAsync(model.RealRecipientId.Value);
 
-                    if (user != null)
-                        newInvite.Recipient = user;
+                    newInvite.Recipient = user ?? model.Recipient;
                 }
 
                 await _dbContext.GroupChatInvites.AddAsync(newInvite);

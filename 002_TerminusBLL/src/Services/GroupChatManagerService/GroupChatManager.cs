@@ -210,10 +210,7 @@ namespace Terminus.BLL.Services.GroupChatManagerService
                         SentAt = model.SentAt,
                     };
 
-                    if (u != null)
-                    {
-                        newMessage.Sender = u;
-                    }
+                    newMessage.Sender = u ?? model.Sender;
 
                     if (model.Attachment != null)
                     {
