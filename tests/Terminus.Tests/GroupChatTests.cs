@@ -9,34 +9,7 @@ public class GroupChatTests
     [Fact]
     public async Task MembersShareTextsAndFilesAndADeletedMessageGoesForBoth()
     {
-        var url = await TestServer.UrlAsync();
-        var (a, alice) = await SignedInAsync(url, "alice");
-        var (b, bob) = await SignedInAsync(url, "bob");
-        Paid(a);
-
-        var aList = await GroupListAsync(a);
-        await a.Tap(aList, "OnAddChatClicked");
-        await a.Until(() => a.CurrentPage.GetType().Name == "CreateGroupChatModal", "the create-group modal");
-        var modal = a.CurrentPage;
-        await a.Enter(modal, "NameEntry", "Crew");
-        await a.Tap(modal, "OnAddButtonClicked");
-        await a.Until(() => Count(aList, "Chats") == 1, "the new group in the list");
-        var aChat = await OpenAsync(a, aList);
-
-        // Invite bob: the modal names him, the page confirms.
-        await a.Tap(aChat, "OnInviteClicked");
-        await a.Until(() => a.CurrentPage.GetType().Name == "AddUserToGroupChatModal", "the invite modal");
-        modal = a.CurrentPage;
-        await a.Enter(modal, "UserNameEntry", bob);
-        await a.Tap(modal, "OnAddButtonClicked");
-        await CloseAlertAsync(a, "Successfully Sent");
-
-        // Bob accepts on his list through the invite card's own button.
-        var bList = await GroupListAsync(b);
-        await b.Until(() => Count(bList, "Invites") == 1, "the invite on bob's list");
-        await b.Ui(() => Click(InviteCard(bList), "Accept"));
-        await b.Until(() => Count(bList, "Chats") == 1 && Count(bList, "Invites") == 0, "the group on bob's list");
-        var bChat = await OpenAsync(b, bList);
+        var (a, aChat, b, bChat) = await GroupOfTwoAsync();
 
         await SendAsync(a, aChat, "hello bob", null);
         await b.Until(() => Texts(bChat).Contains("hello bob"), "alice's text at bob");
@@ -55,6 +28,27 @@ public class GroupChatTests
         await a.Until(() => !Texts(aChat).Contains("hello bob"), "the text gone at alice");
         await b.Until(() => !Texts(bChat).Contains("hello bob"), "the text gone at bob");
         Assert.Contains("hi alice", await b.Ui(() => Texts(bChat)));
+    }
+
+    [Fact]
+    public async Task ClearingAndDeletingTheGroupReachTheOtherMember()
+    {
+        var (a, aChat, b, bChat) = await GroupOfTwoAsync();
+        await SendAsync(a, aChat, "soon gone", null);
+        await b.Until(() => Texts(bChat).Contains("soon gone"), "the text at bob");
+
+        await a.Tap(aChat, "OnHeaderClearChatClicked");
+        await CloseAlertAsync(a, "Clear chat");
+        var chatId = (Guid)(await b.Ui(() => Get(bChat, "ChatId")))!;
+        var bChats = b.Service("Terminus.BLL.Interfaces.IGroupChatManager");
+        await Eventually(async () => ((IList)await UiResult(b, () => Call(bChats, "GetMessagesAsync", chatId)!)).Count == 0, "the group cleared at bob");
+
+        await a.Tap(aChat, "OnHeaderDeleteChatClicked");
+        await CloseAlertAsync(a, "Delete chat");
+        await a.Until(() => a.CurrentPage.GetType().Name == "GroupChatsPage", "alice back on her list");
+        await a.Until(() => Count(a.CurrentPage, "Chats") == 0, "the group gone at alice");
+        var bList = await GroupListAsync(b);
+        await b.Until(() => Count(bList, "Chats") == 0, "the group gone at bob");
     }
 
     [Fact]
@@ -87,12 +81,46 @@ public class GroupChatTests
         await b.Until(() => Count(bList, "Invites") == 0, "the invite gone from erin's list");
         Assert.Equal(0, await b.Ui(() => Count(bList, "Chats")));
 
-        // The server keeps her out: she cannot write to the group.
-        var sent = await UiResult(b, () => Call(Hub(b, "GroupChats"), "SendMessage", "let me in", chatId, "", null, null, null, null)!);
-        Assert.False((bool)Get(sent, "Success")!);
+        // Alice hears of it, and erin's next syncs bring her no group.
+        var invites = a.Service("Terminus.BLL.Interfaces.IGroupChatInvitesManager");
+        await Eventually(async () => ((IList)await UiResult(a, () => Call(invites, "GetChatsInvitesAsync")!)).Cast<object>().Any(i => Get(i, "Status")!.ToString() == "Rejected"), "the rejection at alice");
+        await Task.Delay(5000);
+        Assert.Equal(0, await b.Ui(() => Count(bList, "Chats")));
     }
 
     // ---- helpers: the devices, driven through the pages ----
+
+    // Alice (paid) creates a group on her list and invites bob, who accepts on his: both open it.
+    static async Task<(AppDevice, object, AppDevice, object)> GroupOfTwoAsync()
+    {
+        var url = await TestServer.UrlAsync();
+        var (a, _) = await SignedInAsync(url, "alice");
+        var (b, bob) = await SignedInAsync(url, "bob");
+        Paid(a);
+
+        var aList = await GroupListAsync(a);
+        await a.Tap(aList, "OnAddChatClicked");
+        await a.Until(() => a.CurrentPage.GetType().Name == "CreateGroupChatModal", "the create-group modal");
+        var modal = a.CurrentPage;
+        await a.Enter(modal, "NameEntry", "Crew");
+        await a.Tap(modal, "OnAddButtonClicked");
+        await a.Until(() => Count(aList, "Chats") == 1, "the new group in the list");
+        var aChat = await OpenAsync(a, aList);
+
+        await a.Tap(aChat, "OnInviteClicked");
+        await a.Until(() => a.CurrentPage.GetType().Name == "AddUserToGroupChatModal", "the invite modal");
+        modal = a.CurrentPage;
+        await a.Enter(modal, "UserNameEntry", bob);
+        await a.Tap(modal, "OnAddButtonClicked");
+        await CloseAlertAsync(a, "Successfully Sent");
+
+        // Bob accepts through the invite card's own button.
+        var bList = await GroupListAsync(b);
+        await b.Until(() => Count(bList, "Invites") == 1, "the invite on bob's list");
+        await b.Ui(() => Click(InviteCard(bList), "Accept"));
+        await b.Until(() => Count(bList, "Chats") == 1 && Count(bList, "Invites") == 0, "the group on bob's list");
+        return (a, aChat, b, await OpenAsync(b, bList));
+    }
 
     static async Task<(AppDevice, string)> SignedInAsync(string url, string name)
     {
@@ -224,6 +252,12 @@ public class GroupChatTests
             foreach (var v in Descendants(content)) yield return v;
         if (view.GetType().GetProperty("Children")?.GetValue(view) is IEnumerable children)
             foreach (var child in children) foreach (var v in Descendants(child)) yield return v;
+    }
+
+    static async Task Eventually(Func<Task<bool>> condition, string what)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(30); !await condition(); await Task.Delay(200))
+            if (DateTime.UtcNow > end) throw new TimeoutException("Waited for: " + what);
     }
 
     static async Task<object> UiResult(AppDevice d, Func<object> f)

@@ -760,7 +760,8 @@ namespace Terminus.BLL.Services.GroupChatsHubService
                 return new TeldevikResult("Error updating Group chat invite status.");
             }
 
-            await _chatManager.ChangeChatStatusAsync(result.Data);
+            invite.Status = InviteStatus.Rejected;
+            await _chatInvitesManager.ChangeChatInviteStatusAsync(invite);
 
             NotifySubscribers("groupChatsInvite", "Success");
 
@@ -779,12 +780,12 @@ namespace Terminus.BLL.Services.GroupChatsHubService
                 var localChats = await _chatManager.GetChatsAsync();
 
                 var chatsWithCreatedState = localChats
-                    .Where(chat => chat.StateStatus == StateStatus.New || chat.Messages.Any(m => m.StateStatus == StateStatus.New))
+                    .Where(chat => chat.StateStatus == StateStatus.Local || chat.Messages.Any(m => m.StateStatus == StateStatus.Local))
                     .Select(chat => new GroupChatDTO
                     {
                         Id = chat.Id,
                         Messages = chat.Messages
-                            .Where(m => m.StateStatus == StateStatus.New && !_syncGroupMessageRegistry.IsProcessing(m.Id))
+                            .Where(m => m.StateStatus == StateStatus.Local && !_syncGroupMessageRegistry.IsProcessing(m.Id))
                             .Select(m => new GroupChatMessageDTO(m))
                             .ToList(),
                         ParticipantPublicKey = chat.ParticipantPublicKey,
@@ -985,7 +986,7 @@ namespace Terminus.BLL.Services.GroupChatsHubService
                 var localChatsInvites = await _chatInvitesManager.GetChatsInvitesAsync();
 
                 var invitesWithCreatedState = localChatsInvites
-                    .Where(invite => invite.StateStatus == StateStatus.New)
+                    .Where(invite => invite.StateStatus == StateStatus.Pending)
                     .ToList();
 
                 var invitesListResult = await _multiServiceSend.SendRequest<List<GroupChatInvite>, List<GroupChatInvite>>(invitesWithCreatedState, "/MultiUserChats/GetAllChatsInvites");
