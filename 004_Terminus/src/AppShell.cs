@@ -31,11 +31,11 @@ public class AppShell : Shell
 
         Items.Add(Content<MainPage>("MainPage", null));
         Items.Add(Content<IntroPage>("IntroPage", null));
-        // ChatsPage and GroupChatsPage join these tabs with their issues.
         Items.Add(new TabBar
         {
             Items =
             {
+                Content<ChatsPage>("ChatsPage", "Chats"),
                 Content<GroupChatsPage>("GroupChatsPage", "Group chats"),
                 Content<MailsPage>("MailsPage", "Mail"),
                 Content<CallsPage>("CallsPage", "Calls"),
@@ -47,6 +47,7 @@ public class AppShell : Shell
         Items.Add(new MenuItem { Text = "Logout", Command = new Command(async () => await OnLogout()) });
 
         Routing.RegisterRoute(nameof(AuthPage), typeof(AuthPage));
+        Routing.RegisterRoute(nameof(RegPage), typeof(RegPage));
         Routing.RegisterRoute(nameof(PrivateChatDevicesPage), typeof(PrivateChatDevicesPage));
         Routing.RegisterRoute(nameof(GroupChatPage), typeof(GroupChatPage));
 
@@ -67,6 +68,7 @@ public class AppShell : Shell
         {
             await GoToAsync("//ChatsPage", false);
             await LoadUserData();
+            _mergeService.StartTasks();
         }
         else
         {

@@ -126,37 +126,7 @@ public class GroupChatTests
     {
         var user = name + "-" + Guid.NewGuid().ToString("N")[..8];
         var d = await AppDevice.StartAsync(url);
-        await d.Until(() => d.CurrentPage.GetType().Name == "IntroPage", "the intro");
-
-        // Registers through the app's own services, as a sign-up does.
-        var keys = (Task)Call(d.Service("Terminus.BLL.Interfaces.IKeysManager"), "GenerateKeysAsync")!;
-        await keys;
-        var (publicKey, privateKey) = ((string, string))Get(keys, "Result")!;
-        var encryption = d.Service("Terminus.BLL.Interfaces.Encryption.IEncryptionService");
-        var model = Activator.CreateInstance(d.Type("Terminus.DAL.Models.LocalModels.Authentication.RegisterModel"))!;
-        Set(model, "UserName", user);
-        Set(model, "Password", "secret-1");
-        Set(model, "FullName", name);
-        Set(model, "PublicKey", publicKey);
-        Set(model, "PrivateKey", encryption.GetType().GetMethod("Encrypt")!.MakeGenericMethod(typeof(string)).Invoke(encryption, [privateKey]));
-        Set(model, "DeviceId", d.DeviceId);
-        var api = d.Service("Terminus.BLL.Interfaces.IApiService");
-        var send = api.GetType().GetMethod("SendRequestAsync")!.MakeGenericMethod(model.GetType(), d.Type("Terminus.DAL.Models.LocalModels.Authentication.AuthData"));
-        var global = d.Static("Terminus.Settings.Settings.GlobalSettings", "Instance")!;
-        await (Task)send.Invoke(api, [(string)Get(global, "API_AUTH")! + "Register", model])!;
-
-        // Logs in through the login page.
-        var shell = d.Static("Microsoft.Maui.Controls.Shell", "Current")!;
-        await d.UiAsync(() => (Task)Call(shell, "InitializeAfterIntro")!);
-        await d.Until(() => d.CurrentPage.GetType().Name == "AuthPage", "the login page");
-        var auth = d.CurrentPage;
-        await d.Enter(auth, "UsernameEntry", user);
-        await d.Enter(auth, "PasswordEntry", "secret-1");
-        await d.Tap(auth, "OnLoginClicked");
-        // TEMP until the ChatsPage tab lands: the login's navigation to //ChatsPage fails, so its last steps run here.
-        await d.Until(() => (bool)Get(Get(auth, "AuthErrorLabel")!, "IsVisible")!, "TEMP login attempt");
-        try { await UiResult(d, () => Call(d.Service("Terminus.BLL.Interfaces.IAuthManager"), "GetUserData")!); } catch { }
-        await d.UiAsync(() => (Task)Call(d.Service("Terminus.BLL.Interfaces.IMergeService"), "StartTasks")!);
+        await d.SignUpAsync(user, "secret-1");
         return (d, user);
     }
 
