@@ -11,14 +11,15 @@ public class GroupChatTests
     {
         var (a, aChat, b, bChat) = await GroupOfTwoAsync();
 
+        // Files (the first message of the group among them): each side sends one and the other
+        // opens it, decrypted byte for byte.
+        await ExchangeFileAsync(a, aChat, b, bChat, "from alice");
+        await ExchangeFileAsync(b, bChat, a, aChat, "from bob");
+
         await SendAsync(a, aChat, "hello bob", null);
         await b.Until(() => Texts(bChat).Contains("hello bob"), "alice's text at bob");
         await SendAsync(b, bChat, "hi alice", null);
         await a.Until(() => Texts(aChat).Contains("hi alice"), "bob's text at alice");
-
-        // Files: each side sends one and the other opens it, decrypted byte for byte.
-        await ExchangeFileAsync(a, aChat, b, bChat, "from alice");
-        await ExchangeFileAsync(b, bChat, a, aChat, "from bob");
 
         // Alice deletes her text by its swipe item: it goes on both sides.
         var mine = await a.Ui(() => Messages(aChat).First(m => (string)Get(m, "Message")! == "hello bob"));

@@ -59,7 +59,7 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
         {
             if (Messages == null || Messages.Count == 0)
             {
-                var fullMessages = await _chatManager.GetMessagesAsync(ChatId, skip: 0, take: PageSize);
+                var fullMessages = await _chatManager.GetMessagesForChatAsync(ChatId, skip: 0, take: PageSize);
                 if (fullMessages.Count > 0)
                 {
                     Messages = new ObservableCollection<GroupMessageViewModel>(fullMessages.Select(m => new GroupMessageViewModel(m)));
