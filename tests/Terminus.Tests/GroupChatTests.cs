@@ -53,12 +53,24 @@ public class GroupChatTests
     }
 
     [Fact]
-    public async Task UnpaidAddingAGroupOpensTheSubscriptionModalAndCreatesNothing()
+    public async Task WithoutASubscriptionOnThisDeviceAddingAGroupOpensItsModalAndCreatesNothing()
     {
         var (a, _) = await SignedInAsync(await TestServer.UrlAsync(), "carol");
         var list = await GroupListAsync(a);
+
+        // Unpaid: the subscription modal.
         await a.Tap(list, "OnAddChatClicked");
         await a.Until(() => a.CurrentPage.GetType().Name == "SubscriptionExpiredModal", "the subscription modal");
+        await a.Tap(a.CurrentPage, "CloseModal");
+        await a.Until(() => a.CurrentPage.GetType().Name == "GroupChatsPage", "the list again");
+
+        // Paid, but on another device: the transfer modal.
+        var user = a.Static("Terminus.Settings.Settings.UserSettings", "Instance")!;
+        Set(user, "IS_ACTIVE_SUB", true);
+        Set(user, "SUB_DEVICE_ID", "another-device");
+        await a.Tap(list, "OnAddChatClicked");
+        await a.Until(() => a.CurrentPage.GetType().Name == "TransferSubscriptionModal", "the transfer modal");
+
         Assert.Empty((IList)await UiResult(a, () => Call(a.Service("Terminus.BLL.Interfaces.IGroupChatManager"), "GetChatsAsync")!));
         Assert.Equal(0, await a.Ui(() => Count(list, "Chats")));
     }
