@@ -53,6 +53,22 @@ public class GroupChatTests
     }
 
     [Fact]
+    public async Task WithoutTheHubTheSyncBringsAMemberNewAndDeletedMessages()
+    {
+        var (a, aChat, b, bChat) = await GroupOfTwoAsync();
+        var hub = b.Service("Terminus.BLL.Interfaces.ICentralHubClient");
+        await b.UiAsync(async () => { await (Task)Call(hub, "ClosedManuallyAsync", true)!; await (Task)Call(hub, "StopAsync")!; });
+
+        await SendAsync(a, aChat, "while you were away", null);
+        await b.Until(() => Texts(bChat).Contains("while you were away"), "the text through the sync");
+
+        var sent = await a.Ui(() => Messages(aChat).First(m => (string)Get(m, "Message")! == "while you were away"));
+        await a.UiAsync(() => (Task)Call(Hub(a, "Removal"), "DeleteGroupChatMessage", Get(Get(sent, "Model")!, "ChatId"), Get(sent, "Id"))!);
+        await b.Until(() => !Texts(bChat).Contains("while you were away"), "the deletion through the sync");
+        Assert.False((bool)Get(hub, "IsConnected")!);
+    }
+
+    [Fact]
     public async Task WithoutASubscriptionOnThisDeviceAddingAGroupOpensItsModalAndCreatesNothing()
     {
         var (a, _) = await SignedInAsync(await TestServer.UrlAsync(), "carol");
