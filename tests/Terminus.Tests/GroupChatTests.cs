@@ -179,10 +179,14 @@ public class GroupChatTests
 
     static async Task<object> OpenAsync(AppDevice d, object list)
     {
+        // A tap on the first row, as the list's XAML template builds it.
         await d.Ui(() =>
         {
-            var chat = ((IList)Get(list, "Chats")!)[0]!;
-            return Call(list, "OnChatTapped", null, Activator.CreateInstance(d.Type("Microsoft.Maui.Controls.TappedEventArgs"), chat));
+            var view = Descendants(Get(list, "Content")!).First(v => v.GetType().Name == "CollectionView" && v != Get(list, "InvitesView"));
+            var row = Call(Get(view, "ItemTemplate")!, "CreateContent")!;
+            Set(row, "BindingContext", ((IList)Get(list, "Chats")!)[0]);
+            var tappable = Descendants(row).First(v => ((IList)Get(v, "GestureRecognizers")!).Count > 0);
+            return Call(((IList)Get(tappable, "GestureRecognizers")!)[0]!, "SendTapped", tappable, null);
         });
         await d.Until(() => d.CurrentPage.GetType().Name == "GroupChatPage", "the group chat page");
         var page = d.CurrentPage;
