@@ -5,6 +5,7 @@
 using Terminus.BLL.Interfaces;
 using Terminus.Pages.Auth;
 using Terminus.Pages.GroupChats;
+using Terminus.Pages.Call;
 using Terminus.Pages.Main;
 using Terminus.Pages.Support;
 using Terminus.Settings.Settings;
@@ -50,6 +51,7 @@ public class AppShell : Shell
         Routing.RegisterRoute(nameof(RegPage), typeof(RegPage));
         Routing.RegisterRoute(nameof(PrivateChatDevicesPage), typeof(PrivateChatDevicesPage));
         Routing.RegisterRoute(nameof(GroupChatPage), typeof(GroupChatPage));
+        Routing.RegisterRoute(nameof(CallPage), typeof(CallPage));
 
         Dispatcher.Dispatch(async () => await InitializeAsync());
     }
@@ -74,6 +76,15 @@ public class AppShell : Shell
         {
             await GoToAsync("//IntroPage", false);
         }
+    }
+
+    // A 401, the hub's "User not found" and the start's failed user data can all send the user to
+    // the login page at once: it opens once.
+    protected override void OnNavigating(ShellNavigatingEventArgs args)
+    {
+        base.OnNavigating(args);
+        if (CurrentPage is AuthPage && args.Target.Location.OriginalString.EndsWith("/AuthPage"))
+            args.Cancel();
     }
 
     public async Task InitializeAfterIntro()
