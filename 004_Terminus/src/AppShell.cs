@@ -5,6 +5,7 @@
 using Terminus.BLL.Interfaces;
 using Terminus.Pages.Auth;
 using Terminus.Pages.Chat;
+using Terminus.Pages.GroupChats;
 using Terminus.Pages.Call;
 using Terminus.Pages.Main;
 using Terminus.Pages.Support;
@@ -32,12 +33,12 @@ public class AppShell : Shell
 
         Items.Add(Content<MainPage>("MainPage", null));
         Items.Add(Content<IntroPage>("IntroPage", null));
-        // GroupChatsPage joins these tabs with its issue.
         Items.Add(new TabBar
         {
             Items =
             {
                 Content<ChatsPage>("ChatsPage", "Chats"),
+                Content<GroupChatsPage>("GroupChatsPage", "Group chats"),
                 Content<MailsPage>("MailsPage", "Mail"),
                 Content<CallsPage>("CallsPage", "Calls"),
                 Content<GroupCallsPage>("GroupCallsPage", "Group calls"),
@@ -51,6 +52,7 @@ public class AppShell : Shell
         Routing.RegisterRoute(nameof(RegPage), typeof(RegPage));
         Routing.RegisterRoute(nameof(PrivateChatDevicesPage), typeof(PrivateChatDevicesPage));
         Routing.RegisterRoute(nameof(ChatPage), typeof(ChatPage));
+        Routing.RegisterRoute(nameof(GroupChatPage), typeof(GroupChatPage));
         Routing.RegisterRoute(nameof(CallPage), typeof(CallPage));
 
         Dispatcher.Dispatch(async () => await InitializeAsync());
