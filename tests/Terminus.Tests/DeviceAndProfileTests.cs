@@ -201,7 +201,7 @@ public class DeviceAndProfileTests
             await a.Until(() => a.CurrentPage == page, tab + " again");
         }
         foreach (var from in new[] { "//Profile", "//DeviceSettingsPage", "//MailsPage" })
-            foreach (var (handler, tab) in new[] { ("OnCallTapped", "CallsPage"), ("OnGroupCallTapped", "GroupCallsPage"), ("OnFlashTapped", "ChatsPage") })
+            foreach (var (handler, tab) in new[] { ("OnCallTapped", "CallsPage"), ("OnGroupCallTapped", "GroupCallsPage"), ("OnFlashTapped", "ChatsPage"), ("OnGFlashTapped", "GroupChatsPage") })
             {
                 await GoToAsync(a, from);
                 await a.Until(() => "//" + a.CurrentPage.GetType().Name == from, from);
