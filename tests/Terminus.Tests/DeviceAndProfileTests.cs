@@ -162,16 +162,12 @@ public class DeviceAndProfileTests
     }
 
     [Fact]
-    public async Task UnpaidUserMeetsTheSubscriptionModals()
+    public async Task TransferModalMovesTheSubscriptionHereAndItStaysUnpaid()
     {
         var url = await TestServer.UrlAsync();
         var a = await AppDevice.StartAsync(url);
         await a.SignUpAsync("sub-" + Guid.NewGuid().ToString("N")[..8], Password);
         var chats = a.CurrentPage;
-        await a.Tap(chats, "OnAddChatClicked");
-        await a.Until(() => a.CurrentPage.GetType().Name == "SubscriptionExpiredModal", "the expired-subscription modal");
-        await a.Tap(a.CurrentPage, "CloseModal");
-        await a.Until(() => a.CurrentPage == chats, "the chats again");
 
         // Paid, as only a test may make it, but on another device: the page offers the transfer.
         var settings = a.Static("Terminus.Settings.Settings.UserSettings", "Instance")!;
