@@ -198,7 +198,8 @@ public class PrivateChatTests
     static async Task<object> OpenChatAsync(AppDevice d, Guid chatId)
     {
         var list = d.CurrentPage;
-        var chat = await FirstAsync(d, list, "Chats", c => (Guid)AppDevice.Get(c, "Id")! == chatId, "the chat in the list");
+        var chat = await FirstAsync(d, list, "Chats", c => (Guid)AppDevice.Get(c, "Id")! == chatId
+            && AppDevice.Get(c, "ChatStatus")!.ToString() == "Accepted", "the accepted chat in the list");
         await TapAsync(d, Row(list, "ChatsCollection", chat));
         await d.Until(() => d.CurrentPage.GetType().Name == "ChatPage" && AppDevice.Get(d.CurrentPage, "Chat") != null, "the chat page");
         return d.CurrentPage;
