@@ -147,7 +147,7 @@ public sealed class AppDevice
     }
 
     /// <summary>Signs a new user up through the intro, the login page and RegPage, as a user does;
-    /// returns once the app shows the chats tab with the hub connected.</summary>
+    /// returns once the app shows the chats tab with the hub connected and the user data read.</summary>
     public async Task SignUpAsync(string userName, string password)
     {
         var login = await LoginPageAsync();
@@ -162,7 +162,7 @@ public sealed class AppDevice
     }
 
     /// <summary>Logs an existing user in through the login page; returns once the app shows the
-    /// chats tab with the hub connected.</summary>
+    /// chats tab with the hub connected and the user data read.</summary>
     public async Task LogInAsync(string userName, string password)
     {
         var login = await LoginPageAsync();
@@ -187,6 +187,8 @@ public sealed class AppDevice
         await Until(() => CurrentPage.GetType().Name == "ChatsPage", "the chats tab");
         var hub = Service("Terminus.BLL.Interfaces.ICentralHubClient");
         await Until(() => (bool)Get(hub, "IsConnected")!, "the hub connection");
+        // The login's last step reads the user data (the subscription among it) after the tab shows.
+        await Until(() => Static("Terminus.Settings.Settings.UserSettings", "Instance") is { } user && Get(user, "SUB_DEVICE_ID") != null, "the user data");
     }
 
     public static object? Get(object target, string member)
