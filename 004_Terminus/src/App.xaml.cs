@@ -67,6 +67,7 @@ public partial class App : Application
         Settings.Settings.AppStateTracker.Instance.OnAppResumed();
 
         await CheckSettings();
+        await _serviceProvider.GetRequiredService<INetworkMonitor>().StartMonitoring();
 
         if (await _authManagerService.IsAuthenticatedAsync())
         {

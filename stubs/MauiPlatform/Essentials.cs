@@ -1,9 +1,12 @@
 // Stand-ins for the Essentials that a device platform supplies and plain net10.0 lacks:
 // secure storage (a JSON file), the app's folders, the file picker (a set path), the launcher
-// (records what it was asked to open), vibration (no motor) and the display (a virtual screen).
+// (records what it was asked to open), vibration (no motor), the display (a virtual screen) and
+// connectivity (this machine's network state).
+using System.Net.NetworkInformation;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
+using Microsoft.Maui.Networking;
 using Microsoft.Maui.Storage;
 
 namespace Terminus.Stubs;
@@ -90,4 +93,15 @@ sealed class VirtualDisplay : IDeviceDisplay
     public bool KeepScreenOn { get; set; }
     public DisplayInfo MainDisplayInfo { get; } = new(1920, 1080, 1, DisplayOrientation.Landscape, DisplayRotation.Rotation0);
     public event EventHandler<DisplayInfoChangedEventArgs>? MainDisplayInfoChanged { add { } remove { } }
+}
+
+sealed class MachineConnectivity : IConnectivity
+{
+    public NetworkAccess NetworkAccess => NetworkInterface.GetIsNetworkAvailable() ? NetworkAccess.Internet : NetworkAccess.None;
+    public IEnumerable<ConnectionProfile> ConnectionProfiles => [];
+
+    public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged;
+
+    public MachineConnectivity() =>
+        NetworkChange.NetworkAvailabilityChanged += (_, _) => ConnectivityChanged?.Invoke(this, new(NetworkAccess, ConnectionProfiles));
 }

@@ -14,6 +14,7 @@ using Microsoft.Maui.Devices;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Hosting;
+using Microsoft.Maui.Networking;
 using Microsoft.Maui.Storage;
 
 namespace Terminus.Stubs;
@@ -52,6 +53,7 @@ public static class MauiPlatform
         SetInternal(typeof(Launcher), "SetDefault", new RecordingLauncher());
         SetInternal(typeof(Vibration), "SetDefault", new NoVibration());
         SetInternal(typeof(DeviceDisplay), "SetCurrent", new VirtualDisplay());
+        SetInternal(typeof(Connectivity), "SetCurrent", new MachineConnectivity());
 
         var harmony = new Harmony("Terminus.Stubs.MauiPlatform");
         foreach (var name in new[] { "PlatformImageFileType", "PlatformPngFileType", "PlatformJpegFileType", "PlatformVideoFileType", "PlatformPdfFileType" })

@@ -10,10 +10,15 @@ public class CallTests
         var callerPage = await CallAsync(a, b, bName, "OnVideoCallUserTapped");
         var calleePage = b.CurrentPage;
         Assert.Equal("video", AppDevice.Get(callerPage, "CallMediaType"));
+        // Both sides ring, from the app's own sound files, until the call is accepted.
+        await a.Until(() => AppDevice.Get(callerPage, "_ringPlayer") is { } ring && (bool)AppDevice.Get(ring, "IsPlaying")!, "the caller's ring");
+        await b.Until(() => AppDevice.Get(calleePage, "_ringPlayer") is { } ring && (bool)AppDevice.Get(ring, "IsPlaying")!, "the callee's ring");
 
         await b.Tap(calleePage, "AcceptIncomingCall");
         await a.Until(() => AppDevice.Get(callerPage, "_pageState")!.ToString() == "Active"
             && !(bool)AppDevice.Get(AppDevice.Get(callerPage, "WaitingOverlay")!, "IsVisible")!, "the caller's page goes active");
+        Assert.Null(AppDevice.Get(callerPage, "_ringPlayer"));
+        Assert.Null(AppDevice.Get(calleePage, "_ringPlayer"));
 
         // The caller's media key reaches the callee's page through the server, and back on accept.
         Assert.NotNull(AppDevice.Get(calleePage, "SessionKey"));

@@ -291,7 +291,7 @@ public partial class ChatPage : global::Microsoft.Maui.Controls.ContentPage, glo
 			var grid = new Grid { BackgroundColor = Color.FromArgb("#01000000") };
 			var tap = new TapGestureRecognizer();
 			tap.Tapped += root.OnOpenAttachmentClicked;
-			// As with the swipe item, the message item goes to OnAttachmentTapped as the
+			// As with the swipe item, the message item goes to OnOpenAttachmentClicked as the
 			// parameter, and the handler opens the attachment from it.
 			tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
 			grid.GestureRecognizers.Add(tap);

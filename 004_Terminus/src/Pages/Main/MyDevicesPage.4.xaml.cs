@@ -14,7 +14,7 @@ namespace Terminus.Pages.Main;
 /// </summary>
 public partial class MyDevicesPage : ContentPage
 {
-#if MYDEVICESPAGEMODEL // noise: MyDevicesPageModel exists nowhere and this constructor builds no UI (see README)
+#if MYDEVICESPAGEMODEL // MyDevicesPageModel exists nowhere, and this constructor builds no UI (see README)
     /// <summary>
     /// Initializes a new instance of the MyDevicesPage class.
     /// </summary>
