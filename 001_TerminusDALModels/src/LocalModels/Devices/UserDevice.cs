@@ -20,7 +20,7 @@ namespace Terminus.DAL.Models.LocalModels.Devices
         public string? DeviceName { get; set; } = null;
 
         [NotMapped]
-        public virtual List<UserDTO> Users => new ();
+        public virtual List<UserDTO> Users { get; } = new ();
 
         public string UniqueId { get; set; } = null;
 
