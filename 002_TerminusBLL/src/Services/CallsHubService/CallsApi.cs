@@ -205,6 +205,8 @@ namespace Terminus.BLL.Services.CallsHubService
             catch (Exception ex)
             {
                 _notificationEventService.Notify("events", "Error rejecting video call by friend");
+                await _slackLogger.LogAsync($"{nameof(RejectVideoCallByFriend)}: {ex.Message}");
+                throw new Exception($"{nameof(RejectVideoCallByFriend)}. Error processing the message.");
             }
             return new TeldevikResult();
         }
@@ -361,7 +363,8 @@ namespace Terminus.BLL.Services.CallsHubService
 
                 if (!response.Success)
                 {
-                    _validationService.ProcessResult(response);
+                    await _validationService.ProcessResult(response);
+                    return;
                 }
 
                 CallSettings.Instance.CURRENT_CALL_ID = response.Data;
@@ -369,10 +372,11 @@ namespace Terminus.BLL.Services.CallsHubService
                 _notificationEventService.Notify("events", "Call friend");
 
             }
-            catch
+            catch (Exception ex)
             {
                 _notificationEventService.Notify("events", "Error on call friend");
                 await _slackLogger.LogAsync("Error on SendMessageAsync: " + username);
+                await _slackLogger.LogAsync("Error on CallFriendAsync: " + ex.Message);
             }
         }
 
@@ -413,7 +417,7 @@ namespace Terminus.BLL.Services.CallsHubService
 
                 if (!response.Success)
                 {
-                    _validationService.ProcessResult(response);
+                    await _validationService.ProcessResult(response);
                 }
 
                 _notificationEventService.Notify("events", "Accept call");
@@ -463,7 +467,7 @@ namespace Terminus.BLL.Services.CallsHubService
 
                 if (!response.Success)
                 {
-                    _validationService.ProcessResult(response);
+                    await _validationService.ProcessResult(response);
                 }
 
                 CallSettings.Instance.PREVIOUS_CALL_ID = CallSettings.Instance.CURRENT_CALL_ID;
@@ -504,7 +508,7 @@ namespace Terminus.BLL.Services.CallsHubService
 
                 if (!response.Success)
                 {
-                    _validationService.ProcessResult(response);
+                    await _validationService.ProcessResult(response);
                 }
 
                 CallSettings.Instance.PREVIOUS_CALL_ID = CallSettings.Instance.CURRENT_CALL_ID;
@@ -541,7 +545,7 @@ namespace Terminus.BLL.Services.CallsHubService
 
                 if (!response.Success)
                 {
-                    _validationService.ProcessResult(response);
+                    await _validationService.ProcessResult(response);
                 }
 
                 CallSettings.Instance.PREVIOUS_CALL_ID = CallSettings.Instance.CURRENT_CALL_ID;
@@ -651,7 +655,7 @@ namespace Terminus.BLL.Services.CallsHubService
 
                 if (!result.Success)
                 {
-                    _validationService.ProcessResult(result);
+                    await _validationService.ProcessResult(result);
                     return new TeldevikResult<PrivateCall>($"{nameof(ServerCallCheck)}. Error creating message on listener");
                 }
 
