@@ -808,7 +808,8 @@ public class PrivateChatsApi
         catch (Exception e)
         {
             _notificationEventService.Notify("events", "Error while fetching messages", 30);
-            return null;
+            await _slackLogger.LogAsync("Error while fetching messages: " + e.Message);
+            throw;
         }
     }
     
