@@ -60,7 +60,7 @@ namespace Terminus.BLL.Services.ConnectionServices.API
             {
                 if (!e.Success) 
                 { 
-                    _validationService.ProcessResult(e); 
+                    await _validationService.ProcessResult(e); 
                     return new TeldevikResult<RemovalEvent>();
                 }
 
@@ -89,7 +89,7 @@ namespace Terminus.BLL.Services.ConnectionServices.API
             {
                 if (!e.Success)
                 {
-                    _validationService.ProcessResult(e);
+                    await _validationService.ProcessResult(e);
                     return new TeldevikResult<RemovalEvent>();
                 }
 
@@ -117,7 +117,7 @@ namespace Terminus.BLL.Services.ConnectionServices.API
             {
                 if (!e.Success)
                 {
-                    _validationService.ProcessResult(e);
+                    await _validationService.ProcessResult(e);
                     return new TeldevikResult<RemovalEvent>();
                 }
 
@@ -145,7 +145,7 @@ namespace Terminus.BLL.Services.ConnectionServices.API
             {
                 if (!e.Success)
                 {
-                    _validationService.ProcessResult(e);
+                    await _validationService.ProcessResult(e);
                     return new TeldevikResult<RemovalEvent>();
                 }
 
@@ -174,7 +174,7 @@ namespace Terminus.BLL.Services.ConnectionServices.API
             {
                 if (!e.Success)
                 {
-                    _validationService.ProcessResult(e);
+                    await _validationService.ProcessResult(e);
                     return new TeldevikResult<RemovalEvent>();
                 }
 
@@ -203,7 +203,7 @@ namespace Terminus.BLL.Services.ConnectionServices.API
             {
                 if (!e.Success)
                 {
-                    _validationService.ProcessResult(e);
+                    await _validationService.ProcessResult(e);
                     return new TeldevikResult<RemovalEvent>();
                 }
 
@@ -237,14 +237,24 @@ namespace Terminus.BLL.Services.ConnectionServices.API
                 });
 
                 var newEvent = await _removalService.CreateEvent(chatId.Value, messageId.Value, RemovalEventType.OnPrivateMessageDeleted);
+                if (!newEvent.Success) { throw new InvalidOperationException("Private message removal event creation failed"); }
                 var resp = await _multiServiceSend.SendRequestMulty<RemovalEvent, RemovalEvent>(newEvent.Data, "DeletePrivateChatMessage", "/Removal/DeletePrivateChatMessage");
 
-                if (!resp.Success) { await _validationService.ProcessResult(resp); }
+                if (!resp.Success)
+                {
+                    await _validationService.ProcessResult(resp);
+                    await _chatManager.ChangeMessageStateStatusAsync(messageId.Value, StateStatus.Success);
+                    NotifySubscribers("privateMessages_status", new MessageStatusUpdate
+                    {
+                        MessageId = messageId.Value,
+                        Status = StateStatus.Success
+                    });
+                }
                 else
                 {
                     await _chatManager.DeletePrivateChatMessage(chatId.Value, messageId.Value);
+                    NotifySubscribers("privateMessages_remove", newEvent.Data);
                 }
-                NotifySubscribers("privateMessages_remove", newEvent.Data);
             }
             catch (Exception ex)
             {
@@ -274,14 +284,24 @@ namespace Terminus.BLL.Services.ConnectionServices.API
                 previousChatStatus = chatStatus;
 
                 var newEvent = await _removalService.CreateEvent(chatId, null, RemovalEventType.OnPrivateChatDeleted);
+                if (!newEvent.Success) { throw new InvalidOperationException("Private chat removal event creation failed"); }
                 var resp = await _multiServiceSend.SendRequestMulty<RemovalEvent, RemovalEvent>(newEvent.Data, "DeletePrivateChat", "/Removal/DeletePrivateChat");
 
-                if (!resp.Success) { await _validationService.ProcessResult(resp); }
+                if (!resp.Success)
+                {
+                    await _validationService.ProcessResult(resp);
+                    await _chatManager.ChangeChatStatusAsync(chatId, previousChatStatus);
+                    NotifySubscribers("privateChat_status", new ChatStatusUpdate
+                    {
+                        ChatId = chatId,
+                        Status = previousChatStatus
+                    });
+                }
                 else
                 {
                     await _chatManager.DeletePrivateChat(chatId);
+                    NotifySubscribers("chats", "Success");
                 }
-                NotifySubscribers("chats", "Success");
             }
             catch (Exception ex)
             {
@@ -312,6 +332,7 @@ namespace Terminus.BLL.Services.ConnectionServices.API
                 previousChatStatus = chatStatus;
 
                 var newEvent = await _removalService.CreateEvent(chatId, null, RemovalEventType.OnPrivateChatMessagesDeleted);
+                if (!newEvent.Success) { throw new InvalidOperationException("Private chat messages removal event creation failed"); }
                 var resp = await _multiServiceSend.SendRequestMulty<RemovalEvent, RemovalEvent>(newEvent.Data, "DeletePrivateChatMessages", "/Removal/DeletePrivateChatMessages");
 
                 if (!resp.Success) { await _validationService.ProcessResult(resp); }
@@ -352,14 +373,24 @@ namespace Terminus.BLL.Services.ConnectionServices.API
                 });
 
                 var newEvent = await _removalService.CreateEvent(chatId, messageId, RemovalEventType.OnGroupChatMessageDeleted);
+                if (!newEvent.Success) { throw new InvalidOperationException("Group message removal event creation failed"); }
                 var resp = await _multiServiceSend.SendRequestMulty<RemovalEvent, RemovalEvent>(newEvent.Data, "DeleteGroupChatMessage", "/Removal/DeleteGroupChatMessage");
 
-                if (!resp.Success) { await _validationService.ProcessResult(resp); }
+                if (!resp.Success)
+                {
+                    await _validationService.ProcessResult(resp);
+                    await _groupChatManager.ChangeMessageStateStatusAsync(messageId, StateStatus.Success);
+                    NotifySubscribers("groupRMessages_status", new MessageStatusUpdate
+                    {
+                        MessageId = messageId,
+                        Status = StateStatus.Success
+                    });
+                }
                 else
                 {
                     await _groupChatManager.DeleteGroupChatMessage(chatId, messageId);
+                    NotifySubscribers("groupMessages_remove", newEvent.Data);
                 }
-                NotifySubscribers("groupMessages_remove", newEvent.Data);
             }
             catch (Exception ex)
             {
@@ -390,9 +421,19 @@ namespace Terminus.BLL.Services.ConnectionServices.API
                 previousChatStatus = chatStatus;
                 await Task.Delay(1000);
                 var newEvent = await _removalService.CreateEvent(chatId, null, RemovalEventType.OnGroupChatDeleted);
+                if (!newEvent.Success) { throw new InvalidOperationException("Group chat removal event creation failed"); }
                 var resp = await _multiServiceSend.SendRequestMulty<RemovalEvent, RemovalEvent>(newEvent.Data, "DeleteGroupChat", "/Removal/DeleteGroupChat");
 
-                if (!resp.Success) { await _validationService.ProcessResult(resp); }
+                if (!resp.Success)
+                {
+                    await _validationService.ProcessResult(resp);
+                    await _groupChatManager.ChangeChatStatusAsync(chatId, previousChatStatus);
+                    NotifySubscribers("groupChat_status", new ChatStatusUpdate
+                    {
+                        ChatId = chatId,
+                        Status = previousChatStatus
+                    });
+                }
                 else 
                 { 
                     await _groupChatManager.DeleteGroupChat(chatId); 
@@ -430,6 +471,7 @@ namespace Terminus.BLL.Services.ConnectionServices.API
                 previousChatStatus = chatStatus;
                 await Task.Delay(1000);
                 var newEvent = await _removalService.CreateEvent(chatId, null, RemovalEventType.OnGroupChatMessagesDeleted);
+                if (!newEvent.Success) { throw new InvalidOperationException("Group chat messages removal event creation failed"); }
                 var resp = await _multiServiceSend.SendRequestMulty<RemovalEvent, RemovalEvent>(newEvent.Data, "DeleteGroupChatMessages", "/Removal/DeleteGroupChatMessages");
 
                 if (!resp.Success) { await _validationService.ProcessResult(resp); }
