@@ -156,8 +156,8 @@ namespace Terminus.BLL.Services.GroupChatInvitesServices
             }
             catch (Exception ex)
             {
-                _slackLogger.LogAsync("An error occurred while creating the chat: " + ex.Message);
-                throw new Exception("Error creating the chat.");
+                await _slackLogger.LogAsync("An error occurred while creating the chat: " + ex.Message);
+                throw;
             }
         }
         public async Task<TeldevikResult<GroupChatInvite>> ChangeChatInviteStateStatusAsync(GroupChatInvite model)
@@ -186,8 +186,8 @@ namespace Terminus.BLL.Services.GroupChatInvitesServices
             }
             catch (Exception ex)
             {
-                _slackLogger.LogAsync("An error occurred while creating the chat: " + ex.Message);
-                throw new Exception("Error creating the chat.");
+                await _slackLogger.LogAsync("An error occurred while creating the chat: " + ex.Message);
+                throw;
             }
         }
 
