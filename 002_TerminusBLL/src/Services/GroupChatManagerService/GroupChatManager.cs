@@ -154,7 +154,7 @@ namespace Terminus.BLL.Services.GroupChatManagerService
             await using var _dbContext = await _dbFactory.CreateDbContextAsync();
 
             return (await _dbContext.GroupChats
-                .Where(chat => chat.ChatOwnerId == UserSettings.Instance.CURRENT_USER_ID)
+                .Where(chat => chat.Participants.Any(p => p.RealUserId == UserSettings.Instance.CURRENT_USER_ID))
                 .Include(chat => chat.Messages)
                 .AsNoTracking()
                 .ToListAsync())
@@ -523,7 +523,7 @@ namespace Terminus.BLL.Services.GroupChatManagerService
                     return;
                 }
 
-                var updated = false;
+                var updated = new HashSet<Guid?>();
 
                 foreach (var message in messages)
                 {
@@ -568,10 +568,9 @@ namespace Terminus.BLL.Services.GroupChatManagerService
                         if (NavigationSettings.Instance.CURRENT_CHAT_ID != message.ChatId ||
                             NavigationSettings.Instance.CURRENT_CHAT_ID == null)
                         {
-                            if (!updated)
+                            if (updated.Add(message.ChatId))
                             {
                                 await ChangeUpdatedChat(message.ChatId.ToString()!, true);
-                                updated = true;
                             }
                         }
 
