@@ -65,7 +65,7 @@ namespace Terminus.BLL.Services.MergeService
         public async Task StartTasks()
         {
             await _hubClient.ClosedManuallyAsync(false);
-            _hubClient.ProceedConnection();
+            await _hubClient.ProceedConnection();
 
             _hubClient.MultiDevice.SyncDevicesList();
             _pollingService.Start();
@@ -81,7 +81,7 @@ namespace Terminus.BLL.Services.MergeService
         public async Task StopTasks()
         {
             await _hubClient.ClosedManuallyAsync(true);
-            _hubClient.StopAsync();
+            await _hubClient.StopAsync();
 
             _pollingService.Stop();
             _pollingUserAvatarService.Stop();
