@@ -35,7 +35,15 @@ namespace Terminus.BLL.Services.NetworkMonitor
         {
             if (e.NetworkAccess == NetworkAccess.Internet)
             {
-                _mergeService?.StartTasks();
+                try
+                {
+                    if (_mergeService != null)
+                        await _mergeService.StartTasks();
+                }
+                catch (Exception ex)
+                {
+                    await _slackLogger.LogAsync($"Failed to start tasks: {ex.Message}");
+                }
                 _notificationEventService.Notify("events", "Connectivity changed to online.");
             }
             else
