@@ -10,6 +10,7 @@ namespace Terminus.BLL.Services.NotificationEventService
     {
         // Dictionary to hold subscribers for different message types (e.g., userId or route name)
         private readonly Dictionary<string, Action<object>> _callbacks = new();
+        private readonly object _callbacksLock = new();
         private readonly ISlackLogger _slackLogger;
 
         public NotificationEventService(ISlackLogger slackLogger)
@@ -33,7 +34,10 @@ namespace Terminus.BLL.Services.NotificationEventService
         {
             try
             {
-                _callbacks[key] = callback;
+                lock (_callbacksLock)
+                {
+                    _callbacks[key] = callback;
+                }
             }
             catch (Exception e)
             {
@@ -46,7 +50,7 @@ namespace Terminus.BLL.Services.NotificationEventService
         {
             try
             {
-                if (_callbacks.ContainsKey(key))
+                lock (_callbacksLock)
                 {
                     _callbacks.Remove(key);
                 }
@@ -62,7 +66,12 @@ namespace Terminus.BLL.Services.NotificationEventService
         {
             try
             {
-                foreach (var item in _callbacks.Values)
+                Action<object>[] snapshot;
+                lock (_callbacksLock)
+                {
+                    snapshot = _callbacks.Values.ToArray();
+                }
+                foreach (var item in snapshot)
                 {
                     item(data);
                 }
