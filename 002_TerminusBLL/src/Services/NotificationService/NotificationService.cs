@@ -18,7 +18,7 @@ namespace Terminus.BLL.Services.NotificationService
 
         public async Task CheckFCMNavigationClosed(string action)
         {
-            Task.Delay(1000);
+            await Task.Delay(1000);
             try
             {
                 string Navigation_Id = "";
@@ -73,7 +73,7 @@ namespace Terminus.BLL.Services.NotificationService
 
         public async Task CheckFCMNavigationBackground(string action)
         {
-            Task.Delay(1000);
+            await Task.Delay(1000);
             try
             {
                 string Navigation_Id = "";
