@@ -17,6 +17,7 @@ namespace Terminus.BLL.Services
 
         private int _disconnectedOnce = 0;
         private readonly ConcurrentQueue<object> _sendQueue = new();
+        private readonly SemaphoreSlim _sendLock = new(1, 1);
 
         private ClientWebSocket? _ws;
         private CancellationTokenSource? _cts;
@@ -57,11 +58,14 @@ namespace Terminus.BLL.Services
 
         public async Task ConnectAsync(string peerId, string? token = null, CancellationToken ct = default)
         {
+            var started = false;
             try
             {
                 if (_ws is not null)
                     throw new InvalidOperationException("Already connected/connecting.");
 
+                started = true;
+                Interlocked.Exchange(ref _disconnectedOnce, 0);
                 PeerId = peerId;
                 Token = string.IsNullOrWhiteSpace(token) ? NewToken() : token;
 
@@ -84,6 +88,17 @@ namespace Terminus.BLL.Services
             }
             catch (Exception ex)
             {
+                if (started)
+                {
+                    _open = false;
+                    _hbTimer?.Dispose();
+                    _hbTimer = null;
+                    try { _cts?.Cancel(); } catch { }
+                    try { _ws?.Dispose(); } catch { }
+                    _ws = null;
+                    try { _cts?.Dispose(); } catch { }
+                    _cts = null;
+                }
                 OnError?.Invoke(ex.ToString());
                 throw;
             }
@@ -159,7 +174,15 @@ namespace Terminus.BLL.Services
             var json = JsonSerializer.Serialize(msg);
             var bytes = Encoding.UTF8.GetBytes(json);
 
-            await _ws.SendAsync(bytes, WebSocketMessageType.Text, endOfMessage: true, ct);
+            await _sendLock.WaitAsync(ct);
+            try
+            {
+                await _ws.SendAsync(bytes, WebSocketMessageType.Text, endOfMessage: true, ct);
+            }
+            finally
+            {
+                _sendLock.Release();
+            }
         }
 
         /// <summary>Sends a HEARTBEAT message if connected, then resets the heartbeat timer.</summary>
@@ -345,7 +368,7 @@ namespace Terminus.BLL.Services
 
             if (type == "ERROR")
             {
-                OnError?.Invoke(root.ToString());
+                // OnError for ERROR messages is raised by ReceiveLoop
                 return;
             }
 
