@@ -38,7 +38,11 @@ namespace Terminus.BLL.Services.RemovalService
                     UserId = me.Id,
 
                     OccurredAt = DateTime.UtcNow,
-                    Version = 160L
+                    Version = await _dbContext.RemovalEvents
+                        .AsNoTracking()
+                        .OrderByDescending(x => x.Version)
+                        .Select(x => x.Version)
+                        .FirstOrDefaultAsync() + 1
                 };
 
                 await _dbContext.RemovalEvents.AddAsync(newevent);
