@@ -36,7 +36,7 @@ namespace Terminus.BLL.Services.UserAvatarService
             }
             catch (Exception ex)
             {
-                _slackLogger.LogAsync("Error updating users avatar:" + ex.Message);
+                await _slackLogger.LogAsync("Error updating users avatar:" + ex.Message);
             }
         }
     }
