@@ -33,8 +33,9 @@ public partial class App : Application
                     await Task.Delay(1000);
                     await shell.ProcessIncomingCallIntent(message.Value);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Console.WriteLine(ex);
                 }
             }
         });
