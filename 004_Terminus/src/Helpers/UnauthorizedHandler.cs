@@ -5,13 +5,17 @@ namespace Terminus.Helpers
     public class UnauthorizedHandler : IUnauthorizedHandler
     {
         private static bool _isLogoutInProgress = false;
+        private static readonly object _logoutLock = new object();
 
         public async Task HandleUnauthorizedAsync(string? reason = null)
         {
-            if (_isLogoutInProgress)
-                return;
+            lock (_logoutLock)
+            {
+                if (_isLogoutInProgress)
+                    return;
 
-            _isLogoutInProgress = true;
+                _isLogoutInProgress = true;
+            }
 
             try
             {
@@ -26,9 +30,10 @@ namespace Terminus.Helpers
                                 await Task.Delay(1000);
                                 await shell.OnLogout();
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
-                                // Silent fail - let app continue
+                                // Log the error - let app continue
+                                System.Console.WriteLine($"Shell logout error: {ex}");
                             }
                         }
                     }
