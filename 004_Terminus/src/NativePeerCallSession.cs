@@ -655,6 +655,7 @@ public sealed class NativePeerCallSession : IAsyncDisposable
         catch (OperationCanceledException)
         {
             Log("[MEDIA] EnsureLocalMediaAsync canceled");
+            throw;
         }
         catch (Exception ex)
         {
@@ -974,7 +975,9 @@ public sealed class NativePeerCallSession : IAsyncDisposable
         public override void DidGenerateIceCandidate(RTCPeerConnection peerConnection, RTCIceCandidate candidate)
         {
             _owner.Log("[PC] ICE cand: " + candidate.Sdp);
-            _ = _owner.SendIceCandidateAsync(candidate);
+            _ = _owner.SendIceCandidateAsync(candidate).ContinueWith(
+                t => _owner.Log("[SIG] ICE send error: " + t.Exception),
+                TaskContinuationOptions.OnlyOnFaulted);
         }
 
         // ---- IceConnectionState changed ----
