@@ -207,12 +207,13 @@ public partial class AuthPage : ContentPage, INotifyPropertyChanged
                     _mergeService.StartTasks();
                     IsLoading = false;
                 }
-                catch(Exception)
+                catch(Exception ex)
                 {
-                    Console.WriteLine("Authorization error.");
+                    Console.WriteLine($"Authorization error: {ex}");
                     AuthErrorLabel.Text = "UserName or Password is incorrect.";
                     AuthErrorLabel.IsVisible = true;
                     IsLoading = false;
+                    await _slackLogger.LogAsync($"Error on login: {ex.Message}");
                 }
             }
             catch (Exception ex)
@@ -257,5 +258,11 @@ public partial class AuthPage : ContentPage, INotifyPropertyChanged
         {
             await ChangeSystemStatus(obj);
         });
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        _notificationEventService.Unsubscribe("events_auth_page");
     }
 }
