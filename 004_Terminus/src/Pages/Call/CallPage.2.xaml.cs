@@ -45,13 +45,13 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
         IsControlPaneleVisible = false;
         await Task.Delay(10);
         isCallAccepted = true;
-        var mics=await Microphone.Default.GetInputDevicesAsync();
-        var cams=await MediaDevices.Default.GetCamerasAsync();
-        var speakers=await SpeakerService.ListOutputsAsync();
-        var setMicAndCam= await VideoDeviceSetter.SetMicrophoneAndCamera(mics.FirstOrDefault().Id,cams.FirstOrDefault().Id);
+        mics=await Microphone.Default.GetInputDevicesAsync();
+        cams=await MediaDevices.Default.GetCamerasAsync();
+        speakers=await SpeakerService.ListOutputsAsync();
+        var setMicAndCam= await VideoDeviceSetter.SetMicrophoneAndCamera(mics.FirstOrDefault()?.Id ?? "",cams.FirstOrDefault()?.Id ?? "");
         Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread().TryEnqueue(() =>
         {
-            var setMicAndCam= VideoDeviceSetter.SetMicAndCamProgrammatically(mics.FirstOrDefault().Id,cams.FirstOrDefault().Id);
+            var setMicAndCam= VideoDeviceSetter.SetMicAndCamProgrammatically(mics.FirstOrDefault()?.Id ?? "",cams.FirstOrDefault()?.Id ?? "");
         });
         if (setMicAndCam && CallType == "Video")
         {
@@ -117,6 +117,7 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
         }
         else
         {
+            StopRingandVibrate();
             DeviceSheetOverlay.IsVisible = true;
             await DeviceSheetOverlay.FadeTo(1, 180);
             await DeviceSheetLoading(loading: true);
@@ -189,8 +190,8 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
             // if the current item is "Allow public access", use the old method to set devices
             if (mic != null && mic.Name.ToLower() == "allow public access" || cam is not null && cam.Name.ToLower() == "allow public access" || speaker is not null && speaker.Name.ToLower() == "allow public access")
             {
-                var setMicAndCam= await VideoDeviceSetter.SetMicrophoneAndCamera(mic.Id,cam.Id);
-                var setSpeaker= await VideoDeviceSetter.SetSpeaker(speaker.Id);
+                var setMicAndCam= await VideoDeviceSetter.SetMicrophoneAndCamera(mic?.Id ?? "",cam?.Id ?? "");
+                var setSpeaker= await VideoDeviceSetter.SetSpeaker(speaker?.Id ?? "");
                 if (setMicAndCam)
                 {
                     Debug.WriteLine("Hit If statment after VideoDeviceSetter.SetMicrophoneAndCamera( mic.Id, cam.Id)");
@@ -211,9 +212,9 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
                             CamIsVideoOn=true,
                             SpeakerIsMuted=false,
                             CamIsMirroring=true,
-                            MicID=mic.Id,
-                            CamID=cam.Id,
-                            SpeakerID=speaker.Id,
+                            MicID=mic?.Id ?? "",
+                            CamID=cam?.Id ?? "",
+                            SpeakerID=speaker?.Id ?? "",
                         }
                     };
                     string jsonString2 = JsonSerializer.Serialize(jsonObj);
@@ -227,7 +228,7 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
                 for (var attempt = 1; attempt <= maxAttempts && !success; attempt++)
                 {
                     success = await DispatcherHelpers.CallOnUiThread(() =>
-                        VideoDeviceSetter.SetMicAndCamProgrammatically(mic.Id, cam.Id, speaker.Id));
+                        VideoDeviceSetter.SetMicAndCamProgrammatically(mic?.Id ?? "", cam?.Id ?? "", speaker?.Id ?? ""));
                     if (!success)
                         await Task.Delay(500);
                 }
@@ -266,6 +267,10 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
         }
         finally
         {
+            await DispatcherHelpers.CallOnUiThread(async () => {
+                await DeviceBusyOverlay.FadeTo(0, 120);
+                DeviceBusyOverlay.IsVisible = false;
+            });
         }
         // Apply Mic to the Holding copy, so it will never give less than one input for microphone in the audio visualizer 
         if(mic != null)
@@ -594,7 +599,7 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
                     {
                         var ping = (IPingBLL)App.serviceProvider.GetService(typeof(IPingBLL))!;
                         _ = ping.CheckUserStatus(new List<string>() { OpponentUsername! })
-                                .ContinueWith(t =>
+                                .ContinueWith(t => MainThread.BeginInvokeOnMainThread(() =>
                                 {
                                     if (t.Result)
                                     {
@@ -613,7 +618,7 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
                                             ConnectionLostMessageAlert(true);
                                         }
                                     }
-                                });
+                                }));
                     }
                     else
                     {
