@@ -84,7 +84,7 @@ namespace Terminus.Pages.Call
                 IList<AudioDeviceInfo> audioInputDevices = WebRTCService.Instance.AudioInputDevices.ToList();
                 IList<AudioDeviceInfo> audioOutDevices = WebRTCService.Instance.AudioOutputDevices.ToList();
                 IList<VideoDeviceInfo> videoInputDevices = WebRTCService.Instance.VideoInputDevices.ToList();
-                if (audioInputDevices.Count == 0 || audioOutDevices.Count == 0 && videoInputDevices.Count == 0)
+                if (audioInputDevices.Count == 0 || audioOutDevices.Count == 0)
                 {
                     await displayAlert("Nenhuma permissão para o microfone foi concedida.", "Erro", "Concluir");
                     await _slackLogger.LogAsync($"User {UserSession.Instance.CurrentUser?.Username}-{UserSession.Instance.CurrentUser?.Id} denied microphone permission.");
