@@ -94,17 +94,18 @@ public partial class CallPage : IDisposable
 	{
 		CancelWaitingTimer();
 		_waitingCallTimerCts = new CancellationTokenSource();
+		var incomingToken = _waitingCallTimerCts.Token;
 		_ = Task.Run(async () =>
 		{
 			try
 			{
-				await Task.Delay(TimeSpan.FromSeconds(_incomingTimerSeconds), _waitingCallTimerCts.Token);
-				if (_waitingCallTimerCts.Token.IsCancellationRequested) return;
+				await Task.Delay(TimeSpan.FromSeconds(_incomingTimerSeconds), incomingToken);
+				if (incomingToken.IsCancellationRequested) return;
 
 				await MainThread.InvokeOnMainThreadAsync(async () =>
 				{
 					WaitingCallStatusLabel.Text = "Call ended";
-					await Task.Delay(2000, _waitingCallTimerCts.Token);
+					await Task.Delay(2000, incomingToken);
 					await Shell.Current.GoToAsync("//CallsPage", false);
 				});
 			}
@@ -118,18 +119,24 @@ public partial class CallPage : IDisposable
 	{
 		CancelWaitingTimer();
 		_waitingCallTimerCts = new CancellationTokenSource();
+		var outgoingToken = _waitingCallTimerCts.Token;
 
 		try
 		{
 			await StartRingAsync("outgoing_ring.mp3");
-			await Task.Delay(TimeSpan.FromSeconds(120), _waitingCallTimerCts.Token);
-			if (_waitingCallTimerCts.Token.IsCancellationRequested) return;
+			if (outgoingToken.IsCancellationRequested)
+			{
+				StopRing();
+				return;
+			}
+			await Task.Delay(TimeSpan.FromSeconds(120), outgoingToken);
+			if (outgoingToken.IsCancellationRequested) return;
 
 			await MainThread.InvokeOnMainThreadAsync(async () =>
 			{
 				WaitingCallStatusLabel.Text = "Call ended";
-				await Task.Delay(2000, _waitingCallTimerCts.Token);
-				if (_waitingCallTimerCts.Token.IsCancellationRequested) return;
+				await Task.Delay(2000, outgoingToken);
+				if (outgoingToken.IsCancellationRequested) return;
 				await _centralHub.Calls.CancelCallAsync(UserName);
 				
 				_isCallActive = false;
