@@ -197,9 +197,7 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
             if (isAudioActive != value)
             {
                 isAudioActive = value;
-                // Change notification is raised under the backing field's name rather than the
-                // property's name.
-                OnPropertyChanged(nameof(isAudioActive));
+                OnPropertyChanged(nameof(IsAudioActive));
             }
         }
     }
@@ -212,7 +210,7 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
             if (isVideoActive != value)
             {
                 isVideoActive = value;
-                OnPropertyChanged(nameof(isVideoActive));
+                OnPropertyChanged(nameof(IsVideoActive));
             }
         }
     }
@@ -636,20 +634,20 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
     private void OnNavigated(object? sender, ShellNavigatedEventArgs e) { }
     /// <summary>
     /// Dispatches events from both hub channels and the notification service. Plain strings are
-    /// compared against the string literals by reference. A dictionary whose "event" is
+    /// compared against the string literals by value. A dictionary whose "event" is
     /// "StartActiveOutgoing" carries the session values for the switch to an active call.
     /// </summary>
     public async Task ProceedLogic(object obj)
     {
-        if (obj == (object)"EndCall")
+        if (obj is "EndCall")
         {
             await CloseCallPageOnceAsync("hub");
         }
-        else if (obj == (object)"CancelTimerOutgoing")
+        else if (obj is "CancelTimerOutgoing")
         {
             CancelWaitingTimer();
         }
-        else if (obj == (object)"RejectCall")
+        else if (obj is "RejectCall")
         {
             await RejectOutgoingCallAsync();
         }
@@ -891,6 +889,7 @@ public partial class CallPage : ContentPage, INotifyPropertyChanged, IQueryAttri
             // Waits for the first navigation of the freshly loaded page, or at most 5 seconds,
             // before probing the script.
             await Task.WhenAny(tcsNav.Task, Task.Delay(5000));
+            WebRTCView.Navigated -= navHandler;
 
             // Checks every 200 ms until the document is complete and init is defined; only
             // cancellation of this appearance ends the loop otherwise.
