@@ -423,24 +423,28 @@ public partial class IncomingCallPage : ContentPage, IQueryAttributable, System.
         CancelCallTimer();
         _callTimerCts = new CancellationTokenSource();
         _vibrationCts = new CancellationTokenSource();
+        // The tokens are copied into locals because CancelCallTimer sets the fields to null.
+        // The closure still sees later cancellation through these copies.
+        var callToken = _callTimerCts.Token;
+        var vibrationToken = _vibrationCts.Token;
 
         try
         {
             await StartOutgoingRingAsync();
+            if (callToken.IsCancellationRequested)
+            {
+                StopOutgoingRing();
+                return;
+            }
             // Not awaited, so the vibration runs while the timeout wait below is in progress. It
             // has its own token so it can be cancelled separately.
-            _ = StartRhythmicVibrationAsync(_vibrationCts.Token, timerSeconds);
+            _ = StartRhythmicVibrationAsync(vibrationToken, timerSeconds);
             // If CancelCallTimer runs during this wait, Task.Delay throws TaskCanceledException.
             // The empty catch at the end absorbs it.
-            await Task.Delay(TimeSpan.FromSeconds(timerSeconds), _callTimerCts.Token);
+            await Task.Delay(TimeSpan.FromSeconds(timerSeconds), callToken);
 
-            if (_callTimerCts.Token.IsCancellationRequested)
+            if (callToken.IsCancellationRequested)
                 return;
-
-            // The tokens are copied into locals because CancelCallTimer sets the fields to null.
-            // The closure still sees later cancellation through these copies.
-            var callToken = _callTimerCts.Token;
-            var vibrationToken = _vibrationCts.Token;
 
             MainThread.BeginInvokeOnMainThread(async () =>
             {
@@ -545,6 +549,13 @@ public partial class IncomingCallPage : ContentPage, IQueryAttributable, System.
         else
             _slackLogger.LogAsync("uniqueCallId parameter is missing or invalid.");
 
+        // A value that int.TryParse cannot read leaves timerSeconds unchanged. For example, "45"
+        // gives a 45 s ring and 45 s of vibration.
+        if (query.TryGetValue("secondsRemaining", out var sr) && int.TryParse(sr.ToString(), out var seconds))
+        {
+            timerSeconds = seconds;
+        }
+
         if (query.TryGetValue("fromBackground", out var fb))
         {
             FromBackground = Uri.UnescapeDataString(fb?.ToString());
@@ -563,13 +574,6 @@ public partial class IncomingCallPage : ContentPage, IQueryAttributable, System.
                     await _slackLogger.LogAsync("⚠️ Failed to reconnect SignalR from background: " + ex.Message);
                 }
             }
-        }
-
-        // A value that int.TryParse cannot read leaves timerSeconds unchanged. For example, "45"
-        // gives a 45 s ring and 45 s of vibration.
-        if (query.TryGetValue("secondsRemaining", out var sr) && int.TryParse(sr.ToString(), out var seconds))
-        {
-            timerSeconds = seconds;
         }
         
         if (query.TryGetValue("privateCallId", out var privateCallId))
