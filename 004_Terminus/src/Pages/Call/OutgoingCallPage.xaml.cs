@@ -168,7 +168,8 @@ public partial class OutgoingCallPage : ContentPage, IQueryAttributable, INotify
             // error and a reappearing page does not retry.
             _callRequestSent = true;
             await _centralHub.Calls.CallFriendAsync(UserName, Type);
-            StartCallTimer();
+            if (_isCallActive)
+                StartCallTimer();
         }
         catch (Exception ex)
         {
@@ -213,6 +214,11 @@ public partial class OutgoingCallPage : ContentPage, IQueryAttributable, INotify
         try
         {
             await StartOutgoingRingAsync();
+            if (token.IsCancellationRequested)
+            {
+                StopOutgoingRing();
+                return;
+            }
 
             await Task.Delay(TimeSpan.FromSeconds(120), token);
 
@@ -265,7 +271,7 @@ public partial class OutgoingCallPage : ContentPage, IQueryAttributable, INotify
     private async void CancelCall(object sender, EventArgs e)
     {
         CancelCallTimer();
-        _centralHub.Calls.CancelCallAsync(UserName);
+        await _centralHub.Calls.CancelCallAsync(UserName);
         _isCallActive = false;
         await Shell.Current.GoToAsync("//CallsPage");
     }
