@@ -87,6 +87,7 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
                     return;
                 }
                 File.Copy(srcPath, destPath, overwrite: true);
+                _attachedFileBase64Thumbnail = null;
 
                 // The thumbnail is read from the cached copy, not from the source. If it cannot be
                 // made, the field is set to null and the file still stays attached.
@@ -433,7 +434,7 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
     {
         try
         {
-            _ = System.Text.Encoding.UTF8.GetString(data, offset, length);
+            _ = new System.Text.UTF8Encoding(false, true).GetString(data, offset, length);
             return true;
         }
         catch
@@ -476,13 +477,16 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
         var sb = new System.Text.StringBuilder();
         int byteCount = 0;
 
-        foreach (char c in text)
+        for (int i = 0; i < text.Length; i++)
         {
-            int charBytes = System.Text.Encoding.UTF8.GetByteCount(c.ToString());
+            string unit = char.IsHighSurrogate(text[i]) && i + 1 < text.Length && char.IsLowSurrogate(text[i + 1])
+                ? text.Substring(i++, 2)
+                : text[i].ToString();
+            int charBytes = System.Text.Encoding.UTF8.GetByteCount(unit);
             if (byteCount + charBytes > maxBytes)
                 break;
 
-            sb.Append(c);
+            sb.Append(unit);
             byteCount += charBytes;
         }
 
@@ -764,7 +768,7 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
             var suppliedName = System.IO.Path.GetFileName(att.FileName ?? string.Empty);
             var fileName = string.IsNullOrWhiteSpace(suppliedName) || suppliedName is "." or ".."
                 ? $"{Guid.NewGuid():N}{GuessExtension(att.FileType)}"
-                : suppliedName;
+                : $"{message.Id}_{suppliedName}";
 
             // Second check on the path: the full path must still start with the folder root plus a
             // separator, otherwise a GUID name is used. Adding the separator stops a sibling
