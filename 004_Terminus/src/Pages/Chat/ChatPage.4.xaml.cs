@@ -36,7 +36,7 @@ public partial class ChatPage
                 (bound as PrivateMessage) ??
                 null;
 
-            if (msg is null) return;
+            if (msg is null) { HideBusy(); return; }
 
             var local = await EnsureAttachmentLocalAsync(msg, ct).ConfigureAwait(false);
 
