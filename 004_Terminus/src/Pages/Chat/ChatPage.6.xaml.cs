@@ -69,12 +69,13 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
             // width.
             border.SetBinding(VisualElement.MaximumWidthRequestProperty, "MaxBubbleWidth");
 
-            // Both rows are Auto, so the card's height is the sum of its visible children plus the
-            // 12-unit row spacing and the vertical padding (16 + 14).
+            // All three rows are Auto, so the card's height is the sum of its visible children plus
+            // the 12-unit row spacing and the vertical padding (16 + 14).
             var content = new Grid
             {
                 Padding = new Thickness(18.0, 16.0, 18.0, 14.0),
                 RowDefinitions = new RowDefinitionCollection(
+                    new RowDefinition(GridLength.Auto),
                     new RowDefinition(GridLength.Auto),
                     new RowDefinition(GridLength.Auto)),
                 RowSpacing = 12.0
@@ -265,7 +266,7 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
                 HorizontalTextAlignment = TextAlignment.Start,
                 VerticalTextAlignment = TextAlignment.Start
             };
-            Grid.SetRow(messageLabel, 0);
+            Grid.SetRow(messageLabel, 1);
             // The text binds Message, while HasMessage alone decides whether the label is shown.
             // An attachment-only message can therefore hide it.
             messageLabel.SetBinding(Label.TextProperty, "Message");
@@ -280,9 +281,9 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
                 HorizontalOptions = LayoutOptions.Start,
                 VerticalOptions = LayoutOptions.End
             };
-            // Row 1 puts the timestamp below the row 0 content, 12 units lower because of
+            // Row 2 puts the timestamp below the attachment and text rows, 12 units lower because of
             // RowSpacing, in small grey 8-point text.
-            Grid.SetRow(timeLabel, 1);
+            Grid.SetRow(timeLabel, 2);
             timeLabel.SetBinding(Label.TextProperty, "DisplayDateTime");
             content.Children.Add(timeLabel);
 
