@@ -261,6 +261,7 @@ public partial class ChatPage : ContentPage, IQueryAttributable, INotifyProperty
         _centralHub.PrivateChats.Unsubscribe("messages_status");
         _centralHub.Removal.Unsubscribe("privateMessages_status");
         _centralHub.Removal.Unsubscribe("privateMessages_remove");
+        _notificationEventService.Unsubscribe("events_chat_page");
 
 
         _openAttachmentCts?.Cancel();
