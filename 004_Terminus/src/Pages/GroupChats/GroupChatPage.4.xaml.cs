@@ -235,8 +235,11 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
                     new RowDefinition(GridLength.Auto)),
                 RowSpacing = 12.0
             };
-            bubbleGrid.Children.Add(attachmentStack);
-            bubbleGrid.Children.Add(messageLabel);
+            var contentStack = new VerticalStackLayout();
+            contentStack.Children.Add(attachmentStack);
+            contentStack.Children.Add(messageLabel);
+            Grid.SetRow(contentStack, 0);
+            bubbleGrid.Children.Add(contentStack);
             bubbleGrid.Children.Add(timeLabel);
 
             // The minimum width keeps a short message bubble from collapsing around a tiny time
