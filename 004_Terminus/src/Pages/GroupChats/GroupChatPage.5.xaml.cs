@@ -575,7 +575,7 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
                 VerticalTextAlignment = TextAlignment.Start
             };
             Grid.SetRow(messageLabel, 0);
-            messageLabel.SetBinding(Label.TextProperty, "Message");
+            messageLabel.SetBinding(Label.TextProperty, "Message.Message");
             // Hidden when the text is blank, so an attachment-only message shows just its card and
             // time.
             messageLabel.SetBinding(VisualElement.IsVisibleProperty, "HasMessage");
@@ -705,10 +705,13 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
         var sourcePath = attachment.FilePath;
 
         // A draft with no path or with a file that no longer exists falls back to its content
-        // stream, and this branch runs without the content-type check applied below.
+        // stream, and this branch applies the same content-type check as below.
         if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath))
         {
-            await ProcessMemoryStreamAsync(attachment);
+            if (IsImage(attachment))
+            {
+                await ProcessMemoryStreamAsync(attachment);
+            }
 
             return;
         }
