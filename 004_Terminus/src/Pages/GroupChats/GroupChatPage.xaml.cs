@@ -338,6 +338,7 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
 
         foreach (var word in words)
         {
+            var previousLength = current.Length;
             if (current.Length > 0) current.Append(' ');
             current.Append(word);
 
@@ -346,7 +347,7 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
                 // Removes the word just appended together with its separating space, restoring the
                 // chunk that still fit. A word that follows others and alone exceeds the limit is
                 // still kept whole as its own chunk.
-                current.Length -= (word.Length + 1); 
+                current.Length = previousLength; 
                 if (current.Length > 0)
                 {
                     result.Add(current.ToString());
@@ -395,11 +396,14 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
     {
         var sb = new System.Text.StringBuilder();
         int total = 0;
-        foreach (char c in text)
+        for (int i = 0; i < text.Length; i++)
         {
-            int charBytes = System.Text.Encoding.UTF8.GetByteCount(c.ToString());
+            string unit = char.IsHighSurrogate(text[i]) && i + 1 < text.Length && char.IsLowSurrogate(text[i + 1])
+                ? text.Substring(i++, 2)
+                : text[i].ToString();
+            int charBytes = System.Text.Encoding.UTF8.GetByteCount(unit);
             if (total + charBytes > maxBytes) break;
-            sb.Append(c);
+            sb.Append(unit);
             total += charBytes;
         }
         return sb.ToString();
@@ -626,6 +630,8 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
             var baseName = Path.GetFileName(att.FileName ?? string.Empty);
             if (string.IsNullOrWhiteSpace(baseName) || baseName == "." || baseName == "..")
                 baseName = $"{Guid.NewGuid():N}{GuessExtension(att.FileType)}";
+            else
+                baseName = $"{msg.Id}_{baseName}";
 
             var cacheRoot = Path.GetFullPath(chatCacheDir);
             // The trailing separator keeps the prefix check exact: a sibling folder whose name
