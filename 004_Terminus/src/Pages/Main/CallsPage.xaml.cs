@@ -199,6 +199,7 @@ public partial class CallsPage : ContentPage, INotifyPropertyChanged
         }
         catch (Exception ex)
         {
+            LoadingCalls = false;
             await this._slackLogger.LogAsync($"Failed On appearing calls: {ex.Message}");
         }
     }
@@ -325,7 +326,10 @@ public partial class CallsPage : ContentPage, INotifyPropertyChanged
 
                 // Text that fits inside the visible strip is not animated.
                 if (labelWidth <= scrollWidth)
+                {
+                    MarqueeLabel.TranslationX = 0;
                     return;
+                }
 
                 double speedPxPerSec = 50;
                 // Time to cover the label's width plus the strip's width at 50 px/s; for a 900 px
@@ -607,6 +611,7 @@ public partial class CallsPage : ContentPage, INotifyPropertyChanged
         try
         {
             _systemNewsMessagesService.Unsubscribe("sys_news_calls");
+            _notificationEventService.Unsubscribe("events_calls_page");
 
             _marqueeCts?.Cancel();
             _marqueeCts = null;
