@@ -53,7 +53,7 @@ public partial class ChatsPage : ContentPage, INotifyPropertyChanged
 		ChatHub.Current.OnChatChanged += ChatChangeHandler;
 		ChatHub.Current.OnPendingChatsChanged += PendingChatsChangeHandler;
 
-		_ = LoadData().ConfigureAwait(false);
+		_ = LoadData().ContinueWith(t => Dispatcher.Dispatch(() => DisplayAlert("Error", t.Exception!.GetBaseException().Message, "OK")), TaskContinuationOptions.OnlyOnFaulted);
     }
 
 	private async Task LoadData()
