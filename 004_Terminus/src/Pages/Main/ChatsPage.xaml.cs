@@ -466,7 +466,8 @@ public partial class ChatsPage : ContentPage, INotifyPropertyChanged
                 {
                     if (existingChat.Initiator?.Avatar == null || existingChat.Initiator.Avatar.UploadedAt != newChat.Initiator.Avatar.UploadedAt)
                     {
-                        existingChat.Initiator.Avatar = newChat.Initiator.Avatar;
+                        if (existingChat.Initiator != null)
+                            existingChat.Initiator.Avatar = newChat.Initiator.Avatar;
                         hasChanges = true;
                     }
                 }
@@ -475,7 +476,8 @@ public partial class ChatsPage : ContentPage, INotifyPropertyChanged
                 {
                     if (existingChat.Recipient?.Avatar == null || existingChat.Recipient.Avatar.UploadedAt != newChat.Recipient.Avatar.UploadedAt)
                     {
-                        existingChat.Recipient.Avatar = newChat.Recipient.Avatar;
+                        if (existingChat.Recipient != null)
+                            existingChat.Recipient.Avatar = newChat.Recipient.Avatar;
                         hasChanges = true;
                     }
                 }
