@@ -217,13 +217,13 @@ public partial class GroupChatsPage : ContentPage, INotifyPropertyChanged
         // Cancelling the earlier source makes its Task.Delay throw TaskCanceledException, which
         // the catch below swallows, so only the last keystroke within 300 ms reaches FilterChats.
         _searchCancellationTokenSource?.Cancel();
-        _searchCancellationTokenSource = new CancellationTokenSource();
+        var cts = _searchCancellationTokenSource = new CancellationTokenSource();
         Task.Run(async () =>
         {
             try
             {
-                await Task.Delay(300, _searchCancellationTokenSource.Token);
-                await FilterChats();
+                await Task.Delay(300, cts.Token);
+                await MainThread.InvokeOnMainThreadAsync(FilterChats);
             }
             catch (TaskCanceledException)
             {
@@ -320,9 +320,9 @@ public partial class GroupChatsPage : ContentPage, INotifyPropertyChanged
         if (Settings.Settings.AppStateTracker.Instance.OnStartSyncEnd)
             return;
 
-        if (obj != "end")
+        if (obj is not "end")
         {
-            if (obj != "start" && !NeedProgressBar)
+            if (obj is not "start" && !NeedProgressBar)
                 NeedProgressBar = true;
 
             if (!LoadingChats)
@@ -726,7 +726,7 @@ public partial class GroupChatsPage : ContentPage, INotifyPropertyChanged
             if (serviceChats == null) return;
             
             AllChats = serviceChats.ToList();
-            ApplySearchFilter();
+            await MainThread.InvokeOnMainThreadAsync(() => ApplySearchFilter());
         }
         catch (Exception ex)
         {
@@ -763,7 +763,7 @@ public partial class GroupChatsPage : ContentPage, INotifyPropertyChanged
             if (serviceChats == null) return;
             
             AllInvites = serviceChats.ToList();
-            ApplySearchFilter();
+            await MainThread.InvokeOnMainThreadAsync(() => ApplySearchFilter());
         }
         catch (Exception ex)
         {
