@@ -169,8 +169,11 @@ public partial class MailsPage : ContentPage
                 double scrollWidth = MarqueeScroll.Width;
 
                 if (labelWidth <= scrollWidth)
+                {
                     // text is small → no need for infinite loop
+                    MarqueeLabel.TranslationX = 0;
                     return;
+                }
 
                 double speed = 50; // pixels per second
                 uint duration = (uint)((labelWidth + scrollWidth) / speed * 1000.0);
