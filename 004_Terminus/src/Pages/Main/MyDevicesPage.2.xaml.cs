@@ -77,7 +77,7 @@ namespace Terminus.Pages.Main
                 Padding = new Thickness(10, 10, 10, 5),
                 ColumnDefinitions = { new ColumnDefinition(GridLength.Star) }
             };
-            Grid.SetRow(statusGrid, 0);
+            Grid.SetRow(statusGrid, 2);
 
             StatusBar = new StackLayout
             {
