@@ -47,7 +47,7 @@ public partial class MyDevicesPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        _notificationEventService.Subscribe("events_chats_page",
+        _notificationEventService.Subscribe("events_device_page",
             (obj) => { ChangeSystemStatus(obj); });
         await LoadDevicesAsync();
     }
