@@ -172,6 +172,10 @@ public partial class Profile : ContentPage
                         await tcs.Task;
                     }
                 }
+                else
+                {
+                    MarqueeLabel.TranslationX = 0;
+                }
             });
         }
         catch (Exception ex)
