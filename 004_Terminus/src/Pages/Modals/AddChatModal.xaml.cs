@@ -39,7 +39,7 @@ public partial class AddChatModal : ContentPage
 
     protected override bool OnBackButtonPressed()
     {
-        Navigation.PopModalAsync(false);
+        _taskCompletionSource.TrySetResult(null);
         return true;
     }
 
