@@ -38,7 +38,7 @@ namespace Terminus.Pages.Modals
 
         public static async Task ShowAsync(Page page, string title, string message)
         {
-            var modal = new AlertModal(title, message, "OK", "Cancel");
+            var modal = new AlertModalV2(title, message);
             await page.Navigation.PushModalAsync(modal, false);
             await modal.ResultTask;
         }
