@@ -21,6 +21,12 @@ namespace Terminus.Pages.Modals
         /// </summary>
         public Task<bool> ResultTask => _taskCompletionSource.Task;
 
+        protected override bool OnBackButtonPressed()
+        {
+            _taskCompletionSource.TrySetResult(false);
+            return base.OnBackButtonPressed();
+        }
+
         private async void OnCancelButtonClicked(object sender, EventArgs e)
         {
             _taskCompletionSource.TrySetResult(false);
