@@ -61,7 +61,7 @@ public partial class PrivateChatDevicesPage : ContentPage, IQueryAttributable
         base.OnAppearing();
 
         _notificationEventService.Subscribe(
-            "events_chats_page",
+            "events_private_chat_devices_page",
             obj =>
             {
                 _ = ChangeSystemStatus(obj);
