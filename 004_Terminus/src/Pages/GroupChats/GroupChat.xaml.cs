@@ -490,6 +490,7 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
                 }
 
                 File.Copy(sizeKnown, destPath, overwrite: true);
+                _attachedFileBase64Thumbnail = null;
                 if (kind == AttachmentKind.Image)
                 {
                     try
