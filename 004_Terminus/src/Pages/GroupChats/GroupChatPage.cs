@@ -87,7 +87,7 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
             ShowBusy("Opening attachment…");
 
             var model = (sender as Element)?.BindingContext as GroupMessageViewModel;
-            if (model == null) return;
+            if (model == null) { HideBusy(); return; }
 
             var local = await EnsureAttachmentLocalAsync(model, token).ConfigureAwait(false);
 
