@@ -63,7 +63,10 @@ public partial class ChatsPage : ContentPage, INotifyPropertyChanged
 		double scrollWidth = MarqueeScroll.Width;
 
 		if (labelWidth <= scrollWidth)
+		{
+			MarqueeLabel.TranslationX = 0;
 			return;
+		}
 
 		const double speed = 50.0;
 		uint duration = (uint)(((labelWidth + scrollWidth) / speed) * 1000);
