@@ -171,6 +171,10 @@ public partial class GroupCallsPage : ContentPage
 
                     await Loop();
                 }
+                else
+                {
+                    MarqueeLabel.TranslationX = 0;
+                }
             });
         }
         catch (Exception ex)
