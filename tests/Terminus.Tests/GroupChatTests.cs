@@ -13,8 +13,16 @@ public class GroupChatTests
 
         // Files (the first message of the group among them): each side sends one and the other
         // opens it, decrypted byte for byte.
-        await ExchangeFileAsync(a, aChat, b, bChat, "from alice");
+        var first = await ExchangeFileAsync(a, aChat, b, bChat, "from alice");
         await ExchangeFileAsync(b, bChat, a, aChat, "from bob");
+        // A second file of the same name keeps the first one's bytes apart.
+        await ExchangeFileAsync(a, aChat, b, bChat, "again from alice");
+        Assert.Equal(first, await File.ReadAllBytesAsync(await OpenAsync(b, bChat, "from alice")));
+
+        // A first word longer than one RSA chunk is sent whole.
+        var word = new string('w', 200);
+        await SendAsync(a, aChat, word, null);
+        await b.Until(() => Texts(bChat).Contains(word), "the long word at bob");
 
         await SendAsync(a, aChat, "hello bob", null);
         await b.Until(() => Texts(bChat).Contains("hello bob"), "alice's text at bob");
@@ -206,13 +214,20 @@ public class GroupChatTests
         await d.Tap(page, "OnSendMessage");
     }
 
-    static async Task ExchangeFileAsync(AppDevice from, object fromPage, AppDevice to, object toPage, string text)
+    static async Task<byte[]> ExchangeFileAsync(AppDevice from, object fromPage, AppDevice to, object toPage, string text)
     {
-        var file = Path.Combine(from.DataDir, "notes-" + Guid.NewGuid().ToString("N")[..6] + ".txt");
+        var file = Path.Combine(from.DataDir, Guid.NewGuid().ToString("N"), "notes.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         var bytes = Guid.NewGuid().ToByteArray().Concat(new byte[3000]).ToArray();
         await File.WriteAllBytesAsync(file, bytes);
         await SendAsync(from, fromPage, text, file);
         await to.Until(() => Messages(toPage).Any(m => (string)Get(m, "Message")! == text && (bool)Get(m, "HasAttachment")!), "the file message at the other side");
+        Assert.Equal(bytes, await File.ReadAllBytesAsync(await OpenAsync(to, toPage, text)));
+        return bytes;
+    }
+
+    static async Task<string> OpenAsync(AppDevice to, object toPage, string text)
+    {
         var opened = (IList)Get(to.Platform, "Opened")!;
         var before = opened.Count;
         await to.Ui(() =>
@@ -222,9 +237,7 @@ public class GroupChatTests
             return Call(toPage, "OnAttachmentTapped", row, EventArgs.Empty);
         });
         await to.Until(() => { lock (opened) return opened.Count > before; }, "the opened attachment", 60);
-        string path;
-        lock (opened) path = (string)opened[^1]!;
-        Assert.Equal(bytes, await File.ReadAllBytesAsync(path));
+        lock (opened) return (string)opened[^1]!;
     }
 
     static async Task CloseAlertAsync(AppDevice d, string title)
