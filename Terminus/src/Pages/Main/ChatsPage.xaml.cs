@@ -102,7 +102,7 @@ public partial class ChatsPage : ContentPage, INotifyPropertyChanged
 
         BindingContext = this;
 
-        // Every status shows the row of ChatsPage.6, naming the other side; a chat the other side
+        // Every status shows the row of ChatsPage.ChatRow, naming the other side; a chat the other side
         // started and this user has not answered yet offers accept and decline.
         var toRecipient = new DataTemplate(() => Swipeable(new ChatRowTemplate(this, "Recipient").LoadDataTemplate()));
         var toInitiator = new DataTemplate(() => Swipeable(new ChatRowTemplate(this, "Initiator").LoadDataTemplate()));
@@ -132,7 +132,7 @@ public partial class ChatsPage : ContentPage, INotifyPropertyChanged
         return new SwipeView { RightItems = new SwipeItems { clear, delete }, Content = (View)row };
     }
 
-    // The row of ChatsPage.6 for this page, showing the participant named by other.
+    // The row of ChatsPage.ChatRow for this page, showing the participant named by other.
     private sealed partial class ChatRowTemplate
     {
         private readonly ChatsPage root;

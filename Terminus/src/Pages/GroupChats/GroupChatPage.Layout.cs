@@ -27,7 +27,7 @@ public partial class GroupChatPage : ContentPage, IQueryAttributable, INotifyPro
         return brush;
     }
 
-    // Own messages: the swipe-to-delete row of GroupChatPage.4.
+    // Own messages: the swipe-to-delete row of GroupChatPage.MessageRow.
     private object LoadCurrentUserTemplate() => new MessageRowTemplate { root = this }.LoadDataTemplate();
 
     // Other members' messages: a left-aligned bubble with the sender's name, the attachment card,
