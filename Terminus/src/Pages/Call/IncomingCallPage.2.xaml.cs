@@ -207,16 +207,16 @@ public partial class IncomingCallPage : ContentPage, IQueryAttributable, System.
         ChangeSystemStatus("Silent. Safe. Terminus.");
     }
 
-    private async Task StartOutgoingRingAsync()
+    private async Task StartIncomingRingAsync()
     {
         try
         {
             // Releases any earlier player first, so calling this again never leaves two looping
             // rings playing.
-            StopOutgoingRing();
+            StopIncomingRing();
             var stream = await FileSystem.OpenAppPackageFileAsync("incoming_ring.mp3");
             _ringPlayer = _audioManager.CreatePlayer(stream);
-            // The player loops until StopOutgoingRing runs. Accept, reject and the timeout do not
+            // The player loops until StopIncomingRing runs. Accept, reject and the timeout do not
             // stop it themselves; it stops when the page disappears, is disposed or the ring
             // restarts.
             _ringPlayer.Loop = true;
@@ -229,7 +229,7 @@ public partial class IncomingCallPage : ContentPage, IQueryAttributable, System.
         }
     }
 
-    private void StopOutgoingRing()
+    private void StopIncomingRing()
     {
         try
         {
@@ -321,7 +321,7 @@ public partial class IncomingCallPage : ContentPage, IQueryAttributable, System.
         base.OnDisappearing();
         // Leaving the page by any route silences the ring, drops the status subscription and
         // cancels both timers.
-        StopOutgoingRing();
+        StopIncomingRing();
         _notificationEventService.Unsubscribe("events_incomingcall_page");
         CancelCallTimer();
     }
@@ -430,10 +430,10 @@ public partial class IncomingCallPage : ContentPage, IQueryAttributable, System.
 
         try
         {
-            await StartOutgoingRingAsync();
+            await StartIncomingRingAsync();
             if (callToken.IsCancellationRequested)
             {
-                StopOutgoingRing();
+                StopIncomingRing();
                 return;
             }
             // Not awaited, so the vibration runs while the timeout wait below is in progress. It
@@ -590,7 +590,7 @@ public partial class IncomingCallPage : ContentPage, IQueryAttributable, System.
         // ring, detaches the navigation handler added in the constructor and cancels the timers.
         if (_disposed)
             return;
-        StopOutgoingRing();
+        StopIncomingRing();
         _disposed = true;
 
         Shell.Current.Navigated -= OnNavigated;
