@@ -56,7 +56,6 @@ public partial class AddChatModal : ContentPage
 
     async void OnCancelButtonClicked(object sender, EventArgs e)
     {
-        string userName = null;
-        _taskCompletionSource.SetResult(userName);
+        _taskCompletionSource.SetResult(null);
     }
 }
