@@ -375,8 +375,7 @@ namespace Terminus.BLL.Services.CallsHubService
             catch (Exception ex)
             {
                 _notificationEventService.Notify("events", "Error on call friend");
-                await _slackLogger.LogAsync("Error on SendMessageAsync: " + username);
-                await _slackLogger.LogAsync("Error on CallFriendAsync: " + ex.Message);
+                await _slackLogger.LogAsync("Error on SendMessageAsync: " + username + ": " + ex.Message);
             }
         }
 
