@@ -74,6 +74,14 @@ public class GroupChatTests
         await a.UiAsync(() => (Task)Call(Hub(a, "Removal"), "DeleteGroupChatMessage", Get(Get(sent, "Model")!, "ChatId"), Get(sent, "Id"))!);
         await b.Until(() => !Texts(bChat).Contains("while you were away"), "the deletion through the sync");
         Assert.False((bool)Get(hub, "IsConnected")!);
+
+        // Bob's second device, where he has looked alice up, gets the group through its sync.
+        var other = await AppDevice.StartAsync(await TestServer.UrlAsync());
+        await other.LogInAsync((string)Get(b.Static("Terminus.Settings.Settings.UserSettings", "Instance")!, "CURRENT_USER_USERNAME")!, "secret-1");
+        var users = other.Service("Terminus.BLL.Interfaces.IUserManager");
+        await other.UiAsync(() => (Task)Call(users, "GetUserByUsernameAsync", Get(a.Static("Terminus.Settings.Settings.UserSettings", "Instance")!, "CURRENT_USER_USERNAME"))!);
+        var otherList = await GroupListAsync(other);
+        await other.Until(() => Count(otherList, "Chats") == 1, "the group on bob's second device");
     }
 
     [Fact]

@@ -894,7 +894,7 @@ namespace Terminus.BLL.Services.GroupChatsHubService
 
                 var chat = chatResult.Data;
 
-                if (chat.ChatStatus == ChatStatus.Deleted)
+                if (chat.ChatStatus != ChatStatus.Deleted)
                 {
                     await _chatManager.CreateChatFromInviteAsync(chat);
                 }
