@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Net.Sockets;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Terminus.Tests;
 
@@ -156,6 +158,65 @@ public class AccountTests
             .Where(t => t.IsSubclassOf(page) && !t.IsAbstract && t.Name != "AppShell" && t.GetConstructors().Any(c => c.GetParameters().All(p => p.ParameterType.IsInterface)));
         foreach (var type in pages)
             Assert.NotNull(await device.Ui(() => device.Service(type.FullName!)));
+    }
+
+    [Fact]
+    public async Task TheHubRetriesUntilTheServerAnswersAndABackgroundStartGetsItsListenersInTheForeground()
+    {
+        var url = await TestServer.UrlAsync();
+        var device = await AppDevice.StartAsync(url);
+        await device.SignUpAsync(NewName("heidi"), "pw");
+        var global = device.Static("Terminus.Settings.Settings.GlobalSettings", "Instance")!;
+        var hubUrl = (string)AppDevice.Get(global, "SIGNAL_URL_CENTRAL")!;
+
+        // Nothing listens on the port yet: the first attempt fails and the start waits to try again.
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        AppDevice.Set(global, "SIGNAL_URL_CENTRAL", hubUrl.Replace(new Uri(url).Authority, "127.0.0.1:" + port));
+        var retrying = NewHubClient(device);
+        var started = await device.Ui(() => (Task)AppDevice.Call(retrying, "ProceedConnection")!);
+        AppDevice.Set(global, "SIGNAL_URL_CENTRAL", hubUrl);
+        await Task.Delay(3000);
+        Assert.False(started.IsCompleted);
+        var relay = new TcpListener(IPAddress.Loopback, port);
+        relay.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var inbound = await relay.AcceptTcpClientAsync();
+                var outbound = new TcpClient();
+                await outbound.ConnectAsync("127.0.0.1", new Uri(url).Port);
+                _ = inbound.GetStream().CopyToAsync(outbound.GetStream());
+                _ = outbound.GetStream().CopyToAsync(inbound.GetStream());
+            }
+        });
+        await started.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.True((bool)AppDevice.Get(retrying, "IsConnected")!);
+
+        // Started in the background, then brought to the foreground: the APIs and listeners are made.
+        var background = NewHubClient(device);
+        await device.UiAsync(() => (Task)AppDevice.Call(background, "InitializeAsync", true)!);
+        await device.UiAsync(() => (Task)AppDevice.Call(background, "ProceedConnection")!);
+        Assert.NotNull(AppDevice.Get(background, "Calls"));
+        Assert.True((bool)AppDevice.Get(background, "IsConnected")!);
+
+        foreach (var client in new[] { retrying, background })
+        {
+            await device.UiAsync(() => (Task)AppDevice.Call(client, "ClosedManuallyAsync", true)!);
+            await device.UiAsync(() => ((ValueTask)AppDevice.Call(client, "DisposeAsync")!).AsTask());
+        }
+        relay.Stop();
+    }
+
+    // A second hub client made by the app's container, as the app makes its own.
+    static object NewHubClient(AppDevice device)
+    {
+        var current = device.Type("Microsoft.Maui.IPlatformApplication").GetProperty("Current")!.GetValue(null)!;
+        var type = device.Service("Terminus.BLL.Interfaces.ICentralHubClient").GetType();
+        return ActivatorUtilities.CreateInstance((IServiceProvider)AppDevice.Get(current, "Services")!, type);
     }
 
     static async Task<HttpStatusCode> GetUserDataAsync(string url, string token)

@@ -292,6 +292,7 @@ namespace Terminus.BLL.Services.ConnectionServices.Central
 
         public async Task InitializeAsync(bool background = false)
         {
+            isBackground = background;
             _hubConnection = CreateNewConnection();
             if (background == false)
             {
@@ -384,6 +385,7 @@ namespace Terminus.BLL.Services.ConnectionServices.Central
             catch (Exception ex)
             {
                 await _slackLogger.LogAsync($"Error on start connection async: {ex.Message}");
+                throw;
             }
         }
 
