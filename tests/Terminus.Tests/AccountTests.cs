@@ -212,12 +212,8 @@ public class AccountTests
     }
 
     // A second hub client made by the app's container, as the app makes its own.
-    static object NewHubClient(AppDevice device)
-    {
-        var current = device.Type("Microsoft.Maui.IPlatformApplication").GetProperty("Current")!.GetValue(null)!;
-        var type = device.Service("Terminus.BLL.Interfaces.ICentralHubClient").GetType();
-        return ActivatorUtilities.CreateInstance((IServiceProvider)AppDevice.Get(current, "Services")!, type);
-    }
+    static object NewHubClient(AppDevice device) =>
+        ActivatorUtilities.CreateInstance(device.Services, device.Service("Terminus.BLL.Interfaces.ICentralHubClient").GetType());
 
     static async Task<HttpStatusCode> GetUserDataAsync(string url, string token)
     {

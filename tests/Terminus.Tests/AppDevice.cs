@@ -94,13 +94,13 @@ public sealed class AppDevice
     /// <summary>A static member of one of this device's types.</summary>
     public object? Static(string typeName, string member) => Get(Type(typeName), member);
 
+    /// <summary>The app's container.</summary>
+    public IServiceProvider Services =>
+        (IServiceProvider)Get(Type("Microsoft.Maui.IPlatformApplication").GetProperty("Current")!.GetValue(null)!, "Services")!;
+
     /// <summary>A service from the app's container, by the full name of the type it was registered as.</summary>
-    public object Service(string typeName)
-    {
-        var current = Type("Microsoft.Maui.IPlatformApplication").GetProperty("Current")!.GetValue(null)!;
-        var services = (IServiceProvider)Get(current, "Services")!;
-        return services.GetService(Type(typeName)) ?? throw new InvalidOperationException("Not registered: " + typeName);
-    }
+    public object Service(string typeName) =>
+        Services.GetService(Type(typeName)) ?? throw new InvalidOperationException("Not registered: " + typeName);
 
     /// <summary>The page the user sees now: the shell's current page, or the top modal page.</summary>
     public object CurrentPage
